@@ -1,0 +1,10 @@
+namespace SyvoRia
+{
+	public enum ArticleListMode
+	{
+		Default,
+		Magnifier,
+		AllExtended
+    }
+
+}

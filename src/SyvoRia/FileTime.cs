@@ -1,0 +1,9 @@
+namespace SyvoRia
+{
+public struct FileTime
+{
+  public uint dwLowDateTime ;
+  public uint dwHighDateTime ;
+}
+
+}

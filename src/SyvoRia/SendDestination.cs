@@ -1,0 +1,4 @@
+namespace SyvoRia
+{
+   public enum SendDestination { Email, Twitter }
+}
