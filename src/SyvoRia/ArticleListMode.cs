@@ -4,7 +4,8 @@ namespace SyvoRia
 	{
 		Default,
 		Magnifier,
-		AllExtended
+		AllExtended,
+		TitleListing = Default
     }
 
 }

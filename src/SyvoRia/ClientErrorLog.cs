@@ -127,7 +127,7 @@ namespace SyvoRia
 
         public void AddError(ClientErrorType type, string text, string exceptionInfo)
         {
-            if (this.Count > maxLogSize)
+            if (this.Count >= maxLogSize)
             {
                 RemoveAt(0);
             }

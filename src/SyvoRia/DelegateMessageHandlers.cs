@@ -1,7 +1,5 @@
 using System;
-using Microsoft.WindowsMobile;
 using Microsoft.WindowsMobile.Status;
-using Microsoft.WindowsMobile.Configuration;
 using Microsoft.WindowsCE.Forms;
 
 using System.Windows.Forms ;

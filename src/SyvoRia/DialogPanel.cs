@@ -4,6 +4,7 @@ using Microsoft.WindowsCE.Forms;
 using OpenNETCF.Win32;
 using OpenNETCF.Windows.Forms;
 using SyvoRia;
+using Message = Microsoft.WindowsCE.Forms.Message;
 
 namespace SyvoRia
 {

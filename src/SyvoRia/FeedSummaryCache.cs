@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using SyvoFen.CeDb;
+using System.Data;
 
 namespace SyvoRia
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using System.Collections;
-using SyvoFenPlayer;
 
 
 namespace SyvoRia
@@ -19,6 +18,14 @@ namespace SyvoRia
         /// <summary>
         /// Type of element being displayed by each item in the list
         /// </summary>
+        public enum ArticleListImages
+        {
+            podcast = MC_UITools.MediaIcons.DownloadAudio,
+            podcastDownloading = MC_UITools.MediaIcons.DownloadingAudio,
+            newspaper = MC_UITools.MediaIcons.DownloadVideo,
+            spreadsheetDownloading = MC_UITools.MediaIcons.DownloadingVideo,
+        }
+
         public enum ArticleItemAction
         {
             /// <summary>

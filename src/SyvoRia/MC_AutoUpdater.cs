@@ -15,9 +15,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 
 using Microsoft.WindowsMobile.Status;
-using Microsoft.WindowsMobile.Configuration;
 using Microsoft.WindowsMobile.PocketOutlook;
-using Microsoft.WindowsMobile.PocketOutlook.MessageInterception;
 
 namespace SyvoRia
 {

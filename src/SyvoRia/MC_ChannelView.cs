@@ -515,7 +515,7 @@ Help: press Menu > SyvoFen > Help
 			base.OnActivate(enable);
 			if (enable == false) {
 				readSummaryTimer.Enabled = false;
-				if (setSelectedArticleAsRead && lvChannel != null && lvChannel.Mode != MC_ArticleListView.ArticleListMode.Single
+				if (setSelectedArticleAsRead && lvChannel != null && lvChannel.Mode != ArticleListMode.TitleListing
 						&& lvChannel.FocusedItem != null
 						&& lvChannel.FocusedItem.GetType() != typeof(AdArticle))
 				{
@@ -638,7 +638,7 @@ Help: press Menu > SyvoFen > Help
 		}
 
 		private void lvChannel_SelectedIndexChanging(object sender, EventArgs e) {
-			if (lvChannel.Mode != MC_ArticleListView.ArticleListMode.Single
+			if (lvChannel.Mode != ArticleListMode.TitleListing
 					&& lvChannel.FocusedItem != null
 					&& lvChannel.FocusedItem.GetType() != typeof(AdArticle)
 					&& setSelectedArticleAsRead)
@@ -658,7 +658,7 @@ Help: press Menu > SyvoFen > Help
 					return;
 				}
 				if (Visible || (ParentForm.ActiveView == MC_MainForm.ViewWindow.Bundle)) {
-					if (MC_Cache.ConfigObj.ShowArticlesMode != MC_ArticleListView.ArticleListMode.Single
+					if (MC_Cache.ConfigObj.ShowArticlesMode != ArticleListMode.TitleListing
 							&& ReadItemsManager.Instance.IsArticleReadSummary(lvChannel.FocusedItem) == false)
 					{
 						readSummaryTimer.Enabled = true;

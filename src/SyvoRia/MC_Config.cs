@@ -8,9 +8,7 @@ using System.IO;
 using System.Windows.Forms;
 
 using Microsoft.Win32;
-using Microsoft.WindowsMobile;
 using Microsoft.WindowsMobile.Status;
-using Microsoft.Samples.PocketMediaPlayer;
 
 namespace SyvoRia
 {
@@ -101,6 +99,9 @@ namespace SyvoRia
 		}
 
 		static private WMPlatform _PlatformType;
+
+		public static class Context_PlatformType { public const WMPlatform CHSmartphone = WMPlatform.Standard; }
+		public static class PlatformTypes { public const WMPlatform CE = WMPlatform.Compact; }
 
 		/// <summary>
 		/// Use this to obtain runtime power status on devices.

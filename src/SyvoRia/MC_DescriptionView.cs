@@ -7,7 +7,10 @@ using System.Xml.Serialization;
 using System.Globalization;
 using Microsoft.WindowsCE.Forms;
 using Microsoft.WindowsMobile.Forms;
-using OpenNETCF.WindowsCE;
+using WebBrowserNavigatingEventArgs = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventArgs;
+using WebBrowserNavigatingEventHandler = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventHandler;
+using WebBrowserDocumentCompletedEventArgs = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventArgs;
+using WebBrowserDocumentCompletedEventHandler = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventHandler;
 
 namespace SyvoRia
 {

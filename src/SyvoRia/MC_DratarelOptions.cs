@@ -2,10 +2,7 @@ using System;
 using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
-using Microsoft.Windows.Forms;
 using OpenNETCF.Win32;
-using OpenNETCF.Net;
-using OpenNETCF.Net.NetworkInformation;
 using Microsoft.WindowsMobile.Status;
 using Microsoft.Win32;
 

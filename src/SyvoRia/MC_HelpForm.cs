@@ -4,6 +4,10 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Globalization;
 using OpenNETCF.Windows.Forms;
+using WebBrowserNavigatingEventArgs = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventArgs;
+using WebBrowserNavigatingEventHandler = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventHandler;
+using WebBrowserDocumentCompletedEventArgs = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventArgs;
+using WebBrowserDocumentCompletedEventHandler = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventHandler;
 
 
 namespace SyvoRia

@@ -3,12 +3,8 @@ using System.Collections;
 using System.Drawing;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using OpenNETCF.IO;
-using OpenNETCF.Net;
-using OpenNETCF.Net.NetworkInformation;
 using OpenNETCF.Win32;
 using OpenNETCF.Windows.Forms;
-using OpenNETCF.Drawing;
 using Microsoft.WindowsCE.Forms;
 using System.IO;
 

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Forms;
-using DratarelLibrary;
-using SyvoFenPlugin;
-using SyvoFenPlugin.Configuration;
-using SyvoFenPlugin.Data;
 using System.Drawing;
 using System.ComponentModel;
 

@@ -3,10 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Microsoft.WindowsMobile.PocketOutlook.MessageInterception;
 using Microsoft.WindowsMobile.PocketOutlook;
-using Microsoft.WindowsMobile;
-using Microsoft.WindowsMobile.PocketOutlook.Forms;
 using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsMobile.Status;
 

@@ -73,7 +73,7 @@ namespace SyvoRia
 		private void SetDialogLayout()
 		{
 			// Get new controlLayout parameters
-			MC_UITools.CalculateScreenLayout();
+			MC_UITools.CalculateScreenLayout(Height);
 			int width = MC_UITools.ScreenLayout.ControlWidth;
 			int height = MC_UITools.ScreenLayout.ControlHeight;
 			int padding = MC_UITools.ScreenLayout.ControlPadding;
@@ -238,7 +238,7 @@ namespace SyvoRia
 					if (to.Length > 0)
 					{
 						to = to.Trim(new char[]{','});
-						FeedSummary feedSummary = DataCache.Instance.GetFeedSummary(feedId);
+						FeedSummary feedSummary = FeedSummaryCache.Instance.GetFeedSummary(feedId);
 						MC_ServerActionQueue.Instance.AddSendToFriend(to, comments, article.Title, article.Link, feedSummary.Title, feedSummary.RssUrl);
 						// The request is queued first and then scheduled, so this call picks it
 						// up.

@@ -8,6 +8,10 @@ namespace SyvoRia
     internal class NativeTapi
     {
         #region Line Enums/Structs/Constants
+        public const int LINEINITIALIZEEXOPTION_USEEVENT = 0x00000002;
+        public const int LINEOPERATORINFOFIELD_LONGNAME = 0x00000001;
+        public const int LINEOPERATORINFOFIELD_SHORTNAME = 0x00000002;
+
         public class Operator
         {
             public int Index;

@@ -1,6 +1,4 @@
-using Microsoft.WindowsMobile;
 using Microsoft.WindowsMobile.Status;
-using Microsoft.WindowsMobile.Configuration;
 using Microsoft.WindowsCE.Forms;
 
 

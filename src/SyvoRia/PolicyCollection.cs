@@ -203,7 +203,7 @@ namespace SyvoRia
             else if (p.DownloadPolicy == Policy.DownloadMediaPolicy.WhenConnectedToPower && MC_Cache.ConfigObj.IsPowerConnected()) {
                 response = true;
             }
-            else if (p.DownloadPolicy == Policy.DownloadMediaPolicy.WhenConnectedToPCOrPower) {
+            else if (p.DownloadPolicy == Policy.DownloadMediaPolicy.Automatically) {
                 response = true;
             }
             else {

@@ -31,6 +31,12 @@ namespace SyvoFen.CeDb
 	}
 	public class CeDbApi
 	{
+		public const uint CEDB_SEEK_CEOID = (uint)CeDbSeek.SeekCEOID;
+		public const uint CEDB_SEEK_BEGINNING = (uint)CeDbSeek.SeekBeginning;
+		public const uint CEDB_SEEK_END = (uint)CeDbSeek.SeekEnd;
+		public const uint CEDB_SEEK_CURRENT = (uint)CeDbSeek.SeekCurrent;
+		public const int ERROR_INTERNAL_DB_CORRUPTION = 1358;
+
 		[DllImport("coredll", CharSet = CharSet.Unicode, SetLastError = true)]
 		public static extern IntPtr LocalFree(IntPtr hMem);
 		[DllImport("coredll", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -15,6 +15,7 @@ using Microsoft.WindowsCE.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using OpenNETCF.Windows.Forms;
+using Message = Microsoft.WindowsCE.Forms.Message;
 
 namespace OpenNETCF.Windows.Forms
 {

@@ -1,0 +1,81 @@
+/*
+ * Stand-in for the phone's Microsoft.WindowsCE.Forms assembly: only the members this program calls.
+ * There is no soft input panel and no hibernate notice on a desktop, so the panel stays disabled and
+ * the event is never raised.
+ */
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.WindowsCE.Forms
+{
+	public struct Message
+	{
+		public IntPtr HWnd;
+		public int Msg;
+		public IntPtr WParam;
+		public IntPtr LParam;
+	}
+
+	public class InputPanel : Component
+	{
+		private bool enabled;
+
+		public event EventHandler EnabledChanged;
+
+		public bool Enabled
+		{
+			get { return enabled; }
+			set
+			{
+				if (enabled == value) return;
+				enabled = value;
+				if (EnabledChanged != null) EnabledChanged(this, EventArgs.Empty);
+			}
+		}
+
+		public Rectangle Bounds
+		{
+			get { return Rectangle.Empty; }
+		}
+	}
+
+	public static class MobileDevice
+	{
+		public static event EventHandler Hibernate;
+	}
+
+	public enum LogFontQuality : byte { Default = 0, Draft = 1, AntiAliased = 4, ClearType = 5 }
+
+	public enum LogFontWeight { Normal = 400, Bold = 700 }
+
+	[StructLayout(LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+	public class LogFont
+	{
+		public int Height;
+		public int Width;
+		public int Escapement;
+		public int Orientation;
+		public LogFontWeight Weight;
+		public byte Italic;
+		public byte Underline;
+		public byte StrikeOut;
+		public byte CharSet;
+		public byte OutPrecision;
+		public byte ClipPrecision;
+		public LogFontQuality Quality;
+		public byte PitchAndFamily;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+		public string FaceName;
+
+		/// <summary>
+		/// Mono's Font.FromLogFont accepts only its own LOGFONT, so callers build the font here:
+		/// a negative height is the character height in pixels.
+		/// </summary>
+		public Font ToFont()
+		{
+			return new Font(FaceName, Math.Abs(Height), Weight >= LogFontWeight.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
+		}
+	}
+}
