@@ -1,0 +1,10 @@
+using Xunit;
+
+public class PlatformTests
+{
+	[Fact]
+	public void Probe()
+	{
+		Assert.Equal(SyvoRia.WMPlatform.Professional, SyvoRia.PlatformType.PocketPC);
+	}
+}
