@@ -169,7 +169,7 @@ namespace SyvoRia
             try
             {
                 // Delete all directories and start over again
-                String absDir = MC_Cache.ConfigObj.ImagesDir + DataTools.GetHash(feedId) + "\\";
+                String absDir = DataTools.GetFeedImagesDir(feedId);
                 if (Directory.Exists(absDir))
                 {
                     String[] dirs = Directory.GetDirectories(absDir);

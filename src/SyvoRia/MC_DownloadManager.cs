@@ -664,7 +664,7 @@ namespace SyvoRia
 				activeURL = requestParams.URL;
 				requestParams.URL = DataTools.ConvertHTMLCharsToText(requestParams.URL);
 
-				if (!DataTools.GetArgs(requestParams.URL, ref hostName, ref port, ref extraInfo))
+				if (!DataTools.GetArgs(requestParams.URL, out hostName, out port, out extraInfo))
 					throw new DownloadException(DownloadException.ExceptionType.NotFound, requestParams.URL);
 				
 				MC_Counter mc = new MC_Counter("");

@@ -43,6 +43,8 @@ namespace SyvoRia
                 // sees real content.
                 settings.IgnoreWhitespace = true;
                 settings.IgnoreComments = true;
+                // A DOCTYPE (RSS 0.91) is skipped, not refused.
+                settings.DtdProcessing = DtdProcessing.Ignore;
 
                 xtr = XmlReader.Create(streamXML, settings);
                 // Positions the reader on the root element, so the first Read in GetDataXML moves
@@ -98,6 +100,7 @@ namespace SyvoRia
                 settings.ConformanceLevel = ConformanceLevel.Auto;
                 settings.IgnoreWhitespace = true;
                 settings.IgnoreComments = true;
+                settings.DtdProcessing = DtdProcessing.Ignore;
 
                 xtr = XmlReader.Create(streamXML, settings);
                 if (MoveToContent)
@@ -300,12 +303,6 @@ namespace SyvoRia
                 }
                 else
                 {
-                    int nToSkip = 0;
-                    // Used only when no encoding is declared and a DOCTYPE appears in the sample;
-                    // nToSkip becomes the index of the first '>' in the sample.
-                    if (tempContent.IndexOf("<!DOCTYPE", StringComparison.OrdinalIgnoreCase) >= 0)
-                        nToSkip = tempContent.IndexOf('>');
-
                     if (this.XmlFileName != null)
                     {
                         streamXML.Close();
@@ -317,12 +314,6 @@ namespace SyvoRia
                     {
                         XmlSourceStream.Seek(0, System.IO.SeekOrigin.Begin);
                         streamXML = new System.IO.StreamReader(this.XmlSourceStream);
-                    }
-                    if (nToSkip != 0)
-                    {
-                        Char[] chars = new Char[nToSkip];
-                        // Discards nToSkip characters before the XmlReader sees the stream.
-                        streamXML.Read(chars, 0, nToSkip);
                     }
                 }
             }
