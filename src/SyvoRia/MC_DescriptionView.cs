@@ -22,11 +22,11 @@ namespace SyvoRia
 
             try
             {
-                Bitmap titleBarImage = new Bitmap(MC_Cache.ConfigObj.InstallBase + "\\titlebar.jpg");
+                Bitmap titleBarImage = new Bitmap(System.IO.Path.Combine(MC_Cache.ConfigObj.InstallBase, "titlebar.jpg"));
                 titleBarImageHandle = titleBarImage.GetHbitmap();
                 titleBarImageSize = titleBarImage.Size;
 
-                Bitmap footerImage = new Bitmap(MC_Cache.ConfigObj.InstallBase + "\\footer.gif");
+                Bitmap footerImage = new Bitmap(System.IO.Path.Combine(MC_Cache.ConfigObj.InstallBase, "footer.gif"));
                 footerImageHandle = footerImage.GetHbitmap();
                 footerImageSize = footerImage.Size;
 

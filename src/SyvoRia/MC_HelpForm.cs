@@ -150,7 +150,7 @@ namespace SyvoRia
 
             InitializeComponent();
 
-            Bitmap bitmap = new Bitmap(MC_Cache.ConfigObj.InstallBase + "\\footer.gif");
+            Bitmap bitmap = new Bitmap(System.IO.Path.Combine(MC_Cache.ConfigObj.InstallBase, "footer.gif"));
             footerImageHandle = bitmap.GetHbitmap();
             footerImageSize = bitmap.Size;
             

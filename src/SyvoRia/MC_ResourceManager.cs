@@ -224,9 +224,9 @@ namespace SyvoRia
                 string iconPath = "SyvoRia.Images.Icons" + iconSize.ToString() + ".";
                 iconPath = iconPath + iconName;
                 // Uses the same naming as LoadIcon but decodes into an AlphaBitmap to keep
-                // per-pixel alpha; any failure, including the cast of the stream to MemoryStream,
+                // per-pixel alpha; any failure, such as no resource by that name,
                 // is logged and returns null.
-                MemoryStream bmpStream = (MemoryStream)resourceAssembly.GetManifestResourceStream(iconPath);
+                Stream bmpStream = resourceAssembly.GetManifestResourceStream(iconPath);
                 
                 AlphaBitmap bmp = new AlphaBitmap();
                 bmp.LoadFromResource(bmpStream);
@@ -269,7 +269,7 @@ namespace SyvoRia
                     bmpPath = bmpPath + bmpName;
                 }
                 
-                MemoryStream bmpStream = (MemoryStream)resourceAssembly.GetManifestResourceStream(bmpPath);
+                Stream bmpStream = resourceAssembly.GetManifestResourceStream(bmpPath);
 
                 AlphaBitmap bmp = new AlphaBitmap();
                 bmp.LoadFromResource(bmpStream);
@@ -308,7 +308,7 @@ namespace SyvoRia
                     bmpPath = bmpPath + bmpName;
                 }
                 
-                MemoryStream bmpStream = (MemoryStream)resourceAssembly.GetManifestResourceStream(bmpPath);
+                Stream bmpStream = resourceAssembly.GetManifestResourceStream(bmpPath);
 
                 // frameCount is handed to the AlphaBitmapAnim constructor before loading; how the
                 // frames are taken from the image is up to that class.
@@ -341,7 +341,7 @@ namespace SyvoRia
             if (MC_UITools.ScreenLayout.ResolutionType == MC_UITools.DeviceResolutionType.VGA)
                 logFont.Height = logFont.Height * 2;
 
-            smallFont = Font.FromLogFont((object)logFont);
+            smallFont = logFont.ToFont();
         }
 
         /// <summary>
