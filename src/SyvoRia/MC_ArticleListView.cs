@@ -242,6 +242,7 @@ namespace SyvoRia
                 Items.Clear();
                 foreach (Article article in this.articleCollection)
                     Items.Add(article);
+                OnResize(EventArgs.Empty);
             }
         }
 

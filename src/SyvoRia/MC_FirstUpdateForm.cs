@@ -82,10 +82,10 @@ namespace SyvoRia
             lf.FaceName = "Tahoma";
             lf.Weight = Microsoft.WindowsCE.Forms.LogFontWeight.Bold;
             lf.Height = -26 * resMultiplier;
-            this.fntBig = System.Drawing.Font.FromLogFont(lf);
+            this.fntBig = lf.ToFont();
             lf.Weight = Microsoft.WindowsCE.Forms.LogFontWeight.Bold;
             lf.Height = -19 * resMultiplier;
-            this.fntMedium = System.Drawing.Font.FromLogFont(lf);
+            this.fntMedium = lf.ToFont();
             lf.Weight = Microsoft.WindowsCE.Forms.LogFontWeight.Normal;
             lf.Height = -12 * resMultiplier;
             if (MC_Cache.ConfigObj.PlatformType == SyvoRia.MC_Config.Context_PlatformType.CHSmartphone)
@@ -93,7 +93,7 @@ namespace SyvoRia
                 lf.Height = -11 * resMultiplier;
             }
 
-            this.fntSmall = System.Drawing.Font.FromLogFont(lf);
+            this.fntSmall = lf.ToFont();
         }
 
         private void MC_FirstUpdateForm_Load(object sender, System.EventArgs e)
@@ -104,11 +104,11 @@ namespace SyvoRia
 
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
         {
-            System.Drawing.Bitmap bmpOffScreen = new System.Drawing.Bitmap(this.Bounds.Width, this.Bounds.Height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+            System.Drawing.Bitmap bmpOffScreen = new System.Drawing.Bitmap(this.Bounds.Width, this.Bounds.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             System.Drawing.Graphics gfxOffScreen = System.Drawing.Graphics.FromImage(bmpOffScreen);
             SyvoRia.HDC dcOffScreen = new SyvoRia.HDC(gfxOffScreen);
             dcOffScreen.FillSolidRectangle(System.Drawing.Color.White, this.ClientRectangle);
-            dcOffScreen.AlphaBlend(this.ClientRectangle, this.gfxScreen, new System.Drawing.Rectangle(0, 0, this.bmpScreen.Width, this.bmpScreen.Height), 128);
+            dcOffScreen.AlphaBlend(this.ClientRectangle, this.bmpScreen, new System.Drawing.Rectangle(0, 0, this.bmpScreen.Width, this.bmpScreen.Height), 128);
             System.Drawing.Rectangle rectButtonFullArea = new System.Drawing.Rectangle(0, 0, this.bmpButton.Width, this.bmpButton.Height);
             rectButtonFullArea.X = (this.ClientRectangle.Width - rectButtonFullArea.Width) / 2;
             rectButtonFullArea.Y = (this.ClientRectangle.Height / 2) - rectButtonFullArea.Height;

@@ -168,7 +168,7 @@ namespace SyvoRia
 					busyAnim.Size.Height);
 
 				backBuffer.FillRectangle(new SolidBrush(this.BackColor), animRect);
-				graphicsContext = new HDC(backBuffer);
+				graphicsContext = new HDC(backBitmap);
 				graphicsContext.SetBkMode(HDC.BKMode.TRANSPARENT);
 
 

@@ -501,7 +501,7 @@ namespace SyvoRia
 			vs.Bounds = new Rectangle(this.ClientSize.Width - MC_UITools.ScreenLayout.ScrollBarWidth
 				, 0, MC_UITools.ScreenLayout.ScrollBarWidth, this.ClientSize.Height);
 
-			vs.Maximum = items.Count - 1;
+			vs.Maximum = Math.Max(items.Count - 1, 0);
 			if(items.Count > viewableItemCount) {
 				vs.LargeChange = viewableItemCount;
 				// Scroll Bar
@@ -515,7 +515,7 @@ namespace SyvoRia
 			else {
 				this.showVScroll = false;
 				vs.Visible = false;
-				vs.LargeChange = items.Count;
+				vs.LargeChange = Math.Max(items.Count, 1);
 			}
 
 			// Off Screen
