@@ -171,7 +171,7 @@ namespace SyvoRia
                 {
                     if (method != null && mcMainForm != null)
                     {
-                        mcMainForm.Invoke(method, args);
+                        mcMainForm.Invoke(method, new object[] { args.Length > 0 ? args[0] : mcMainForm, EventArgs.Empty });
                     }
                 }
                 catch (Exception)
@@ -439,7 +439,7 @@ namespace SyvoRia
         {
             if (method != null && mcMainForm != null)
             {
-                mcMainForm.Invoke(method, args);
+                mcMainForm.Invoke(method, new object[] { args.Length > 0 ? args[0] : mcMainForm, EventArgs.Empty });
             }
         }
 

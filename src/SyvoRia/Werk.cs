@@ -647,7 +647,7 @@ namespace SyvoRia
 				info.CurrentTaskPercent = currentTaskPercent;
 				info.CurrentTaskTotal = currentTaskTotal;
 
-				this.Invoke(this.updateProgressInfo, new object[] { info });
+				this.Invoke(this.updateProgressInfo, new object[] { info, EventArgs.Empty });
 			}
 
 			private void MC_SplashForm_Deactivate(object sender, System.EventArgs e)

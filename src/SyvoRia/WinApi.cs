@@ -197,9 +197,9 @@ namespace SyvoRia
 			return (number >> 16) & 0xFFFF;
 		}
 
-		public static int HiWord(uint number)
+		public static ushort HiWord(uint number)
 		{
-			return (int)((number >> 16) & 0xFFFF);
+			return (ushort)(number >> 16);
 		}
 
 		public static int LoWord(int number)
@@ -207,9 +207,9 @@ namespace SyvoRia
 			return number & 0xFFFF;
 		}
 
-		public static int LoWord(uint number)
+		public static ushort LoWord(uint number)
 		{
-			return (int)(number & 0xFFFF);
+			return (ushort)number;
 		}
 	}
 }

@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+
+namespace SyvoRia
+{
+	public class Program
+	{
+		private static MC_SplashForm splash = null;
+
+		[STAThread]
+		static void Main(string[] args)
+		{
+			MC_Config config = new MC_Config();
+			MC_Cache.ConfigObj = config;
+			config.Deserialize();
+			if (!String.IsNullOrEmpty(config.NewStoreLocation))
+				config.MoveSyvoFenData(config.NewStoreLocation);
+			config.InitConfig();
+
+			MC_Cache.InitCache();
+			MC_UITools.Init();
+			splash = new MC_SplashForm();
+			splash.Show();
+			Application.DoEvents();
+
+			Statistics.Instance.Load();
+			ReadItemsManager.Instance.Load();
+			MC_RunQ.InitRunQ(config);
+			MC_RunQ.ScheduleLoadBundles();
+
+			MC_MainForm mainForm = new MC_MainForm(MC_MainForm.GetInitializationData());
+			mainForm.Bounds = Screen.PrimaryScreen.WorkingArea;
+			MC_UITools.SetMainForm(mainForm);
+			MC_AutoUpdater.Instance.Init(Array.IndexOf(args, "-autoupdate") >= 0);
+			Application.Run(mainForm);
+
+			MC_AutoUpdater.Instance.DeInit();
+			MC_RunQ.DeInitRunQ();
+			MC_Cache.PreserveCache();
+			MC_UITools.DeInit();
+		}
+
+		public static void CloseSplash()
+		{
+			if (splash != null)
+			{
+				splash.KillMe(null, EventArgs.Empty);
+				splash = null;
+			}
+		}
+
+		public static void SetStartProgressValue(int percentFinished, int currentTaskPercent, int currentTaskTotal)
+		{
+			MC_SplashForm splashForm = splash;
+			if (splashForm != null)
+				splashForm.SetProgressValue(percentFinished, currentTaskPercent, currentTaskTotal);
+		}
+
+		/// <summary>
+		/// Starts a new instance of the program and ends this one, which saves its state on the way out.
+		/// </summary>
+		public static void RestartSyvoFen()
+		{
+			Process.Start(Application.ExecutablePath);
+			Application.Exit();
+		}
+	}
+}
