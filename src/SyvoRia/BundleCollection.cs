@@ -168,15 +168,15 @@ namespace SyvoRia
 
 			FeedSummary defRss1 = new FeedSummary("BBC News | News Front Page | World Edition",
 				"9be419507e0f5c03db3be27ccbac4f8f", 30, 30, "html", "",
-				MC_Cache.ConfigObj.StoreDir + "\\DratarelFeeds\\SUMMARY_newsrss_bbc_co_uk_rss_newsonline_world_edition_front_page_rss_xml.html",
+				MC_Cache.ConfigObj.StoreDir + "/DratarelFeeds/SUMMARY_newsrss_bbc_co_uk_rss_newsonline_world_edition_front_page_rss_xml.html",
 				"http://newsrss.bbc.co.uk/rss/newsonline_world_edition/front_page/rss.xml","6","588",false,true);
             FeedSummary defRss2 = new FeedSummary("Yahoo! News: Most Recommended",
                 "a8c6ff34f97bbd97dda175ff0df71b84", 18, 18, "html", "",
-                MC_Cache.ConfigObj.StoreDir + "\\DratarelFeeds\\SUMMARY_rss_news_yahoo_com_rss_highestrated.html",
+                MC_Cache.ConfigObj.StoreDir + "/DratarelFeeds/SUMMARY_rss_news_yahoo_com_rss_highestrated.html",
                 "http://rss.news.yahoo.com/rss/highestrated", "335", "2235", false, true);
             FeedSummary defRss3 = new FeedSummary("Engadget",
                 "b16125d48b4e7432c1d4b241a22970a7", 40, 40, "html", "",
-                MC_Cache.ConfigObj.StoreDir + "\\DratarelFeeds\\SUMMARY_www_engadget_com_rss_xml.html",
+                MC_Cache.ConfigObj.StoreDir + "/DratarelFeeds/SUMMARY_www_engadget_com_rss_xml.html",
 				"http://www.engadget.com/rss.xml", "55", "624", false, true);
 	
 			FeedSummaryCache.Instance.Clear();

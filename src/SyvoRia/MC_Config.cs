@@ -33,7 +33,7 @@ namespace SyvoRia
 		private const int MAX_AUTOUPDATEOFFSET = 3600;
 
 		// Registry Settings
-		private const string SETTINGS_REGISTRY_KEY_NAME = "\\Software\\DratarelClient\\Settings";
+		private const string SETTINGS_REGISTRY_KEY_NAME = "Software\\DratarelClient\\Settings";
 		private const string SETTING_VALUE_YOMOUSERID = "DratarelUserId";
 		private const string SETTING_VALUE_YOMODEVICEID = "DratarelDeviceId";
 		private const string SETTING_VALUE_LATESTMOBILEVERSION = "LatestMobileVersion";
@@ -134,37 +134,37 @@ namespace SyvoRia
 			_ads = "ads.xml";
 			_bundleDBFile = "bundles.cdb";
 			_feedSummaryDBFile = "feeds.cdb";
-			_confFileName = @"\DrataRelConf.xml";
-			_ReadDBPath = @"\ReadDB.cdb";
-			_PolicyDBPath = @"\PolicyDB.xml";
-			_StoreDBPath = @"\StoreDB.xml";
-			_StatisticsDBPath = "\\DratarelInfo.dat\\";
-			_errorsDBPath = @"\ErrorsDB.xml";
-			_HelpPath = @"\DratarelHelp.html";
+			_confFileName = "/DrataRelConf.xml";
+			_ReadDBPath = "/ReadDB.cdb";
+			_PolicyDBPath = "/PolicyDB.xml";
+			_StoreDBPath = "/StoreDB.xml";
+			_StatisticsDBPath = "/DratarelInfo.dat";
+			_errorsDBPath = "/ErrorsDB.xml";
+			_HelpPath = "/DratarelHelp.html";
 
 			// Configuration directories
 			_logDir = "logs";
-            _PodDir = "SyvoFen\\";
-			_SummaryDir = @"DratarelFeeds\";
-			_DescriptionDir = "Descriptions\\";
-			_DBDir = @"DratarelMeta\";
-			_ImagesDir = @"Images\";
-			_FavIconsDir = @"FavIcons\";
-            _HelpDir = @"\Help\";
-            _DefaultContentDir = @"\DefaultContent";
+            _PodDir = "SyvoFen/";
+			_SummaryDir = "DratarelFeeds/";
+			_DescriptionDir = "Descriptions/";
+			_DBDir = "DratarelMeta/";
+			_ImagesDir = "Images/";
+			_FavIconsDir = "FavIcons/";
+            _HelpDir = "/Help/";
+            _DefaultContentDir = "/DefaultContent";
 
 			counter.CheckPoint("Strings");
 
 			_installbase = MC_StorageManager.GetInstallationFolderPath();
 			_confFilePath = _installbase + _confFileName;
-			_tmpSummaryDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\";
+			_tmpSummaryDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/";
 
 			StringBuilder sb = new StringBuilder(WinApi.MAX_PATH);
 			WinApi.SHGetSpecialFolderPath(IntPtr.Zero, sb, WinApi.CSIDL_PROGRAM_FILES, false);
 
 			counter.CheckPoint("Special Folder Paths");
 
-			_DratarelLauncherPath = sb.ToString() + @"\SyvoFen\DratarelLauncher.exe";
+			_DratarelLauncherPath = sb.ToString() + "/SyvoFen/DratarelLauncher.exe";
 
 			// Keep this around just in case it was moved to the undocumented default path
 			if (!File.Exists(_DratarelLauncherPath))

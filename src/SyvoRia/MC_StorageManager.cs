@@ -37,9 +37,9 @@ namespace SyvoRia
                 //recursivly check all sub-directories
                 foreach (string dir in dirs)
                 {
-                    if (!dir.EndsWith("\\"))
+                    if (!dir.EndsWith("/"))
                     {
-                        size += GetFolderSize(dir + "\\");
+                        size += GetFolderSize(dir + "/");
                     }
                     else
                     {
@@ -100,7 +100,7 @@ namespace SyvoRia
 
         public static bool GetStorageCardSize(string scDir, ref long _FreeBytesAvailable, ref long _TotalBytes)
         {
-            string defaultDir = "\\";
+            string defaultDir = "/";
 
             if(string.IsNullOrEmpty(scDir))
             {
@@ -171,11 +171,11 @@ namespace SyvoRia
 
                 if (basePath == null || String.Compare(basePath, "\\", true) == 0)
                 {
-                    basePath = "";
+                    basePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 }
 
-                string program_files_path = basePath + "\\Program Files\\SyvoFen";
-                path = program_files_path + "\\Data\\";
+                string program_files_path = basePath + "/Program Files/SyvoFen";
+                path = program_files_path + "/Data/";
             }
             catch (Exception ex)
             {
@@ -195,7 +195,7 @@ namespace SyvoRia
                 path = (string)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Apps\\SyvoFen Inc., SyvoFen", "InstlDir", "");
                 if (path == null || path.Length == 0)
                 {
-                    path = "\\Program Files\\SyvoFen\\";
+                    path = AppDomain.CurrentDomain.BaseDirectory;
                 }
             }
             return path;
@@ -365,7 +365,7 @@ namespace SyvoRia
 
                     WinApi.SHGetSpecialFolderPath(IntPtr.Zero, strSMFolder, WinApi.CSIDL_STARTUP, false);
 
-                    bootLinkPath = strSMFolder.ToString() + "\\SyvoFen.lnk";
+                    bootLinkPath = strSMFolder.ToString() + "/SyvoFen.lnk";
                 }
 
                 return bootLinkPath;
@@ -446,7 +446,7 @@ namespace SyvoRia
         public static String GetFileName(String filePath)
         {
             String s = "";
-            String[] array = filePath.Split('\\');
+            String[] array = filePath.Split('\\', '/');
             if (array.Length > 0)
             {
                 s = array[array.Length - 1];
@@ -472,7 +472,7 @@ namespace SyvoRia
             String[] files = Directory.GetFiles(sourcePath);
             foreach(String file in files)
             {
-                String destFilePath = destinationPath + "\\" + GetFileName(file);
+                String destFilePath = destinationPath + "/" + GetFileName(file);
                 SafeCopyFile(file, destFilePath, true);
             }
 
@@ -482,7 +482,7 @@ namespace SyvoRia
                 String[] dirs = Directory.GetDirectories(sourcePath);
                 foreach(String dir in dirs)
                 {
-                    String destDirPath = destinationPath + "\\" + GetFileName(dir);
+                    String destDirPath = destinationPath + "/" + GetFileName(dir);
 
                     CopyDirectory(dir, destDirPath, copySubDirs);
                 }
