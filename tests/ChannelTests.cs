@@ -40,71 +40,61 @@ public class ChannelTests
 	[Fact]
 	public void RssFeedBecomesChannelThatSavesAndLoads()
 	{
-		string store = Path.Combine(Path.GetTempPath(), "syvoria-channel-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-		MC_Cache.ConfigObj = new MC_Config();
-		MC_Cache.ConfigObj.StoreDir = store;
-		try
+		TestStore.Init();
+		FeedSummary fs = new FeedSummary("From server", "", 0, 0, null, "", "", "http://127.0.0.1:8080/feed.xml", "77", "7", false, false);
+		Channel channel = new Channel();
+		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), fs);
+
+		Assert.False(channel.ParsedWithErrors);
+		Assert.Equal("Test Feed", channel.Title);
+		Assert.Equal("http://127.0.0.1:8080/site/", channel.Link);
+		Assert.True(channel.HasPodcasts);
+		Assert.Equal(3, channel.Articles.Count);
+		Assert.Equal(new string[] { "Episode 1", "Photo & text", "Bad date" }, channel.Articles.ConvertAll(a => a.Title).ToArray());
+		Assert.Equal(3, fs.Count);
+		Assert.Equal("mp3", fs.MediaType);
+		Assert.Equal("Test Feed", fs.Title);
+
+		Article episode = channel.Articles[0];
+		Assert.Equal("ep-1", episode.GUID);
+		Assert.Equal("http://127.0.0.1:8080/media/ep1.mp3", episode.MediaLink);
+		Assert.Equal("12345", episode.MediaLength);
+		Assert.Equal("mp3", episode.Type);
+		Assert.StartsWith(MC_Cache.ConfigObj.PodDir, episode.MediaPath);
+		Assert.Equal(new DateTime(2003, 6, 10, 4, 0, 0, DateTimeKind.Utc), DataTools.GetArticlePublishDate(episode).ToUniversalTime());
+		Assert.Equal("http://127.0.0.1:8080/img/a.png", channel.Articles[1].SummaryImageLink);
+		Assert.False(channel.Articles[1].HasPodcast);
+		Assert.Equal(new string[] { "http://127.0.0.1:8080/img/a.png" }, channel.GetImageLinks().ToArray());
+		Assert.Equal("sometime soon", channel.Articles[2].PubDate);
+		Assert.Equal(DateTime.MinValue, DataTools.GetArticlePublishDate(channel.Articles[2]));
+		Assert.Equal("<b>bold</b> words", channel.Articles[2].Description);
+
+		channel.HttpETag = "\"abc\"";
+		channel.HttpLastModifiedDate = "Wed, 11 Jun 2003 06:00:00 GMT";
+		channel.Save();
+
+		Channel loaded = new Channel();
+		Assert.True(loaded.Load(fs, true));
+		Assert.Equal(channel.Title, loaded.Title);
+		Assert.Equal(channel.Link, loaded.Link);
+		Assert.Equal("\"abc\"", loaded.HttpETag);
+		Assert.Equal(channel.HttpLastModifiedDate, loaded.HttpLastModifiedDate);
+		Assert.Equal(channel.GetChannelFingerPrint(true), loaded.GetChannelFingerPrint(true));
+		Assert.Equal(channel.Articles.Count, loaded.Articles.Count);
+		for (int i = 0; i < channel.Articles.Count; i++)
 		{
-			FeedSummary fs = new FeedSummary("From server", "", 0, 0, null, "", "", "http://127.0.0.1:8080/feed.xml", "77", "7", false, false);
-			Channel channel = new Channel();
-			channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), fs);
-
-			Assert.False(channel.ParsedWithErrors);
-			Assert.Equal("Test Feed", channel.Title);
-			Assert.Equal("http://127.0.0.1:8080/site/", channel.Link);
-			Assert.True(channel.HasPodcasts);
-			Assert.Equal(3, channel.Articles.Count);
-			Assert.Equal(new string[] { "Episode 1", "Photo & text", "Bad date" }, channel.Articles.ConvertAll(a => a.Title).ToArray());
-			Assert.Equal(3, fs.Count);
-			Assert.Equal("mp3", fs.MediaType);
-			Assert.Equal("Test Feed", fs.Title);
-
-			Article episode = channel.Articles[0];
-			Assert.Equal("ep-1", episode.GUID);
-			Assert.Equal("http://127.0.0.1:8080/media/ep1.mp3", episode.MediaLink);
-			Assert.Equal("12345", episode.MediaLength);
-			Assert.Equal("mp3", episode.Type);
-			Assert.StartsWith(MC_Cache.ConfigObj.PodDir, episode.MediaPath);
-			Assert.Equal(new DateTime(2003, 6, 10, 4, 0, 0, DateTimeKind.Utc), DataTools.GetArticlePublishDate(episode).ToUniversalTime());
-			Assert.Equal("http://127.0.0.1:8080/img/a.png", channel.Articles[1].SummaryImageLink);
-			Assert.False(channel.Articles[1].HasPodcast);
-			Assert.Equal(new string[] { "http://127.0.0.1:8080/img/a.png" }, channel.GetImageLinks().ToArray());
-			Assert.Equal("sometime soon", channel.Articles[2].PubDate);
-			Assert.Equal(DateTime.MinValue, DataTools.GetArticlePublishDate(channel.Articles[2]));
-			Assert.Equal("<b>bold</b> words", channel.Articles[2].Description);
-
-			channel.HttpETag = "\"abc\"";
-			channel.HttpLastModifiedDate = "Wed, 11 Jun 2003 06:00:00 GMT";
-			channel.Save();
-
-			Channel loaded = new Channel();
-			Assert.True(loaded.Load(fs, true));
-			Assert.Equal(channel.Title, loaded.Title);
-			Assert.Equal(channel.Link, loaded.Link);
-			Assert.Equal("\"abc\"", loaded.HttpETag);
-			Assert.Equal(channel.HttpLastModifiedDate, loaded.HttpLastModifiedDate);
-			Assert.Equal(channel.GetChannelFingerPrint(true), loaded.GetChannelFingerPrint(true));
-			Assert.Equal(channel.Articles.Count, loaded.Articles.Count);
-			for (int i = 0; i < channel.Articles.Count; i++)
-			{
-				Article a = channel.Articles[i], b = loaded.Articles[i];
-				Assert.Equal(new object[] { a.ArticleId, a.OwnerFeedId, a.Title, a.Link, a.GUID, a.PubDate, a.Type, a.MediaLink, a.MediaLength, a.MediaPath, a.Hash, a.NewHash, a.Description, a.SummaryDescription, a.SummaryImageLink },
-					new object[] { b.ArticleId, b.OwnerFeedId, b.Title, b.Link, b.GUID, b.PubDate, b.Type, b.MediaLink, b.MediaLength, b.MediaPath, b.Hash, b.NewHash, b.Description, b.SummaryDescription, b.SummaryImageLink });
-			}
-
-			// Without descriptions, a save keeps the descriptions already stored.
-			Channel light = new Channel();
-			Assert.True(light.Load(fs));
-			Assert.Equal("", light.Articles[0].Description);
-			light.Save();
-			Assert.Equal("First episode", ChannelDescriptions.LoadArticleDescription("77", light.Articles[0].ArticleId));
-			Assert.Equal("<b>bold</b> words", ChannelDescriptions.Instance.GetArticleDescription(light.Articles[2]));
+			Article a = channel.Articles[i], b = loaded.Articles[i];
+			Assert.Equal(new object[] { a.ArticleId, a.OwnerFeedId, a.Title, a.Link, a.GUID, a.PubDate, a.Type, a.MediaLink, a.MediaLength, a.MediaPath, a.Hash, a.NewHash, a.Description, a.SummaryDescription, a.SummaryImageLink },
+				new object[] { b.ArticleId, b.OwnerFeedId, b.Title, b.Link, b.GUID, b.PubDate, b.Type, b.MediaLink, b.MediaLength, b.MediaPath, b.Hash, b.NewHash, b.Description, b.SummaryDescription, b.SummaryImageLink });
 		}
-		finally
-		{
-			if (Directory.Exists(store))
-				Directory.Delete(store, true);
-		}
+
+		// Without descriptions, a save keeps the descriptions already stored.
+		Channel light = new Channel();
+		Assert.True(light.Load(fs));
+		Assert.Equal("", light.Articles[0].Description);
+		light.Save();
+		Assert.Equal("First episode", ChannelDescriptions.LoadArticleDescription("77", light.Articles[0].ArticleId));
+		Assert.Equal("<b>bold</b> words", ChannelDescriptions.Instance.GetArticleDescription(light.Articles[2]));
 	}
 
 	[Fact]

@@ -18,19 +18,12 @@ public class ViewTests : IDisposable
 
 	MC_MainForm.MainFormControls controls;
 	MC_MainForm form;
-	FeedSummary first = Feed("First");
+	FeedSummary first;
 
 	public ViewTests()
 	{
-		if (MC_Cache.ConfigObj == null)
-		{
-			MC_Cache.ConfigObj = new MC_Config();
-			MC_Cache.ConfigObj.StoreDir = Path.Combine(Path.GetTempPath(), "SyvoRiaViewTests") + Path.DirectorySeparatorChar;
-			Directory.CreateDirectory(MC_Cache.ConfigObj.StoreDir);
-			typeof(MC_Config).Assembly.GetType("SyvoRia.MC_UITools").GetMethod("Init").Invoke(null, null);
-		}
-		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
-		MC_Cache.ConfigObj.CheckForLatestVersion = false;
+		TestStore.Init();
+		first = Feed("First");
 
 		Bundle bundle = (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
 			null, new object[] { "901", "1", "News", "" }, null);
