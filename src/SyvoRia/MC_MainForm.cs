@@ -181,9 +181,7 @@ namespace SyvoRia
 
 		private void deactivateTimer_Tick( object sender, System.EventArgs e )
 		{
-			deactivateTimer.Interval = -1;
 			deactivateTimer.Enabled = false;
-			showFirstUpdateDialogTimer.Interval = -1;
 			showFirstUpdateDialogTimer.Enabled = false;
 			if( !isExiting )
 				MC_RunQ.SchedulePreserveCache();
@@ -191,8 +189,7 @@ namespace SyvoRia
 
 		void askForLatestVersionUpdate_Tick(object sender, System.EventArgs e)
 		{
-			bool execute = askForLatestVersionUpdateTimer.Interval > 0;
-			askForLatestVersionUpdateTimer.Interval = -1;
+			bool execute = askForLatestVersionUpdateTimer.Enabled;
 			askForLatestVersionUpdateTimer.Enabled = false;
 			if (execute) {
 				MC_UITools.AskForLatestVersionUpdate();
@@ -201,8 +198,7 @@ namespace SyvoRia
 
 		private void showFirstUpdateDialogTimer_Tick( object sender, System.EventArgs e )
 		{
-			bool execute = showFirstUpdateDialogTimer.Interval > 0;
-			showFirstUpdateDialogTimer.Interval = -1;
+			bool execute = showFirstUpdateDialogTimer.Enabled;
 			showFirstUpdateDialogTimer.Enabled = false;
 			if (execute) {
 				Rectangle bounds = this.Bounds;
@@ -263,7 +259,6 @@ namespace SyvoRia
 				askForLatestVersionUpdateTimer.Tick += new EventHandler( this.askForLatestVersionUpdate_Tick );
 				askForLatestVersionUpdateTimer.Enabled = true;
 	        }
-			deactivateTimer.Interval = -1;
 			deactivateTimer.Enabled = false;
 			if( viewPanelsHT[ActiveView] != null )
 				( (MC_ViewPanel)viewPanelsHT[ActiveView] ).OnActivate( true );
@@ -454,12 +449,10 @@ namespace SyvoRia
 			isExiting = true;
 			if( deactivateTimer.Enabled )
 			{
-				deactivateTimer.Interval = -1;
 				deactivateTimer.Enabled = false;
 			}
 			if( showFirstUpdateDialogTimer.Enabled ) 
 			{
-				showFirstUpdateDialogTimer.Interval = -1;
 				showFirstUpdateDialogTimer.Enabled = false;
 			}
 		}

@@ -22,6 +22,7 @@ namespace SyvoRia
 			MC_UITools.Init();
 			splash = new MC_SplashForm();
 			splash.Show();
+			splash.Bounds = Screen.PrimaryScreen.Bounds;
 			Application.DoEvents();
 
 			Statistics.Instance.Load();

@@ -901,7 +901,18 @@ uint32_t GetSystemPowerStatusEx2(uint8_t *status, uint32_t len, BOOL update)
 }
 
 void SystemIdleTimerReset(void) {}
-BOOL SystemParametersInfo(uint32_t action, uint32_t param, void *value, uint32_t ini) { return fail(ERROR_INVALID_PARAMETER); }
+/* The device is a touch-screen Pocket PC: SPI_GETPLATFORMTYPE (257) and SPI_GETOEMINFO (258) answer; others fail. */
+BOOL SystemParametersInfo(uint32_t action, uint32_t param, uint16_t *value, uint32_t ini)
+{
+	const char *answer = action == 257 ? "PocketPC" : action == 258 ? "Linux" : NULL;
+	uint32_t i;
+	if (!answer || !value || param <= strlen(answer))
+		return fail(ERROR_INVALID_PARAMETER);
+	for (i = 0; answer[i]; i++)
+		value[i] = (unsigned char)answer[i];
+	value[i] = 0;
+	return 1;
+}
 
 /* No telephony: the callers fall back. LINEERR_OPERATIONUNAVAIL */
 int32_t lineInitializeEx(void **app, void *instance, void *callback, const char *name, uint32_t *ndevs, uint32_t *version,
