@@ -16,7 +16,7 @@ namespace SyvoRia
 
 		private int DefaultTimeout = 10000;
 
-		private static string dratarelServer = "syvofen.example";
+		private static string dratarelServer = Environment.GetEnvironmentVariable("SYVOFEN_SERVER") ?? "syvofen.example";
 
 		private static Object updateCanceledLock = new Object();
 		private static bool updateCanceled = false;
