@@ -1,16 +1,28 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using SyvoRia;
+using SyvoServer;
 
 // One configuration for the whole test run, as Program makes it, with its data in a folder of its own.
+// SYVOFEN_SERVER points the program at a free loopback port before anything reads it; TestServer starts
+// the replacement server there when a test needs it.
 static class TestStore
 {
 	public static string Dir;
+	public static int ServerPort;
 
 	public static MC_Config Init()
 	{
 		if (Dir == null)
 		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			ServerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			Environment.SetEnvironmentVariable("SYVOFEN_SERVER", "127.0.0.1:" + ServerPort);
+
 			Dir = Path.Combine(Path.GetTempPath(), "syvoria-tests-" + Guid.NewGuid().ToString("N")) + "/";
 			MC_Cache.ConfigObj = new MC_Config();
 			MC_Cache.ConfigObj.StoreDir = Dir;
@@ -21,5 +33,33 @@ static class TestStore
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;
 		return MC_Cache.ConfigObj;
+	}
+}
+
+// The replacement server from stubs/server on the port the program is pointed at, serving a fresh copy of
+// its sample folder (bundles.xml, feeds, images, media).
+static class TestServer
+{
+	public static ReplacementServer Server;
+
+	public static ReplacementServer Start()
+	{
+		TestStore.Init();
+		if (Server != null)
+			Server.Stop();
+		string root = Path.Combine(TestStore.Dir, "server-" + Guid.NewGuid().ToString("N"));
+		Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample"), root);
+		Server = new ReplacementServer();
+		Server.Start(TestStore.ServerPort, root);
+		return Server;
+	}
+
+	static void Copy(string from, string to)
+	{
+		Directory.CreateDirectory(to);
+		foreach (string file in Directory.GetFiles(from))
+			File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+		foreach (string dir in Directory.GetDirectories(from))
+			Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
 	}
 }
