@@ -235,9 +235,9 @@ namespace SyvoRia
 						else
 						{
 								lvNowPlayingArticles.ErrorMessage = "";
+								lvNowPlayingArticles.Mode = ArticleListMode.Default;
 								lvNowPlayingArticles.ArticleCollection = channel.Articles;
 								lvNowPlayingArticles.SelectedIndex = 0;
-								lvNowPlayingArticles.Mode = ArticleListMode.Default;
 								lvNowPlayingArticles.Bounds = lvNowPlayingArticles.Bounds;
 						}
 						lvNowPlayingArticles.Invalidate();

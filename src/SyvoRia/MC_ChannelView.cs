@@ -563,7 +563,8 @@ Help: press Menu > SyvoFen > Help
 				
 				string filename;
 				if ((filename = DataTools.IsMediaFileOnBoard(downloadLink)) != null) {
-					MC_Cache.WMPlayerProc = Process.Start(filename, "");
+					// Mono's shell execute opens no data file: the desktop's opener starts its player
+					MC_Cache.WMPlayerProc = Process.Start("xdg-open", "\"" + filename + "\"");
 					
 					// Log the play action
 					string presontationBundleId = ParentForm.CurBundleId;

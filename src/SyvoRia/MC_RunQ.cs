@@ -81,13 +81,13 @@ namespace SyvoRia
     public static void InitRunQ(MC_Config _mcConfig)
     {
       currentJob.jtype = TASK.NoJob;
+      jobQ = new Queue();
 	    newJobInTheQueue = new ManualResetEvent(false);
 	    workThread = new Thread(new ThreadStart(WorkerThread));
       workThread.Priority = ThreadPriority.BelowNormal;
 	    workThread.IsBackground = true;
       workThread.Start();
 
-      jobQ = new Queue();
       workItem = new WaitCallback(Peon);
       mcConfig = _mcConfig;
       UpdateLock = 0;
