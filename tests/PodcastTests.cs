@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
 using Xunit;
@@ -11,8 +12,9 @@ public class PodcastTests
 {
 	static bool runQ;
 
-	// Menu > Update > All: the run queue updates everything from the server.
-	static ReplacementServer Update()
+	// The run queue and auto updater as Program starts them, then Menu > Update > All (auto: as the
+	// auto updater runs it).
+	static ReplacementServer Update(bool auto)
 	{
 		ReplacementServer server = TestServer.Start();
 		if (!runQ)
@@ -22,7 +24,7 @@ public class PodcastTests
 			MC_AutoUpdater.Instance.Init(false);
 			runQ = true;
 		}
-		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false);
+		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false, auto);
 		Wait(() => !MC_RunQ.IsUpdateRunning);
 		return server;
 	}
@@ -34,18 +36,73 @@ public class PodcastTests
 		Assert.True(done());
 	}
 
+	static Article Episode()
+	{
+		Article episode = DataCache.Instance.LoadChannel("12").Articles[0];
+		MC_StorageManager.SafeDelete(episode.MediaPath);
+		return episode;
+	}
+
 	[Fact]
 	public void DownloadPutsTheMediaOnDiskAndInNowPlaying()
 	{
-		ReplacementServer server = Update();
-		Article episode = DataCache.Instance.LoadChannel("12").Articles[0];
+		ReplacementServer server = Update(false);
+		Article episode = Episode();
+		MC_ArticleListView list = new MC_ArticleListView();
 
-		MC_RunQ.ScheduleDownLoad(episode.MediaLink, "1", "12", false);
+		// The server answers nothing while its state is locked: the download is still running.
+		lock (server.State)
+		{
+			MC_RunQ.ScheduleDownLoad(episode.MediaLink, "1", "12", false);
+			Assert.Equal(MC_ArticleListView.ArticleItemAction.Cancel, list.GetArticleItemInfo(episode).Action);
+		}
 		Wait(() => !MC_RunQ.isURIDownloading(episode.MediaLink));
 
 		Assert.True(File.Exists(episode.MediaPath));
-		Assert.NotNull(DataCache.Instance.LoadNowPlayingChannel().Articles.GetArticleByMediaLink(episode.MediaLink));
 		lock (server.State)
 			Assert.Single(server.State.NowPlaying);
+
+		// The Now Playing bundle lists it
+		MC_MainForm.MainFormControls controls = MC_MainForm.GetInitializationData();
+		using (MC_MainForm form = new MC_MainForm(controls))
+		{
+			form.Bounds = Screen.PrimaryScreen.Bounds;
+			form.Show();
+			controls.mcBundleView.LoadNowPlayingList();
+			foreach (Control control in controls.mcBundleView.Controls)
+				if (control is MC_ArticleListView)
+					list = (MC_ArticleListView)control;
+			Assert.Contains(DataCache.Instance.LoadNowPlayingChannel().Articles.GetArticleByMediaLink(episode.MediaLink), list.Items.ToArray());
+		}
+	}
+
+	[Fact]
+	public void AutoUpdateDownloadsPerPolicyAndCleanupKeepsThePolicysCount()
+	{
+		Policy policy = DataCache.Instance.Policies.GetPolicyById("0");
+		try
+		{
+			policy.DownloadPolicy = Policy.DownloadMediaPolicy.Automatically;
+			string media = DataTools.MakeStoreFilePathWithBase("http://127.0.0.1:" + TestStore.ServerPort + "/media/episode1.mp3", MC_Cache.ConfigObj.PodDir);
+			MC_StorageManager.SafeDelete(media);
+			Update(true);
+			Wait(() => File.Exists(media) && !MC_RunQ.isURIDownloading(""));
+			Article episode = DataCache.Instance.LoadNowPlayingChannel().Articles.GetArticleByMediaPath(media);
+
+			policy.MemoryQuota = 0;
+			policy.KeepRecentPodcastsCount = 1;
+			MC_AutoUpdater.Instance.DiskCleanup();
+			Assert.True(File.Exists(media));
+			policy.KeepRecentPodcastsCount = 0;
+			MC_AutoUpdater.Instance.DiskCleanup();
+			Assert.False(File.Exists(media));
+			Assert.DoesNotContain(episode, DataCache.Instance.LoadNowPlayingChannel().Articles);
+		}
+		finally
+		{
+			policy.DownloadPolicy = Policy.DownloadMediaPolicy.Manually;
+			policy.MemoryQuota = 80;
+			policy.KeepRecentPodcastsCount = 2;
+		}
 	}
 }

@@ -929,10 +929,10 @@ namespace SyvoRia
                 {
                     // Is file being downloaded?
                     bool audioType = DataTools.IsAudioExtension(article.Type);
-                    if (MC_RunQ.isURIDownloading(article.Link))
+                    if (MC_RunQ.isURIDownloading(article.MediaLink))
                     {
                         aii.Action = ArticleItemAction.Cancel;
-                        if (MC_RunQ.isURIQueued(article.Link))
+                        if (MC_RunQ.isURIQueued(article.MediaLink))
                             aii.ImageIndex = audioType ? 5 : 9; // Queued for download
                         else
                             aii.ImageIndex = audioType ? 4 : 8; // Currently downloading
