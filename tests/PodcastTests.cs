@@ -105,4 +105,22 @@ public class PodcastTests
 			policy.KeepRecentPodcastsCount = 2;
 		}
 	}
+
+	[Fact]
+	public void SaveArticleGoesToTheServerAndIntoTheFolder()
+	{
+		ReplacementServer server = Update(false);
+		Article article = DataCache.Instance.LoadChannel("11").Articles[0];
+
+		using (MC_SaveArticleForm form = new MC_SaveArticleForm(article, "11"))
+		{
+			form.Show();
+			form.Menu.MenuItems[0].PerformClick();
+			form.Close();
+		}
+		Assert.Equal(article.Title, DataCache.Instance.LoadChannel("21").Articles[0].Title);
+
+		MC_RunQ.ScheduleActionsToServer();
+		Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
+	}
 }
