@@ -34,7 +34,7 @@ namespace SyvoRia
 				
 				if (Bounds != previousBounds)
 				{
-					if (Width == Screen.PrimaryScreen.Bounds.Width && Height < availableHeight)
+					if (ClientSize.Width == Screen.PrimaryScreen.Bounds.Width && ClientSize.Height < availableHeight)
 					{
 						retVal = true;
 					}
