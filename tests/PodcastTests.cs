@@ -123,4 +123,25 @@ public class PodcastTests
 		MC_RunQ.ScheduleActionsToServer();
 		Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
 	}
+
+	[Fact]
+	public void SendToFriendReachesTheServerWithAValidToken()
+	{
+		ReplacementServer server = Update(false);
+		Article article = DataCache.Instance.LoadChannel("11").Articles[0];
+
+		using (MC_SendForm form = new MC_SendForm(SendDestination.Email, article, "11"))
+		{
+			form.Show();
+			foreach (Control panel in form.Controls)
+				if (panel is MC_FormPanel)
+					panel.Controls[1].Text = "friend@example.org;";
+			form.Menu.MenuItems[0].PerformClick();
+			form.Close();
+		}
+
+		Wait(() => { lock (server.State) return server.State.SentToFriend == 1; });
+		lock (server.State)
+			Assert.Equal(0, server.State.TokensRejected);
+	}
 }
