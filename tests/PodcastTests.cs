@@ -144,4 +144,40 @@ public class PodcastTests
 		lock (server.State)
 			Assert.Equal(0, server.State.TokensRejected);
 	}
+
+	[Fact]
+	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueButNotWhileRoaming()
+	{
+		Update(false);
+		MC_Config config = MC_Cache.ConfigObj;
+		Policy policy = DataCache.Instance.Policies.GetPolicyById("0");
+		DateTime now = DateTime.Now;
+		try
+		{
+			// Updated just now: next at the policy's time of day less the offset, within a day
+			MC_AutoUpdater.Instance.ScheduleNextUpdate();
+			DateTime next = MC_AutoUpdater.Instance.GetNextUpdateTime("0");
+			Assert.InRange(next, now, now.AddSeconds(policy.UpdateFrequency));
+			Assert.Equal(policy.UpdateBaseTime.AddSeconds(-config.AutoUpdateOffset).TimeOfDay, next.TimeOfDay);
+
+			// Overdue while roaming: nothing is scheduled or run
+			Microsoft.WindowsMobile.Status.SystemState.Roaming = true;
+			policy.LastUpdateTime = now.AddDays(-2);
+			MC_AutoUpdater.Instance.ScheduleNextUpdate();
+			Assert.Equal(DateTime.MinValue, MC_AutoUpdater.Instance.GetNextUpdateTime("0"));
+			Thread.Sleep(1000);
+			Assert.False(MC_RunQ.IsUpdateRunning);
+			Assert.Equal(now.AddDays(-2), policy.LastUpdateTime);
+
+			// Allowed while roaming: the overdue update runs
+			config.AutoUpdateOnRoamingDisabled = false;
+			MC_AutoUpdater.Instance.ScheduleNextUpdate();
+			Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
+		}
+		finally
+		{
+			Microsoft.WindowsMobile.Status.SystemState.Roaming = false;
+			config.AutoUpdateOnRoamingDisabled = true;
+		}
+	}
 }
