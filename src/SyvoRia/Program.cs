@@ -32,7 +32,8 @@ namespace SyvoRia
 
 			MC_MainForm mainForm = new MC_MainForm(MC_MainForm.GetInitializationData());
 			mainForm.Bounds = Screen.PrimaryScreen.WorkingArea;
-			MC_UITools.SetMainForm(mainForm);
+			// Mono makes the window only when it is shown: the run queue may invoke on it once it exists
+			mainForm.HandleCreated += delegate { MC_UITools.SetMainForm(mainForm); };
 			MC_AutoUpdater.Instance.Init(Array.IndexOf(args, "-autoupdate") >= 0);
 			Application.Run(mainForm);
 
