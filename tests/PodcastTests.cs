@@ -56,11 +56,8 @@ public class PodcastTests
 			MC_RunQ.ScheduleDownLoad(episode.MediaLink, "1", "12", false);
 			Assert.Equal(MC_ArticleListView.ArticleItemAction.Cancel, list.GetArticleItemInfo(episode).Action);
 		}
-		Wait(() => !MC_RunQ.isURIDownloading(episode.MediaLink));
-
+		Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
 		Assert.True(File.Exists(episode.MediaPath));
-		lock (server.State)
-			Assert.Single(server.State.NowPlaying);
 
 		// The Now Playing bundle lists it
 		MC_MainForm.MainFormControls controls = MC_MainForm.GetInitializationData();
@@ -85,8 +82,8 @@ public class PodcastTests
 			policy.DownloadPolicy = Policy.DownloadMediaPolicy.Automatically;
 			string media = DataTools.MakeStoreFilePathWithBase("http://127.0.0.1:" + TestStore.ServerPort + "/media/episode1.mp3", MC_Cache.ConfigObj.PodDir);
 			MC_StorageManager.SafeDelete(media);
-			Update(true);
-			Wait(() => File.Exists(media) && !MC_RunQ.isURIDownloading(""));
+			ReplacementServer server = Update(true);
+			Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
 			Article episode = DataCache.Instance.LoadNowPlayingChannel().Articles.GetArticleByMediaPath(media);
 
 			policy.MemoryQuota = 0;
