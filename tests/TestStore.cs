@@ -24,11 +24,14 @@ static class TestStore
 			Environment.SetEnvironmentVariable("SYVOFEN_SERVER", "127.0.0.1:" + ServerPort);
 
 			Dir = Path.Combine(Path.GetTempPath(), "syvoria-tests-" + Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(Dir);
 			MC_Cache.ConfigObj = new MC_Config();
 			MC_Cache.ConfigObj.StoreDir = Dir;
 			MC_Cache.ConfigObj.InitConfig();
 			MC_Cache.InitCache();
 			MC_UITools.Init();
+			MC_RunQ.InitRunQ(MC_Cache.ConfigObj);
+			MC_AutoUpdater.Instance.Init(false);
 		}
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;

@@ -34,7 +34,7 @@ namespace SyvoRia
 				
 				if (Bounds != previousBounds)
 				{
-					if (Width == Screen.PrimaryScreen.Bounds.Width && Height < availableHeight)
+					if (Width == Screen.PrimaryScreen.Bounds.Width && Height <= availableHeight)
 					{
 						retVal = true;
 					}
@@ -70,6 +70,7 @@ namespace SyvoRia
 			formPanel.Parent = this;
             formPanel.AutoScrollMargin = new Size(0,MC_UITools.ScreenLayout.ControlPadding);
             KeyPreview = true;            
+            FormBorderStyle = FormBorderStyle.None;
         }
 
 		private int FormPanel_WndMessageHandler(uint uMsg, IntPtr wParam, IntPtr lParam, ref bool bHandled)

@@ -932,7 +932,7 @@ namespace SyvoRia
 
 				if (DownloadByteCountChanged_Event != null)
 					DownloadByteCountChanged_Event(this, null);
-				
+				requestParams.Result = httpResult.ToString();
 			}
 			catch (ThreadAbortException)
 			{
@@ -978,8 +978,6 @@ namespace SyvoRia
 				// happened.
 				downloadThreadFinishedEvent.Set();
 			}
-
-			requestParams.Result = httpResult.ToString();
 		}
 
 

@@ -215,7 +215,7 @@ namespace SyvoRia
 
             InsertNewActionNode(actionXmlNode);
 
-            string linkTemp = DataTools.CreateXMLSafeURL(link);
+            string linkTemp = CData(DataTools.ConvertHTMLCharsToText(link));
             string enclosureTemp = DataTools.CreateXMLSafeURL(enclosureUrl);
 
             XmlNodeList colNodes = queueDocument.SelectNodes("//action");
@@ -400,7 +400,7 @@ namespace SyvoRia
             {
                 string actionXmlNode = emptyAddNowPlayingItemXmlNodeFormat;
 
-                string linkTemp = DataTools.CreateXMLSafeURL(article.Link);
+                string linkTemp = CData(DataTools.ConvertHTMLCharsToText(article.Link));
                 string enclosureTemp = DataTools.CreateXMLSafeURL(article.MediaLink);
 
                 DateTime publishDate = DataTools.GetArticlePublishDate(article);

@@ -279,7 +279,7 @@ namespace SyvoRia
 
             base.OnResize(e);
 
-            MC_UITools.CalculateScreenLayout(this.Height);
+            MC_UITools.CalculateScreenLayout(this.ClientSize.Height);
 
             int controlWidth = MC_UITools.ScreenLayout.ControlWidth;
             int controlHeight = MC_UITools.ScreenLayout.ControlHeight;

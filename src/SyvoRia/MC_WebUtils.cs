@@ -614,7 +614,7 @@ namespace SyvoRia
 
 				String url = "";
 				if (dir.IndexOf('.') != -1)
-				  url = "http://" + host + "/favicon.ico";
+				  url = "http://" + host + (port == 80 || port == 443 ? "" : ":" + port) + "/favicon.ico";
 				else
 				  url = rssUrl + "/favicon.ico";
 
@@ -650,7 +650,7 @@ namespace SyvoRia
 					} catch (Exception e) {
 					  if ((e.GetType() == typeof(DownloadException)) && (((DownloadException)e).Type != DownloadException.ExceptionType.NoDataConnection)
 						 || (e.GetType() == typeof(ResourceException))) {
-						url = "http://" + host + "/favicon.ico";
+						url = "http://" + host + (port == 80 || port == 443 ? "" : ":" + port) + "/favicon.ico";
 
 						if (tryCount == 1) {
 						  MC_StorageManager.SafeDelete(filename);

@@ -210,7 +210,10 @@ namespace SyvoServer
             ctx.Response.AddHeader("ETag", "\"" + tag + "\"");
             ctx.Response.AddHeader("Last-Modified", modified.ToString("r"));
             if (allow304 && unchanged)
+            {
+                State.NotModified++;
                 Reply(ctx, 304, null, null);
+            }
             else
                 Reply(ctx, 200, type, data);
         }

@@ -44,7 +44,7 @@ namespace SyvoServer
         public List<string> AppliedActions = new List<string>();     // type of each action applied
         public HashSet<string> OpenSalts = new HashSet<string>();
         public int ActionsRepeated, SaltsIssued, TokensAccepted, TokensRejected, SentToFriend, SentToTwitter,
-            ResultsReported, StatisticsReceived;
+            ResultsReported, StatisticsReceived, NotModified;
         public DateTime ListChanged = DateTime.UtcNow;
 
         Dictionary<string, string> done = new Dictionary<string, string>();   // action -> answer attributes

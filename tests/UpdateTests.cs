@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using SyvoRia;
+using SyvoServer;
+using Xunit;
+
+// The update the Update menu schedules (MC_RunQ) against the replacement server: J2 Update, J18 server
+// messages, J20 statistics and error log, J21 new version prompt.
+public class UpdateTests
+{
+	static void Wait()
+	{
+		DateTime end = DateTime.Now.AddSeconds(60);
+		while (MC_RunQ.IsUpdateRunning && DateTime.Now < end)
+			Thread.Sleep(100);
+		Assert.False(MC_RunQ.IsUpdateRunning, "the update did not end");
+	}
+
+	static void UpdateAll()
+	{
+		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false);
+		Wait();
+	}
+
+	[Fact]
+	public void UpdateAllStoresTheFeedsOfBothBundlesAndThenGetsNotModified()
+	{
+		ReplacementServer server = TestServer.Start();
+		File.Delete(Path.Combine(server.Root, "feeds/members.xml"));
+		MC_ServerActionQueue.Instance.AddSaveArticle("11", "21", "Kept", "", "http://127.0.0.1/a?b=1&c=2", "", "", "", "");
+
+		UpdateAll();
+		Assert.Contains("Sample News", DataCache.Instance.Bundles.Select(b => b.Title));
+		Assert.Contains("My Bundle", DataCache.Instance.Bundles.Select(b => b.Title));
+		Assert.Equal(2, DataCache.Instance.LoadChannel("11").Articles.Count);
+		Assert.Equal("http://127.0.0.1/a?b=1&c=2", DataCache.Instance.LoadChannel("21").Articles[0].Link);
+		// The podcast's site is not at the server's root: its favicon comes from the root, on the server's port.
+		Assert.True(new FileInfo(DataTools.GetFeedFavIconPath("12")).Length > 0);
+		// The protected feed that fails is logged; the others are stored.
+		Assert.Contains(DataCache.Instance.ErrorsLog, e => e.Title.Contains("r=feed&sub_id=2-13"));
+
+		int notModified = server.State.NotModified;
+		UpdateAll();
+		lock (server.State)
+			Assert.Equal(notModified + 4, server.State.NotModified);   // the list and three feeds
+	}
+
+	[Fact]
+	public void PasswordPromptFailsTheUpdateAndThePasswordEnteredRetriesIt()
+	{
+		ReplacementServer server = TestServer.Start();
+		UpdateAll();
+		int subscriptions = DataCache.Instance.Subscriptions.Count;
+		lock (server.State)
+			server.State.Password = "secret";
+
+		UpdateAll();
+		SubscriptionCollection answer = new SubscriptionCollection();
+		answer.LoadFromXmlFile(MC_Cache.ConfigObj.SubscriptionsXmlFile);
+		Assert.Equal("prompt_password", answer.Command);
+		Assert.Equal(subscriptions, DataCache.Instance.Subscriptions.Count);
+
+		// Done with a password, as MC_UITools.ShowServerMessage shows the form, schedules the update again.
+		MC_ServerMessageForm form = new MC_ServerMessageForm(answer.Message, answer.Command);
+		form.Show();
+		((TextBox)typeof(MC_ServerMessageForm).GetField("tbxEntry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = "secret";
+		form.DialogResult = DialogResult.OK;
+		form.Close();
+		Wait();
+		lock (server.State)
+			Assert.True(server.State.Authorized);
+	}
+
+	[Fact]
+	public void ErrorLogKeepsTheLastHundredAndStatisticsReachTheServerAfterASync()
+	{
+		ClientErrorCollection log = DataCache.Instance.ErrorsLog;
+		for (int i = 0; i < 105; i++)
+			log.AddError(ClientErrorType.DataError, "error " + i, "");
+		log.Save();
+		ClientErrorCollection saved = new ClientErrorCollection();
+		saved.Load();
+		Assert.Equal(100, saved.Count);
+		Assert.Equal("error 5", saved[0].Title);
+		log.Clear();
+		log.Save();
+		saved.Clear();
+		saved.Load();
+		Assert.Empty(saved);
+
+		// A run of an earlier start goes to the server with the next sync.
+		ReplacementServer server = TestServer.Start();
+		Statistics.Instance.ClientStart();
+		Statistics.Instance.ClientEnd();
+		Statistics.Instance.Save();
+		Assert.DoesNotContain("clientRun", File.ReadAllText(MC_Cache.ConfigObj.StatisticsFilePath));
+		typeof(Statistics).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		Statistics.Instance.Load();
+		Statistics.Instance.ClientStart();
+		UpdateAll();
+		lock (server.State)
+			Assert.Equal(1, server.State.StatisticsReceived);
+	}
+
+	[Fact]
+	public void NewerVersionFromTheServerIsOfferedUnlessIgnoredOrSwitchedOff()
+	{
+		ReplacementServer server = TestServer.Start();
+		lock (server.State)
+			server.State.LatestVersion = "99.0";
+		UpdateAll();
+		MC_Config config = MC_Cache.ConfigObj;
+		Assert.Equal("99.0", config.LatestMobileVersion);
+
+		MC_MainForm form = new MC_MainForm(MC_MainForm.GetInitializationData());
+		Func<bool> offered = () =>
+		{
+			typeof(MC_MainForm).GetMethod("MC_MainForm_Activated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+			System.Windows.Forms.Timer timer = (System.Windows.Forms.Timer)typeof(MC_MainForm).GetField("askForLatestVersionUpdateTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+			bool enabled = timer.Enabled;
+			timer.Enabled = false;
+			return enabled;
+		};
+		config.CheckForLatestVersion = true;
+		config.LatestIgnoredVersion = "";
+		Assert.True(offered());
+		config.LatestIgnoredVersion = "99.0";
+		Assert.False(offered());
+		config.LatestIgnoredVersion = "";
+		config.CheckForLatestVersion = false;
+		Assert.False(offered());
+		form.Dispose();
+	}
+}
