@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using SyvoRia;
 using SyvoServer;
 
@@ -24,6 +25,7 @@ static class TestStore
 			Environment.SetEnvironmentVariable("SYVOFEN_SERVER", "127.0.0.1:" + ServerPort);
 
 			Dir = Path.Combine(Path.GetTempPath(), "syvoria-tests-" + Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(Dir);
 			MC_Cache.ConfigObj = new MC_Config();
 			MC_Cache.ConfigObj.StoreDir = Dir;
 			MC_Cache.ConfigObj.InitConfig();
@@ -33,6 +35,23 @@ static class TestStore
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;
 		return MC_Cache.ConfigObj;
+	}
+
+	// As at the next start: the program ends without unmounting, so a volume's file holds what was flushed.
+	public static void Restart(string volumePath, Action unmount)
+	{
+		byte[] flushed = File.ReadAllBytes(volumePath);
+		unmount();
+		File.WriteAllBytes(volumePath, flushed);
+	}
+
+	// A new ReadItemsManager loads ReadDB.cdb, as Program.Main does.
+	public static ReadItemsManager RestartReadItems()
+	{
+		Restart(MC_Cache.ConfigObj.ReadDBFilePath, ReadItemsManager.Instance.CloseDB);
+		typeof(ReadItemsManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		ReadItemsManager.Instance.Load();
+		return ReadItemsManager.Instance;
 	}
 }
 

@@ -266,7 +266,7 @@ Help: press Menu > SyvoFen > Help
 
 					if (preSelectionIndex >= 0 && preSelectionIndex < lvChannel.Items.Count) {
 						lvChannel.SelectedIndex = preSelectionIndex;
-					} else if (lvChannel.Items.Count > 1) {
+					} else if (lvChannel.Items.Count > 0) {
 						int selectionIndex = adLoad ? 1 : 0;
 						lvChannel.SelectedIndex = selectionIndex;
 					}
