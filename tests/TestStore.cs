@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
 
@@ -33,6 +34,18 @@ static class TestStore
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;
 		return MC_Cache.ConfigObj;
+	}
+
+	// The first control of the type in the tree under the parent.
+	public static T Find<T>(Control parent) where T : Control
+	{
+		foreach (Control control in parent.Controls)
+		{
+			T found = control as T ?? Find<T>(control);
+			if (found != null)
+				return found;
+		}
+		return null;
 	}
 }
 

@@ -67,6 +67,7 @@ namespace SyvoRia
             // 
             // labelHeader
             // 
+            this.labelHeader.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
             this.labelHeader.Font = new System.Drawing.Font("Segoe Condensed", 8F, System.Drawing.FontStyle.Regular);
             this.labelHeader.Location = new System.Drawing.Point(0, 0);
             this.labelHeader.Name = "labelHeader";
@@ -85,7 +86,7 @@ namespace SyvoRia
             // 
             // linkDownload
             // 
-            this.linkDownload.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right)));
+            this.linkDownload.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
             this.linkDownload.Font = new System.Drawing.Font("Segoe Condensed", 8F, System.Drawing.FontStyle.Underline);
             this.linkDownload.Location = new System.Drawing.Point(4, 79);
             this.linkDownload.Name = "linkDownload";

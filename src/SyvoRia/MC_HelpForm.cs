@@ -175,7 +175,6 @@ namespace SyvoRia
 
         void MC_HelpForm_KeyPress(object sender, KeyPressEventArgs e)
         {
-            throw new Exception("The method or operation is not implemented.");
         }
 
         protected override void OnHandleDestroyed(EventArgs e)

@@ -82,12 +82,12 @@ namespace SyvoRia
     {
       currentJob.jtype = TASK.NoJob;
 	    newJobInTheQueue = new ManualResetEvent(false);
+      jobQ = new Queue();
 	    workThread = new Thread(new ThreadStart(WorkerThread));
       workThread.Priority = ThreadPriority.BelowNormal;
 	    workThread.IsBackground = true;
       workThread.Start();
 
-      jobQ = new Queue();
       workItem = new WaitCallback(Peon);
       mcConfig = _mcConfig;
       UpdateLock = 0;

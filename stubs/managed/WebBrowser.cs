@@ -37,7 +37,6 @@ namespace OpenNETCF.Windows.Forms
 		{
 			AutoScroll = true;
 			BackColor = Color.White;
-			page.AutoSize = true;
 			page.Location = new Point(4, 4);
 			page.LinkClicked += delegate(object sender, LinkLabelLinkClickedEventArgs e) { Navigate((string)e.Link.LinkData); };
 			Controls.Add(page);
@@ -108,7 +107,13 @@ namespace OpenNETCF.Windows.Forms
 		protected override void OnResize(EventArgs e)
 		{
 			base.OnResize(e);
-			page.MaximumSize = new Size(Math.Max(ClientSize.Width - 8, 1), 0);
+			Fit();
+		}
+
+		// Mono's AutoSize measures the text unwrapped: the page is sized to its wrapped text.
+		private void Fit()
+		{
+			page.Size = page.GetPreferredSize(new Size(Math.Max(ClientSize.Width - 8, 1), 0));
 		}
 
 		private void Load(string target)
@@ -157,6 +162,7 @@ namespace OpenNETCF.Windows.Forms
 				}
 			}
 			page.Text = Append(text, html.Substring(pos)).TrimEnd();
+			Fit();
 			foreach (LinkLabel.Link l in links)
 			{
 				if (l.Start + l.Length <= page.Text.Length) page.Links.Add(l);

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using SyvoRia;
+using Xunit;
+
+// The program started as its Main starts it, each start in an AppDomain of its own (fresh statics, as a new
+// process has) on a store of its own that the settings name. A timer on the program's message loop plays the
+// user once the main form runs (Activated never fires without a window manager, so it closes the splash itself).
+public class ProgramTests
+{
+	static string Start(string store, string act)
+	{
+		// Not unloaded: unloading a domain that ran Mono's WinForms crashes the test host now and then.
+		AppDomain domain = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
+		domain.SetData("store", store);
+		domain.SetData("act", act);
+		domain.DoCallBack(RunProgram);
+		return (string)domain.GetData("result");
+	}
+
+	static void RunProgram()
+	{
+		AppDomain domain = AppDomain.CurrentDomain;
+		using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(@"Software\DratarelClient\Settings"))
+			settings.SetValue("StoreDir", domain.GetData("store"));
+		Timer timer = new Timer();
+		timer.Interval = 200;
+		timer.Tick += delegate
+		{
+			MC_MainForm form = null;
+			foreach (Form open in Application.OpenForms)
+				form = open as MC_MainForm ?? form;
+			if (form == null || !form.Visible)
+				return;
+			timer.Stop();
+			Program.CloseSplash();
+			bool exit = (string)domain.GetData("act") == "exit";
+			try
+			{
+				Article article = DataCache.Instance.LoadChannel("6").Articles[0];
+				string result = form.ActiveView + ": " + form.CurBundleTitle;
+				foreach (FeedSummary feed in TestStore.Find<MC_BundleListView>(form).Items)
+					result += ", " + feed.Title;
+				domain.SetData("result", result + "; read " + ReadItemsManager.Instance.IsArticleMarkedAsRead(article) + ", " + MC_Cache.ConfigObj.EmailAddress);
+				if (exit)
+				{
+					ReadItemsManager.Instance.MarkArticleAsRead(article, null);
+					MC_Cache.ConfigObj.EmailAddress = Path.GetFileName(Path.GetDirectoryName(MC_Cache.ConfigObj.StoreDir)) + "@example.com";
+				}
+			}
+			catch (Exception e)
+			{
+				domain.SetData("result", e.ToString());
+				exit = false;
+			}
+			if (exit)
+				form.GetMenuItem(MC_MainForm.MenuItemAction.Exit).PerformClick();
+			else
+				form.Close();
+		};
+		timer.Start();
+		typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+	}
+
+	static string NewStore()
+	{
+		string store = Path.Combine(Path.GetTempPath(), "syvoria-program-" + Guid.NewGuid().ToString("N")) + "/";
+		Directory.CreateDirectory(store);
+		return store;
+	}
+
+	[Fact]
+	public void FirstStartShowsTheDefaultFeedsInTheBundleView()
+	{
+		Assert.StartsWith("Bundle: All, BBC News | News Front Page | World Edition, Engadget, Yahoo! News: Most Recommended; read False",
+			Start(NewStore(), "look"));
+	}
+
+	[Fact]
+	public void ExitSavesTheStateTheNextStartFinds()
+	{
+		string store = NewStore();
+		Start(store, "exit");
+		Assert.EndsWith("; read True, " + Path.GetFileName(Path.GetDirectoryName(store)) + "@example.com", Start(store, "look"));
+	}
+}
