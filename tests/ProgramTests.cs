@@ -44,7 +44,7 @@ public class ProgramTests
 				string result = form.ActiveView + ": " + form.CurBundleTitle;
 				foreach (FeedSummary feed in TestStore.Find<MC_BundleListView>(form).Items)
 					result += ", " + feed.Title;
-				domain.SetData("result", result + "; read " + ReadItemsManager.Instance.IsArticleMarkedAsRead(article) + ", " + MC_Cache.ConfigObj.EmailAddress);
+				domain.SetData("result", result + "; News " + DataCache.Instance.GetBundle("372").BundleItems.Count + "; read " + ReadItemsManager.Instance.IsArticleMarkedAsRead(article) + ", " + MC_Cache.ConfigObj.EmailAddress);
 				if (exit)
 				{
 					ReadItemsManager.Instance.MarkArticleAsRead(article, null);
@@ -75,7 +75,7 @@ public class ProgramTests
 	[Fact]
 	public void FirstStartShowsTheDefaultFeedsInTheBundleView()
 	{
-		Assert.StartsWith("Bundle: All, BBC News | News Front Page | World Edition, Engadget, Yahoo! News: Most Recommended; read False",
+		Assert.StartsWith("Bundle: All, BBC News | News Front Page | World Edition, Engadget, Yahoo! News: Most Recommended; News 2; read False",
 			Start(NewStore(), "look"));
 	}
 

@@ -188,8 +188,8 @@ namespace SyvoRia
 
             BundleCollection defaultCollection = new BundleCollection();
 			
-            Bundle b1 = new Bundle("372", "1", "News", "6;335");
-            Bundle b2 = new Bundle("382", "1", "Technology", "55");
+            Bundle b1 = new Bundle("372", "1", "News", "");
+            Bundle b2 = new Bundle("382", "1", "Technology", "");
 
 			b1.BundleItems.Add(defRss1);
 			b1.BundleItems.Add(defRss2);
