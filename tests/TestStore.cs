@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
 
@@ -52,6 +53,18 @@ static class TestStore
 		typeof(ReadItemsManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
 		ReadItemsManager.Instance.Load();
 		return ReadItemsManager.Instance;
+	}
+
+	// The first control of the type in the tree under the parent.
+	public static T Find<T>(Control parent) where T : Control
+	{
+		foreach (Control control in parent.Controls)
+		{
+			T found = control as T ?? Find<T>(control);
+			if (found != null)
+				return found;
+		}
+		return null;
 	}
 }
 
