@@ -817,9 +817,9 @@ namespace SyvoRia
 							if (!location.StartsWith("http", StringComparison.CurrentCultureIgnoreCase))
 							{
 								if (requestParams.URL.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
-									location = "https://" + hostName + "/" + location;
+									location = "https://" + hostName + ":" + port + "/" + location.TrimStart('/');
 								else
-									location = "http://" + hostName + "/" + location;
+									location = "http://" + hostName + ":" + port + "/" + location.TrimStart('/');
 							}
 							// The nested run does its own Reset, download and cleanup and sets
 							// requestParams.Result. Returning here skips this run's Result
@@ -932,7 +932,7 @@ namespace SyvoRia
 
 				if (DownloadByteCountChanged_Event != null)
 					DownloadByteCountChanged_Event(this, null);
-				
+				requestParams.Result = httpResult.ToString();
 			}
 			catch (ThreadAbortException)
 			{
@@ -954,6 +954,7 @@ namespace SyvoRia
 			{
 				// Runs on every exit, including the redirect return and a thread abort.
 				downloadEndTick = Environment.TickCount;
+				bool followsRedirect = ignoreRedirect;
 				ignoreRedirect = false;
 				
 				SetState(DownloadState.Finished);
@@ -975,11 +976,10 @@ namespace SyvoRia
 					saveStreamLocal.Close();
 				}
 				// Releases the caller waiting in DownloadURL; the handle cleanup above has already
-				// happened.
-				downloadThreadFinishedEvent.Set();
+				// happened. A run that follows a redirect leaves it to the run that got the redirect.
+				if (!followsRedirect)
+					downloadThreadFinishedEvent.Set();
 			}
-
-			requestParams.Result = httpResult.ToString();
 		}
 
 
