@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using OpenNETCF.Windows.Forms;
 using SyvoRia;
 using Xunit;
 
@@ -25,15 +26,16 @@ public class ViewTests : IDisposable
 		TestStore.Init();
 		first = Feed("First");
 
-		Bundle bundle = (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
-			null, new object[] { "901", "1", "News", "" }, null);
+		Bundle bundle = NewBundle("901", "News");
 		bundle.BundleItems.Add(first);
 		bundle.BundleItems.Add(Feed("Second"));
 		DataCache.Instance.Bundles.Clear();
 		DataCache.Instance.Bundles.Add(bundle);
+		DataCache.Instance.Bundles.Add(NewBundle("902", "Empty"));
 
 		controls = MC_MainForm.GetInitializationData();
 		form = new MC_MainForm(controls);
+		form.StartPosition = FormStartPosition.Manual;
 		form.Bounds = Screen.PrimaryScreen.Bounds;
 		form.Show();
 		Application.DoEvents();
@@ -45,9 +47,46 @@ public class ViewTests : IDisposable
 		Application.DoEvents();
 	}
 
+	static Bundle NewBundle(string id, string title)
+	{
+		return (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
+			null, new object[] { id, "1", title, "" }, null);
+	}
+
 	static FeedSummary Feed(string title)
 	{
 		return new FeedSummary(title, "", 0, 0, "html", "", "", "http://127.0.0.1/" + title, title, title, false, false);
+	}
+
+	void StoreFirstChannel()
+	{
+		Channel channel = new Channel();
+		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), first);
+		DataCache.Instance.StoreChannelInCache(channel);
+	}
+
+	// A key pressed and released, handed to the focused control as the message loop hands it
+	void Key(Keys key)
+	{
+		Control focused = Focused(form);
+		foreach (int msg in new int[] { 0x100, 0x101 })
+		{
+			Message m = Message.Create(focused.Handle, msg, (IntPtr)key, IntPtr.Zero);
+			if (!focused.PreProcessMessage(ref m))
+				typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(focused, new object[] { m });
+		}
+		Application.DoEvents();
+	}
+
+	static Control Focused(Control parent)
+	{
+		foreach (Control control in parent.Controls)
+		{
+			Control focused = control.Focused ? control : Focused(control);
+			if (focused != null)
+				return focused;
+		}
+		return null;
 	}
 
 	static T Child<T>(Control parent) where T : Control
@@ -87,10 +126,7 @@ public class ViewTests : IDisposable
 	[Fact]
 	public void ChannelViewListsTheArticlesOfAChannel()
 	{
-		Channel channel = new Channel();
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), first);
-		DataCache.Instance.StoreChannelInCache(channel);
-
+		StoreFirstChannel();
 		form.ShowChannel(first);
 		Application.DoEvents();
 
@@ -98,5 +134,37 @@ public class ViewTests : IDisposable
 		Assert.Equal(MC_MainForm.ViewWindow.Channel, form.ActiveView);
 		Assert.Equal("First", controls.mcChannelView.FeedId);
 		Assert.Equal(new List<string> { "Article one", "Article two" }, Titles(list.Items));
+	}
+
+	// Left and Right turn the bundle and channel carousels and move between articles, Enter opens a feed
+	// (none in a bundle without feeds) and then an article, the left soft key goes back
+	[Fact]
+	public void ArticleViewShowsAnArticleAndMovesBetweenArticlesByKeys()
+	{
+		StoreFirstChannel();
+		MC_UITools.SetMainForm(form);
+		Key(Keys.Right);
+		Assert.Equal("Empty", controls.mcBundleView.BundleTitle);
+		Key(Keys.Return);
+		Assert.Equal(MC_MainForm.ViewWindow.Bundle, form.ActiveView);
+		Key(Keys.Left);
+		Key(Keys.Return);
+		Assert.Equal(MC_MainForm.ViewWindow.Channel, form.ActiveView);
+		Key(Keys.Right);
+		Assert.Equal("Second", controls.mcChannelView.FeedId);
+		Key(Keys.Left);
+		Key(Keys.Return);
+
+		LinkLabel page = Child<LinkLabel>(Child<WebBrowserEx>(controls.mcDescriptionView));
+		Assert.Equal(MC_MainForm.ViewWindow.Description, form.ActiveView);
+		Assert.Contains("Article one", page.Text);
+		Assert.Contains("Read More", page.Text);
+		Key(Keys.Right);
+		Assert.Contains("Article two", page.Text);
+		Key(Keys.Left);
+		Assert.Contains("Article one", page.Text);
+
+		controls.menuItemLeftSoftKey.PerformClick();
+		Assert.Equal(MC_MainForm.ViewWindow.Channel, form.ActiveView);
 	}
 }

@@ -297,6 +297,8 @@ namespace SyvoRia
 										else
 												lvBundleItems.ErrorMessage = noContentDeviceMessage;										
 										lvBundleItems.ErrorMessage += noContentInstructions;
+										lvBundleItems.FeedSummaryCollection = (FeedSummaryCollection)bundle.BundleItems;
+										lvBundleItems.SelectedIndex = 0;
 										
 										UpdateMenuItems();									
 								}

@@ -126,6 +126,12 @@ namespace SyvoRia
 			}
 		}
 
+		// Mono treats arrow keys as dialog keys that move the focus; here they turn the carousel
+		protected override bool IsInputKey(Keys keyData)
+		{
+			return true;
+		}
+
 		/// <summary>
 		/// KeyDown repeats while LEFT or RIGHT is held: the carousel turns at once but reports the
 		/// change only on KeyUp.

@@ -732,7 +732,7 @@ namespace SyvoRia
             finally
             {
                 webSummary.ResumeLayout();
-                Focus();
+                webSummary.Focus();
             }
         }
 

@@ -1111,12 +1111,12 @@ namespace SyvoRia
 			if( ignoreResize )
 				return;
 
-			if( this.Height != MC_UITools.ScreenLayout.FullTopPanelHeight ) 
+			if( this.ClientSize.Height != MC_UITools.ScreenLayout.FullTopPanelHeight ) 
 			{ 
 				// In this case it's probably the opening of the keyboard screen, 
 				// which isn't desired when using the MC_UITools.ScreenLayout.RecalculateScreenLayout during
 				// all the time.
-				MC_UITools.CalculateScreenLayout( this.Height );
+				MC_UITools.CalculateScreenLayout( this.ClientSize.Height );
 			}
 			bool statuspanel = formControls.pnlStatus.Visible;
 			EnableStatusWindow( statuspanel );

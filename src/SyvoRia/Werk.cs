@@ -173,6 +173,12 @@ namespace SyvoRia
 					this.backBuffer = Graphics.FromImage(this.offScreen);
 				}
 			}
+			// Mono treats arrow keys as dialog keys that move the focus; here they turn the carousel
+			protected override bool IsInputKey(Keys keyData)
+			{
+				return true;
+			}
+
 			/// <summary>
 			/// We need to use KeyDown event to track long presses of LEFT and RIGHt buttons ( for PPC only)
 			/// KeyPress event is only raised once even to press and hold.

@@ -1,8 +1,9 @@
 /*
  * Stand-in for OpenNETCF's WebBrowser control, the base of WebBrowserEx. The phone's HTML engine is
  * not rebuilt: the page is shown plainly, as its text with its links, which raise Navigating when
- * tapped. The control keeps DocumentText, Url and the history, asks for inline images through
- * InlineImageRequest and raises DocumentCompleted once a page is shown.
+ * tapped; a linked page is read from its file or fetched over HTTP. The control keeps DocumentText,
+ * Url and the history, asks for inline images through InlineImageRequest and raises DocumentCompleted
+ * once a page is shown.
  */
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace OpenNETCF.Windows.Forms
 		{
 			AutoScroll = true;
 			BackColor = Color.White;
-			page.AutoSize = true;
+			page.UseMnemonic = false;
 			page.Location = new Point(4, 4);
 			page.LinkClicked += delegate(object sender, LinkLabelLinkClickedEventArgs e) { Navigate((string)e.Link.LinkData); };
 			Controls.Add(page);
@@ -94,11 +95,32 @@ namespace OpenNETCF.Windows.Forms
 
 		public void ClearHistory()
 		{
-			if (history.Count > 1) history.RemoveRange(0, history.Count - 1);
+			history.Clear();
 		}
 
 		public void Stop()
 		{
+		}
+
+		// The focus goes on to the page, as on the device to the browser's own window
+		protected override void OnGotFocus(EventArgs e)
+		{
+			base.OnGotFocus(e);
+			page.Focus();
+		}
+
+		// Keys typed in the page reach the control's key events first, as the device's browser window passes them on
+		protected override bool ProcessKeyPreview(ref Message m)
+		{
+			return ProcessKeyEventArgs(ref m) || base.ProcessKeyPreview(ref m);
+		}
+
+		// Up and Down scroll the page as the browser does
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+			if (!e.Handled && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down))
+				AutoScrollPosition = new Point(0, -AutoScrollPosition.Y + (e.KeyCode == Keys.Down ? 2 : -2) * page.Font.Height);
 		}
 
 		protected virtual void OnNotifyMessage(ref Microsoft.WindowsCE.Forms.Message m)
@@ -108,13 +130,23 @@ namespace OpenNETCF.Windows.Forms
 		protected override void OnResize(EventArgs e)
 		{
 			base.OnResize(e);
-			page.MaximumSize = new Size(Math.Max(ClientSize.Width - 8, 1), 0);
+			Fit();
+		}
+
+		// Mono's auto-sized label does not wrap: the page is as wide as the control and as tall as its wrapped text
+		private void Fit()
+		{
+			page.Width = Math.Max(ClientSize.Width - 8 - SystemInformation.VerticalScrollBarWidth, 1);
+			using (Graphics g = page.CreateGraphics())
+				page.Height = (int)Math.Ceiling(g.MeasureString(page.Text, page.Font, page.Width).Height) + 4;
 		}
 
 		private void Load(string target)
 		{
 			string path = target.StartsWith("file://") ? new Uri(target).LocalPath : target;
-			string html = File.Exists(path) ? File.ReadAllText(path) : WebUtility.HtmlEncode(target);
+			string html;
+			try { html = File.Exists(path) ? File.ReadAllText(path) : new WebClient { Encoding = System.Text.Encoding.UTF8 }.DownloadString(target); }
+			catch (Exception) { html = WebUtility.HtmlEncode(target); }
 			Show(html, target);
 		}
 
@@ -157,6 +189,7 @@ namespace OpenNETCF.Windows.Forms
 				}
 			}
 			page.Text = Append(text, html.Substring(pos)).TrimEnd();
+			Fit();
 			foreach (LinkLabel.Link l in links)
 			{
 				if (l.Start + l.Length <= page.Text.Length) page.Links.Add(l);
@@ -167,7 +200,7 @@ namespace OpenNETCF.Windows.Forms
 
 		private static string Append(string text, string html)
 		{
-			string s = Regex.Replace(WebUtility.HtmlDecode(html), @"\s+", " ");
+			string s = Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html, "&nbsp(?!;)", "&nbsp;")), @"\s+", " ");
 			if (text.Length == 0 || text.EndsWith(" ") || text.EndsWith("\n")) s = s.TrimStart();
 			return text + s;
 		}
