@@ -34,7 +34,7 @@ namespace SyvoRia
 				
 				if (Bounds != previousBounds)
 				{
-					if (Width == Screen.PrimaryScreen.Bounds.Width && Height < availableHeight)
+					if (ClientSize.Width == Screen.PrimaryScreen.Bounds.Width && ClientSize.Height < availableHeight)
 					{
 						retVal = true;
 					}
@@ -274,7 +274,7 @@ namespace SyvoRia
 		{
 			SuspendLayout();
 
-			formPanel.Width = Bounds.Width;
+			formPanel.Width = ClientSize.Width;
 
 			formPanel.SuspendLayout();
 			if (inputPanel.Enabled)
@@ -283,7 +283,7 @@ namespace SyvoRia
 			}
 			else
 			{
-				formPanel.Height = Height;
+				formPanel.Height = ClientSize.Height;
 			}
 			formPanel.ResumeLayout();
 

@@ -323,7 +323,7 @@ namespace SyvoRia
 
                                 if (!isPublished)
                                 {
-                                    MC_ServerActionQueue.Instance.AddDeleteFeed(subscription.FeedId);
+                                    MC_ServerActionQueue.Instance.AddDeleteFeed(feedId);
                                     isPublished = true;
                                 }
 

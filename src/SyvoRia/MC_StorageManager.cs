@@ -74,9 +74,9 @@ namespace SyvoRia
             {
                 folderSizeCacheHT.Clear();
 
-                folderSizeCacheHT.Add(MC_Cache.ConfigObj.StoreDir, 0);
-                folderSizeCacheHT.Add(MC_Cache.ConfigObj.ImagesDir, 0);
-                folderSizeCacheHT.Add(MC_Cache.ConfigObj.PodDir, 0);
+                folderSizeCacheHT.Add(MC_Cache.ConfigObj.StoreDir, 0L);
+                folderSizeCacheHT.Add(MC_Cache.ConfigObj.ImagesDir, 0L);
+                folderSizeCacheHT.Add(MC_Cache.ConfigObj.PodDir, 0L);
 
                 GetFolderSize(MC_Cache.ConfigObj.StoreDir);
 
