@@ -24,6 +24,7 @@ static class TestStore
 			Environment.SetEnvironmentVariable("SYVOFEN_SERVER", "127.0.0.1:" + ServerPort);
 
 			Dir = Path.Combine(Path.GetTempPath(), "syvoria-tests-" + Guid.NewGuid().ToString("N")) + "/";
+			Directory.CreateDirectory(Dir);
 			MC_Cache.ConfigObj = new MC_Config();
 			MC_Cache.ConfigObj.StoreDir = Dir;
 			MC_Cache.ConfigObj.InitConfig();

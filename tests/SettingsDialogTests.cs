@@ -1,0 +1,205 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using SyvoRia;
+using SyvoServer;
+using Xunit;
+
+// The Settings and Subscriptions dialogs made as the main menu's handlers make them, given the whole
+// screen as the window manager gives it (the menu inside the window), their controls set and their Done
+// item clicked; what they saved is then sent to the replacement server as a sync sends it.
+public class SettingsDialogTests
+{
+	const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+	static T Get<T>(object form, string name)
+	{
+		return (T)form.GetType().GetField(name, Any).GetValue(form);
+	}
+
+	static void Call(object form, string handler)
+	{
+		form.GetType().GetMethod(handler, Any).Invoke(form, new object[] { null, EventArgs.Empty });
+	}
+
+	static T Open<T>(T form) where T : Form
+	{
+		form.ClientSize = new Size(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height - SystemInformation.MenuHeight);
+		form.Show();
+		Application.DoEvents();
+		return form;
+	}
+
+	static void Done(Form form)
+	{
+		Call(form, "menuItemDone_Click");
+		form.Close();
+		Application.DoEvents();
+	}
+
+	// Answers the next message box the way the user would.
+	static void Answer(DialogResult answer)
+	{
+		Timer timer = new Timer();
+		timer.Interval = 50;
+		timer.Tick += delegate
+		{
+			foreach (Form form in Application.OpenForms)
+				if (form.GetType().Name == "MessageBoxForm")
+				{
+					timer.Stop();
+					form.DialogResult = answer;
+					return;
+				}
+		};
+		timer.Start();
+	}
+
+	// DoActionsToServer as a sync runs it: subscriptions changed on the device first, then the queue
+	static void Sync()
+	{
+		if (typeof(MC_RunQ).GetField("mcWebUtils", Any).GetValue(null) == null)
+			MC_RunQ.InitRunQ(MC_Cache.ConfigObj);
+		typeof(MC_RunQ).GetMethod("DoActionsToServer", Any, null, new Type[] { typeof(bool) }, null).Invoke(null, new object[] { true });
+	}
+
+	static ReplacementServer StartWithSubscriptions()
+	{
+		ReplacementServer server = TestServer.Start();
+		new MC_UpdateManager(false).FetchSubscriptionsFromServer();
+		return server;
+	}
+
+	[Fact]
+	public void FeedSettingsSaveAPolicyThatReachesTheServerAndUseGlobalRemovesIt()
+	{
+		ReplacementServer server = TestServer.Start();
+		MC_AutoUpdater.Instance.Init(false);
+		MC_PolicyEditForm form = Open(new MC_PolicyEditForm("11"));
+		ComboBox frequency = Get<ComboBox>(form, "comboBoxPolicyFrequency");
+		Assert.Equal(MC_UITools.ScreenLayout.ControlWidth, frequency.Width);
+		frequency.SelectedIndex = 2;   // 1 Hour
+		Done(form);
+
+		Assert.Equal(3600, DataCache.Instance.Policies.GetPolicyById("11").UpdateFrequency);
+		Assert.Contains("<feed_id>11</feed_id>", File.ReadAllText(MC_Cache.ConfigObj.PolicyDBXmlFile));
+		Sync();
+		lock (server.State)
+			Assert.Equal("3600", server.State.Policies["11"]["dl_frequency"]);
+
+		form = Open(new MC_PolicyEditForm("11"));
+		Answer(DialogResult.Yes);
+		Call(form, "menuItemUseGlobal_Click");
+		form.Close();
+		Assert.Equal("0", DataCache.Instance.Policies.GetPolicyById("11").FeedId);
+		Sync();
+		lock (server.State)
+			Assert.False(server.State.Policies.ContainsKey("11"));
+		MC_AutoUpdater.Instance.DeInit();
+	}
+
+	[Fact]
+	public void ApplicationSettingsAreSavedToTheConfigAndTheStartupLink()
+	{
+		TestStore.Init();
+		MC_DratarelOptions form = Open(new MC_DratarelOptions());
+		Get<ComboBox>(form, "cbxShowExtendedView").SelectedIndex = 0;
+		Get<ComboBox>(form, "cbxAutoUpdate").SelectedItem = "No";
+		Get<ComboBox>(form, "cbxStartOnBoot").SelectedItem = "Yes";
+		Done(form);
+
+		Assert.Equal(0, (int)MC_Cache.ConfigObj.ShowArticlesMode);
+		Assert.True(MC_Cache.ConfigObj.AutoUpdateDisabled);
+		Assert.True(MC_StorageManager.IsBootStartEnabled());
+		MC_StorageManager.EnableBootStart(-1);
+	}
+
+	[Fact]
+	public void MemoryInfoShowsTheSizesAndClearImagesLeavesThePodcasts()
+	{
+		TestStore.Init();
+		Directory.CreateDirectory(MC_Cache.ConfigObj.ImagesDir);
+		File.WriteAllBytes(MC_Cache.ConfigObj.ImagesDir + "a.png", new byte[1 << 20]);
+		File.WriteAllBytes(MC_Cache.ConfigObj.PodDir + "a.mp3", new byte[2 << 20]);
+		MC_MemoryInfoForm form = Open(new MC_MemoryInfoForm());
+		Assert.Equal("1.0 MB", Get<Label>(form, "lblImagesAmount").Text);
+
+		Answer(DialogResult.Yes);
+		Call(form, "menuItemClearImages_Click");
+		Assert.False(File.Exists(MC_Cache.ConfigObj.ImagesDir + "a.png"));
+		Assert.Equal("0.0 MB", Get<Label>(form, "lblImagesAmount").Text);
+		Assert.Equal("2.0 MB", Get<Label>(form, "lblPodcastsAmount").Text);
+		form.Close();
+		File.Delete(MC_Cache.ConfigObj.PodDir + "a.mp3");
+	}
+
+	[Fact]
+	public void UserInfoKeepsOnlyAValidEmail()
+	{
+		TestStore.Init();
+		MC_Cache.ConfigObj.DratarelDeviceId = "2001";
+		MC_UserInfoForm form = Open(new MC_UserInfoForm());
+		Assert.Equal("2001", Get<Label>(form, "lblDeviceCodeData").Text);
+		Call(form, "llblEmailData_Click");
+		TextBox email = Get<TextBox>(form, "tbxEmailData");
+
+		email.Text = "not an address";
+		Done(form);
+		Assert.Equal("Invalid e-mail:", Get<Label>(form, "lblEmail").Text);
+		Assert.True(form.Visible);
+
+		email.Text = "me@example.com";
+		Done(form);
+		Assert.Equal("me@example.com", MC_Cache.ConfigObj.EmailAddress);
+	}
+
+	[Fact]
+	public void NewFeedIsSubscribedOnTheServerAndEditFeedReplacesIt()
+	{
+		ReplacementServer server = StartWithSubscriptions();
+		MC_FeedEditForm form = Open(new MC_FeedEditForm());
+		Assert.Equal("My Bundle", Get<ComboBox>(form, "cbxBundle").Text);
+		Get<TextBox>(form, "tbxUrl").Text = server.BaseUrl + "/feeds/podcast.xml?copy";
+		Done(form);
+		Sync();
+		new MC_UpdateManager(false).FetchSubscriptionsFromServer();
+		Subscription added = null;
+		foreach (Subscription s in DataCache.Instance.Subscriptions)
+			if (s.RssUrl.EndsWith("?copy"))
+				added = s;
+		Assert.Equal("2", added.BundleId);
+
+		string oldId = added.FeedId;
+		form = Open(new MC_FeedEditForm(oldId));
+		Get<TextBox>(form, "tbxUrl").Text = server.BaseUrl + "/feeds/news.xml?copy";
+		Done(form);
+		Sync();
+		lock (server.State)
+		{
+			Assert.DoesNotContain(oldId, server.State.Bundles.Find(b => b.Id == "2").FeedIds);
+			Assert.Contains(server.State.Bundles.Find(b => b.Id == "2").FeedIds, id => server.State.Feeds[id].Url.EndsWith("news.xml?copy"));
+		}
+	}
+
+	[Fact]
+	public void SubscriptionsChangedInTheDialogReachTheServer()
+	{
+		ReplacementServer server = StartWithSubscriptions();
+		MC_SubscriptionsForm form = Open(new MC_SubscriptionsForm());
+		Control panel = (Control)typeof(MC_BaseDialogForm).GetProperty("FormPanel", Any).GetValue(form, null);
+		foreach (Control control in panel.Controls)
+			if (control is CheckBox && ((Subscription)control.Tag).SubscriptionId == "1-12")
+				((CheckBox)control).Checked = false;
+			else if (control is CheckBox && ((Subscription)control.Tag).SubscriptionId == "2-11")
+				((CheckBox)control).Checked = true;
+		Done(form);
+		Sync();
+		lock (server.State)
+		{
+			Assert.DoesNotContain("1/12", server.State.Subscribed);
+			Assert.Contains("2/11", server.State.Subscribed);
+		}
+	}
+}
