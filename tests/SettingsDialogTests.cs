@@ -131,8 +131,12 @@ public class SettingsDialogTests
 		Assert.False(File.Exists(MC_Cache.ConfigObj.ImagesDir + "a.png"));
 		Assert.Equal("0.0 MB", Get<Label>(form, "lblImagesAmount").Text);
 		Assert.Equal("2.0 MB", Get<Label>(form, "lblPodcastsAmount").Text);
+
+		// Downloads go on into the podcasts folder after Clear Podcasts
+		Answer(DialogResult.Yes);
+		Call(form, "menuItemClearPodcasts_Click");
+		Assert.Equal(new string[0], Directory.GetFiles(MC_Cache.ConfigObj.PodDir));
 		form.Close();
-		File.Delete(MC_Cache.ConfigObj.PodDir + "a.mp3");
 	}
 
 	[Fact]

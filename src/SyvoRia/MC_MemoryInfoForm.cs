@@ -566,6 +566,7 @@ namespace SyvoRia
             {
                 Cursor.Current = Cursors.WaitCursor;
                 bool result = MC_StorageManager.DeleteDirectoryContents(MC_Cache.ConfigObj.PodDir);
+                System.IO.Directory.CreateDirectory(MC_Cache.ConfigObj.PodDir);
 
                 // Check if an error occurred during delete.
                 if (result == false)
