@@ -34,7 +34,7 @@ namespace SyvoRia
 				
 				if (Bounds != previousBounds)
 				{
-					if (Width == Screen.PrimaryScreen.Bounds.Width && Height <= availableHeight)
+					if (ClientSize.Width == Screen.PrimaryScreen.Bounds.Width && ClientSize.Height < availableHeight)
 					{
 						retVal = true;
 					}
@@ -70,7 +70,6 @@ namespace SyvoRia
 			formPanel.Parent = this;
             formPanel.AutoScrollMargin = new Size(0,MC_UITools.ScreenLayout.ControlPadding);
             KeyPreview = true;            
-            FormBorderStyle = FormBorderStyle.None;
         }
 
 		private int FormPanel_WndMessageHandler(uint uMsg, IntPtr wParam, IntPtr lParam, ref bool bHandled)
@@ -275,7 +274,7 @@ namespace SyvoRia
 		{
 			SuspendLayout();
 
-			formPanel.Width = Bounds.Width;
+			formPanel.Width = ClientSize.Width;
 
 			formPanel.SuspendLayout();
 			if (inputPanel.Enabled)
@@ -284,7 +283,7 @@ namespace SyvoRia
 			}
 			else
 			{
-				formPanel.Height = Height;
+				formPanel.Height = ClientSize.Height;
 			}
 			formPanel.ResumeLayout();
 
