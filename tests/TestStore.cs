@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
 
@@ -30,10 +32,41 @@ static class TestStore
 			MC_Cache.ConfigObj.InitConfig();
 			MC_Cache.InitCache();
 			MC_UITools.Init();
+			MC_RunQ.InitRunQ(MC_Cache.ConfigObj);
+			MC_AutoUpdater.Instance.Init(false);
 		}
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;
 		return MC_Cache.ConfigObj;
+	}
+
+	// As at the next start: the program ends without unmounting, so a volume's file holds what was flushed.
+	public static void Restart(string volumePath, Action unmount)
+	{
+		byte[] flushed = File.ReadAllBytes(volumePath);
+		unmount();
+		File.WriteAllBytes(volumePath, flushed);
+	}
+
+	// A new ReadItemsManager loads ReadDB.cdb, as Program.Main does.
+	public static ReadItemsManager RestartReadItems()
+	{
+		Restart(MC_Cache.ConfigObj.ReadDBFilePath, ReadItemsManager.Instance.CloseDB);
+		typeof(ReadItemsManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		ReadItemsManager.Instance.Load();
+		return ReadItemsManager.Instance;
+	}
+
+	// The first control of the type in the tree under the parent.
+	public static T Find<T>(Control parent) where T : Control
+	{
+		foreach (Control control in parent.Controls)
+		{
+			T found = control as T ?? Find<T>(control);
+			if (found != null)
+				return found;
+		}
+		return null;
 	}
 }
 

@@ -274,7 +274,7 @@ namespace SyvoRia
 		{
 			SuspendLayout();
 
-			formPanel.Width = Bounds.Width;
+			formPanel.Width = ClientSize.Width;
 
 			formPanel.SuspendLayout();
 			if (inputPanel.Enabled)
@@ -283,7 +283,7 @@ namespace SyvoRia
 			}
 			else
 			{
-				formPanel.Height = Height;
+				formPanel.Height = ClientSize.Height;
 			}
 			formPanel.ResumeLayout();
 

@@ -83,6 +83,7 @@ namespace SyvoRia
       currentJob.jtype = TASK.NoJob;
       jobQ = new Queue();
 	    newJobInTheQueue = new ManualResetEvent(false);
+      jobQ = new Queue();
 	    workThread = new Thread(new ThreadStart(WorkerThread));
       workThread.Priority = ThreadPriority.BelowNormal;
 	    workThread.IsBackground = true;
