@@ -81,7 +81,6 @@ namespace SyvoRia
     public static void InitRunQ(MC_Config _mcConfig)
     {
       currentJob.jtype = TASK.NoJob;
-      jobQ = new Queue();
 	    newJobInTheQueue = new ManualResetEvent(false);
       jobQ = new Queue();
 	    workThread = new Thread(new ThreadStart(WorkerThread));
