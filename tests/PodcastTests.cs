@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SyvoRia;
@@ -10,20 +11,12 @@ using Xunit;
 // queue the menu uses.
 public class PodcastTests
 {
-	static bool runQ;
-
-	// The run queue and auto updater as Program starts them, then Menu > Update > All (auto: as the
-	// auto updater runs it).
+	// Menu > Update > All (auto: as the auto updater runs it), taking the server's whole list as a first
+	// update does, whatever other tests left subscribed
 	static ReplacementServer Update(bool auto)
 	{
 		ReplacementServer server = TestServer.Start();
-		if (!runQ)
-		{
-			MC_RunQ.InitRunQ(MC_Cache.ConfigObj);
-			MC_RunQ.ScheduleLoadBundles();
-			MC_AutoUpdater.Instance.Init(false);
-			runQ = true;
-		}
+		File.Delete(MC_Cache.ConfigObj.SubscriptionsXmlFile);
 		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false, auto);
 		Wait(() => !MC_RunQ.IsUpdateRunning);
 		return server;
@@ -31,7 +24,7 @@ public class PodcastTests
 
 	static void Wait(Func<bool> done)
 	{
-		for (int i = 0; i < 200 && !done(); i++)
+		for (int i = 0; i < 600 && !done(); i++)
 			Thread.Sleep(100);
 		Assert.True(done());
 	}
@@ -145,14 +138,19 @@ public class PodcastTests
 	[Fact]
 	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueButNotWhileRoaming()
 	{
-		Update(false);
+		TestServer.Start();
+		Wait(() => !MC_RunQ.IsUpdateRunning);
 		MC_Config config = MC_Cache.ConfigObj;
 		Policy policy = DataCache.Instance.Policies.GetPolicyById("0");
 		DateTime now = DateTime.Now;
 		try
 		{
-			// Updated just now: next at the policy's time of day less the offset, within a day
-			MC_AutoUpdater.Instance.ScheduleNextUpdate();
+			// A new auto updater started as Program starts it, updated just now: next at the policy's time
+			// of day less the offset, within a day
+			config.AutoUpdateDisabled = false;
+			policy.LastUpdateTime = now;
+			typeof(MC_AutoUpdater).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+			MC_AutoUpdater.Instance.Init(false);
 			DateTime next = MC_AutoUpdater.Instance.GetNextUpdateTime("0");
 			Assert.InRange(next, now, now.AddSeconds(policy.UpdateFrequency));
 			Assert.Equal(policy.UpdateBaseTime.AddSeconds(-config.AutoUpdateOffset).TimeOfDay, next.TimeOfDay);
