@@ -19,7 +19,7 @@ public class ReadStateTests : IDisposable
 
 	public ReadStateTests()
 	{
-		TestStore.Init();
+		TestStore.Init().ShowArticlesMode = ArticleListMode.Magnifier;
 		string id = "rd-" + Guid.NewGuid().ToString("N");
 		feed = new FeedSummary("Read", "", 0, 0, "html", "", "", "http://127.0.0.1/" + id, id, id, false, true);
 		FeedSummaryCache.Instance.Insert(feed);
@@ -49,10 +49,12 @@ public class ReadStateTests : IDisposable
 		Application.DoEvents();
 	}
 
-	static void Dwell()
+	// Until the channel view's dwell timer has fired (two seconds, longer on a busy machine)
+	void Dwell()
 	{
-		DateTime until = DateTime.Now.AddSeconds(2.5);
-		while (DateTime.Now < until)
+		FieldInfo dwelt = typeof(MC_ChannelView).GetField("setSelectedArticleAsRead", BindingFlags.Instance | BindingFlags.NonPublic);
+		DateTime until = DateTime.Now.AddSeconds(15);
+		while (DateTime.Now < until && !(bool)dwelt.GetValue(controls.mcChannelView))
 		{
 			Application.DoEvents();
 			Thread.Sleep(20);
