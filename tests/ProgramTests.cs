@@ -11,12 +11,13 @@ using Xunit;
 // user once the main form runs (Activated never fires without a window manager, so it closes the splash itself).
 public class ProgramTests
 {
-	static string Start(string store, string act)
+	static string Start(string store, string act, string newStoreLocation = null)
 	{
 		// Not unloaded: unloading a domain that ran Mono's WinForms crashes the test host now and then.
 		AppDomain domain = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
 		domain.SetData("store", store);
 		domain.SetData("act", act);
+		domain.SetData("new", newStoreLocation);
 		domain.DoCallBack(RunProgram);
 		return (string)domain.GetData("result");
 	}
@@ -25,7 +26,11 @@ public class ProgramTests
 	{
 		AppDomain domain = AppDomain.CurrentDomain;
 		using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(@"Software\DratarelClient\Settings"))
+		{
 			settings.SetValue("StoreDir", domain.GetData("store"));
+			if (domain.GetData("new") != null)
+				settings.SetValue("NewStoreLocation", domain.GetData("new"));
+		}
 		Timer timer = new Timer();
 		timer.Interval = 200;
 		timer.Tick += delegate
@@ -44,6 +49,8 @@ public class ProgramTests
 				string result = form.ActiveView + ": " + form.CurBundleTitle;
 				foreach (FeedSummary feed in TestStore.Find<MC_BundleListView>(form).Items)
 					result += ", " + feed.Title;
+				if ((string)domain.GetData("act") == "where")
+					result = MC_Cache.ConfigObj.StoreDir + " " + result;
 				domain.SetData("result", result + "; News " + DataCache.Instance.GetBundle("372").BundleItems.Count + "; read " + ReadItemsManager.Instance.IsArticleMarkedAsRead(article) + ", " + MC_Cache.ConfigObj.EmailAddress);
 				if (exit)
 				{
@@ -85,5 +92,24 @@ public class ProgramTests
 		string store = NewStore();
 		Start(store, "exit");
 		Assert.EndsWith("; read True, " + Path.GetFileName(Path.GetDirectoryName(store)) + "@example.com", Start(store, "look"));
+	}
+
+	// Data Location stores the chosen card as NewStoreLocation ("/" + its name, as Memory Info does); the next start
+	// moves the data into the card's folder and runs from there.
+	[Fact]
+	public void NextStartMovesTheDataToTheChosenCard()
+	{
+		string store = NewStore(), cards = NewStore();
+		Start(store, "exit");
+		Directory.CreateDirectory(cards + "card");
+		using (FileStream fill = File.Create(cards + "card/fill"))
+			fill.SetLength(0x1000001);	// Memory Info lists cards that hold more than 16 MB
+		Environment.SetEnvironmentVariable("SYVOFEN_CARDS", cards);
+		string card = MC_StorageManager.GetStorageCardNames()[1];
+		Environment.SetEnvironmentVariable("SYVOFEN_CARDS", null);
+		string result = Start(store, "where", "/" + card);
+		Assert.StartsWith(cards + "card/Program Files/SyvoFen/Data/ Bundle: All", result);
+		Assert.EndsWith("; read True, " + Path.GetFileName(Path.GetDirectoryName(store)) + "@example.com", result);
+		Assert.False(Directory.Exists(store));
 	}
 }

@@ -237,7 +237,7 @@ namespace SyvoRia
                 {
                     if (!String.IsNullOrEmpty(card))
                     {
-                        regKey = @"\" + card + @"\";
+                        regKey = "/" + card + "/";
                         if (MC_Cache.ConfigObj.StoreDir.StartsWith(regKey))
                         {
                             _activeStorageCardIdx = i;
@@ -270,7 +270,7 @@ namespace SyvoRia
                 {
                     if (!String.IsNullOrEmpty(card))
                     {
-                        regKey = @"\" + card + @"\";
+                        regKey = "/" + card + "/";
                         if (MC_Cache.ConfigObj.StoreDir.StartsWith(regKey))
                         {
                             _activeStorageCardIdx = i;
@@ -632,7 +632,7 @@ namespace SyvoRia
                     if (newStorageCardName != null && _activeStorageCardIdx != cardIdx)
                     {
                         Int64 totalFreeSize = 0, totalStorageSize = 0;
-                        MC_StorageManager.GetStorageCardSize(@"\" + newStorageCardName, ref totalFreeSize, ref totalStorageSize);
+                        MC_StorageManager.GetStorageCardSize("/" + newStorageCardName, ref totalFreeSize, ref totalStorageSize);
                         DialogResult newMediaLocationResult = DialogResult.No;
 
                         string newCardName = String.IsNullOrEmpty(newStorageCardName) ? "Device Memory" : newStorageCardName;
@@ -664,7 +664,7 @@ namespace SyvoRia
 
                         if (newMediaLocationResult == DialogResult.Yes)
                         {
-                            MC_Cache.ConfigObj.NewStoreLocation = @"\" + newStorageCardName;
+                            MC_Cache.ConfigObj.NewStoreLocation = "/" + newStorageCardName;
                             MC_Cache.ConfigObj.Serialize();
                             Program.RestartSyvoFen();
                         }

@@ -169,7 +169,7 @@ namespace SyvoRia
                     basePath = MC_StorageManager.GetLargestStorageCardName();
                 }
 
-                if (basePath == null || String.Compare(basePath, "\\", true) == 0)
+                if (basePath == null || String.Compare(basePath, "/", true) == 0)
                 {
                     basePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 }
@@ -217,7 +217,7 @@ namespace SyvoRia
                     long free = 0, total = 0;
                     long totalFree = 0;
 
-                    storagePath = "\\" + fd.cFileName;
+                    storagePath = "/" + fd.cFileName;
                     if (fd.cFileName.Length != 0)//skip old root directory
                     {
                         if (!NativeTapi.GetDiskFreeSpaceEx(storagePath, ref free, ref total, ref totalFree))
@@ -228,7 +228,7 @@ namespace SyvoRia
                         if (total > 16777216L && total > largestMemory)
                         {
                             largestMemory = total;
-                            path = "\\" + fd.cFileName;
+                            path = "/" + fd.cFileName;
                         }
                     }
 
@@ -523,7 +523,7 @@ namespace SyvoRia
                     }
                     else
                     {
-                        storagePath = "\\" + storagePath;
+                        storagePath = "/" + storagePath;
 
                         size = MC_StorageManager.GetFolderSize(storagePath);
                         if (size > 0x1000000)

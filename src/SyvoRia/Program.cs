@@ -7,6 +7,7 @@ namespace SyvoRia
 	public class Program
 	{
 		private static MC_SplashForm splash = null;
+		private static bool restart = false;
 
 		[STAThread]
 		static void Main(string[] args)
@@ -40,6 +41,8 @@ namespace SyvoRia
 			MC_RunQ.DeInitRunQ();
 			MC_Cache.PreserveCache();
 			MC_UITools.DeInit();
+			if (restart)
+				Process.Start(Application.ExecutablePath);
 		}
 
 		public static void CloseSplash()
@@ -59,11 +62,19 @@ namespace SyvoRia
 		}
 
 		/// <summary>
-		/// Starts a new instance of the program and ends this one, which saves its state on the way out.
+		/// Ends this instance, which saves its state on the way out, and then starts a new one (at the end of Main, so
+		/// the two never share the data). It exits once idle: under Mono, Application.Exit inside a modal dialog ends
+		/// only the dialog's loop, and raises that dialog's Closing, the caller, again.
 		/// </summary>
 		public static void RestartSyvoFen()
 		{
-			Process.Start(Application.ExecutablePath);
+			restart = true;
+			Application.Idle += ExitWhenIdle;
+		}
+
+		static void ExitWhenIdle(object sender, EventArgs e)
+		{
+			Application.Idle -= ExitWhenIdle;
 			Application.Exit();
 		}
 	}

@@ -12,10 +12,12 @@
  *   or the 8 value bytes of CEVALUNION.
  * - Events (CreateEvent/EventModify/WaitForSingleObject) work with one condition variable; database
  *   cursors, events and files (for SetFileTime) are handles closed by one CloseHandle.
+ * - Storage cards are folders in a folder that SYVOFEN_CARDS names (see FindFirstFlashCard).
  * - Window, shell, phone and power calls answer so that the callers go on (see each).
  * One mutex guards all shared state; the last error is per thread.
  */
-#define _POSIX_C_SOURCE 200809L
+#define _XOPEN_SOURCE 700
+#include <dirent.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
@@ -86,7 +88,7 @@ static char *utf8(const uint16_t *s)
 }
 
 /* ---- handles ---- */
-enum { H_FREE, H_DB, H_EVENT, H_FILE };
+enum { H_FREE, H_DB, H_EVENT, H_FILE, H_FIND };
 typedef struct Ev { struct Ev *next; uint16_t *name; int manual, set, refs; } Ev;
 typedef struct Vol Vol;
 typedef struct Db Db;
@@ -815,9 +817,68 @@ BOOL GetDiskFreeSpaceEx(const char *dir, uint64_t *avail, uint64_t *total, uint6
 	return 1;
 }
 
-/* No storage card. FindClose never gets a handle of ours. */
-HANDLE FindFirstFlashCard(void *data) { fail(ERROR_NO_MORE_FILES); return INVALID_HANDLE_VALUE; }
-BOOL FindClose(HANDLE h) { return fail(ERROR_INVALID_HANDLE); }
+/*
+ * Storage cards: the device's memory (an empty name) first, then each folder (not hidden) in the folder that
+ * the environment variable SYVOFEN_CARDS names, by its path from the root as a card's folder is named on the
+ * device ("Storage Card" for \Storage Card). Without that folder there is no card. A search's handle is freed
+ * by FindNextFlashCard's FALSE (the callers close none after it) or by FindClose.
+ */
+typedef struct { uint32_t attributes; FILETIME times[3]; uint32_t sizehigh, sizelow, oid; uint16_t name[260]; } FindFlashData;
+
+HANDLE FindFirstFlashCard(FindFlashData *data)
+{
+	Handle x = { H_FIND };
+	HANDLE h;
+	memset(data, 0, sizeof *data);
+	LOCK;
+	h = newh(x);
+	UNLOCK;
+	return h;
+}
+
+BOOL FindNextFlashCard(HANDLE h, FindFlashData *data)
+{
+	char *base = getenv("SYVOFEN_CARDS"), *dir = base && *base ? realpath(base, NULL) : NULL, p[260];
+	DIR *d = dir ? opendir(dir) : NULL;
+	struct dirent *e = NULL;
+	struct stat st;
+	uint32_t n = 0, i = 0;
+	Handle *x;
+	LOCK;
+	if ((x = geth(h, H_FIND))) {
+		while (d && (e = readdir(d)) && (e->d_name[0] == '.' || snprintf(p, sizeof p, "%s/%s", dir, e->d_name) >= (int)sizeof p
+			|| stat(p, &st) || !S_ISDIR(st.st_mode) || n++ < x->pos));
+		if (e) {	/* UTF-8 to UTF-16 */
+			x->pos++;
+			memset(data, 0, sizeof *data);
+			for (base = p + 1; *base; ) {
+				uint32_t c = (uint8_t)*base++;
+				int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+				for (c &= k ? 0x3F >> k : 0x7F; k-- && (*base & 0xC0) == 0x80; )
+					c = c << 6 | (*base++ & 0x3F);
+				if (c >= 0x10000)
+					data->name[i++] = 0xD800 + ((c - 0x10000) >> 10), c = 0xDC00 + (c & 0x3FF);
+				data->name[i++] = c;
+			}
+		} else
+			x->kind = H_FREE, fail(ERROR_NO_MORE_FILES);
+	}
+	UNLOCK;
+	if (d)
+		closedir(d);
+	free(dir);
+	return x && e;
+}
+
+BOOL FindClose(HANDLE h)
+{
+	Handle *x;
+	LOCK;
+	if ((x = geth(h, H_FIND)))
+		x->kind = H_FREE;
+	UNLOCK;
+	return x != NULL;
+}
 
 /* CE folders live under ~/.config/wince: CSIDL_STARTUP (7) \Windows\StartUp, CSIDL_PROGRAM_FILES (0x26). */
 BOOL SHGetSpecialFolderPath(void *hwnd, uint16_t *path, int32_t csidl, BOOL create)
