@@ -3,7 +3,7 @@
  * the constructor. The header is filled with the configured version and a date derived from the
  * assembly version. The header, link and footer are then restacked vertically using the measured
  * height of one text line. Done closes the form, and tapping the link hands the download URL to
- * Process.Start, so the shell opens it in its registered handler.
+ * Process.Start with xdg-open, so the desktop opens it in its registered handler.
  */
 using System.ComponentModel;
 using System.Drawing;
@@ -155,7 +155,7 @@ namespace SyvoRia
         }
         private void linkDownload_Click(object sender, System.EventArgs e)
         {
-            System.Diagnostics.Process.Start("http://www.syvofen.example/download/", null);
+            System.Diagnostics.Process.Start("xdg-open", "http://www.syvofen.example/download/");
         }
     }
 }

@@ -636,7 +636,7 @@ namespace SyvoRia
                 webSummary.Stop();
                 e.Cancel = true;
 
-                System.Diagnostics.Process.Start(urlToNavigate, (string)null);
+                System.Diagnostics.Process.Start("xdg-open", "\"" + urlToNavigate + "\"");
             }
 
             if (!e.Cancel)

@@ -46,7 +46,7 @@ namespace SyvoRia
 			
 			base.OnResize (e);
 			
-			MC_UITools.CalculateScreenLayout(Height);
+			MC_UITools.CalculateScreenLayout(ClientSize.Height);
 
 			int controlWidth = MC_UITools.ScreenLayout.ControlWidth;
 			int controlHeight = MC_UITools.ScreenLayout.ControlHeight;

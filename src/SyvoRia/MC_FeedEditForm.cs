@@ -91,7 +91,7 @@ namespace SyvoRia
                 base.OnResize(e);
 
                 #region Layout
-                MC_UITools.CalculateScreenLayout(Height);
+                MC_UITools.CalculateScreenLayout(ClientSize.Height);
 
                 int controlWidth = MC_UITools.ScreenLayout.ControlWidth;
                 int controlHeight = MC_UITools.ScreenLayout.ControlHeight;

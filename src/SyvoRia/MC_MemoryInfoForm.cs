@@ -334,7 +334,7 @@ namespace SyvoRia
             base.OnResize(e);
 
             // Compute the new coordinates of the controls.
-            MC_UITools.CalculateScreenLayout(Height);
+            MC_UITools.CalculateScreenLayout(ClientSize.Height);
             int controlWidth = MC_UITools.ScreenLayout.ControlWidth;
 
 

@@ -72,7 +72,7 @@ namespace SyvoRia
                 FormPanel.SuspendLayout();
 
                 // Figure out screen sizes
-                MC_UITools.CalculateScreenLayout(this.Height);
+                MC_UITools.CalculateScreenLayout(this.ClientSize.Height);
 
                 int width = MC_UITools.ScreenLayout.ControlWidth;
                 int height = MC_UITools.ScreenLayout.ControlHeight;

@@ -54,7 +54,7 @@ namespace SyvoRia
         
         private void SetDialogLayout()
         {
-            MC_UITools.CalculateScreenLayout(Height);
+            MC_UITools.CalculateScreenLayout(ClientSize.Height);
 
             int width = MC_UITools.ScreenLayout.ControlWidth;
             int height = MC_UITools.ScreenLayout.ControlHeight;

@@ -73,7 +73,7 @@ namespace SyvoRia
 		private void SetDialogLayout()
 		{
 			// Get new controlLayout parameters
-			MC_UITools.CalculateScreenLayout(Height);
+			MC_UITools.CalculateScreenLayout(ClientSize.Height);
 			int width = MC_UITools.ScreenLayout.ControlWidth;
 			int height = MC_UITools.ScreenLayout.ControlHeight;
 			int padding = MC_UITools.ScreenLayout.ControlPadding;

@@ -64,7 +64,7 @@ namespace SyvoRia
 
 			base.OnResize(e);
 
-			MC_UITools.CalculateScreenLayout(this.Height);
+			MC_UITools.CalculateScreenLayout(this.ClientSize.Height);
 
 			int width   = MC_UITools.ScreenLayout.ControlWidth;
 			int height  = MC_UITools.ScreenLayout.ControlHeight;

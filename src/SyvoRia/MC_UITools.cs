@@ -482,7 +482,7 @@ namespace SyvoRia
                         MessageBoxIcon.Question,
                         MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                     {
-                        System.Diagnostics.Process.Start("http://www.mobile-client.example/download/", null);
+                        System.Diagnostics.Process.Start("xdg-open", "http://www.mobile-client.example/download/");
                     }
                 }
             }

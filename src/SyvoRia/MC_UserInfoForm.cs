@@ -297,7 +297,7 @@ namespace SyvoRia
 			
 			base.OnResize(e);
 			
-			MC_UITools.CalculateScreenLayout( Height );
+			MC_UITools.CalculateScreenLayout( ClientSize.Height );
 
 			int iButtonWidth	= MC_UITools.ScreenLayout.ControlWidth;
 			int iButtonHeight	= MC_UITools.ScreenLayout.ControlHeight;
