@@ -8,12 +8,24 @@ using Xunit;
 // SyvoFen > Help and SyvoFen > Log (MC_HelpForm): the page as the WebBrowser stand-in shows it, its links and its menu.
 public class HelpFormTests
 {
+	// J16: About shows the version and the build date that the assembly version carries
+	[Fact]
+	public void AboutShowsTheVersionAndBuildDate()
+	{
+		TestStore.Init();
+		MC_AboutForm about = new MC_AboutForm();
+		string header = "";
+		foreach (Control control in about.Controls)
+			header += control.Text;
+		Assert.Contains("Build: v" + MC_Cache.ConfigObj.Version + ",", header);
+		Assert.Contains(System.IO.File.GetLastWriteTime(typeof(MC_AboutForm).Assembly.Location).ToShortDateString(), header);
+	}
+
 	[Fact]
 	public void HelpLinksUpdateAllAndOpenSubscriptions()
 	{
-		MC_Config config = TestStore.Init();
+		TestStore.Init();
 		TestServer.Start();
-		MC_RunQ.InitRunQ(config);
 		MC_HelpForm help = new MC_HelpForm(true);
 		WebBrowserEx browser = TestStore.Find<WebBrowserEx>(help);
 		LinkLabel page = TestStore.Find<LinkLabel>(browser);

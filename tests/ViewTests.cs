@@ -136,6 +136,23 @@ public class ViewTests : IDisposable
 		Assert.Equal(new List<string> { "Article one", "Article two" }, Titles(list.Items));
 	}
 
+	// J8: Status Screen shows the status panel and then hides it, and the menu item says which it does next
+	[Fact]
+	public void StatusScreenShowsAndHidesTheStatusPanel()
+	{
+		MC_UITools.SetMainForm(form);
+		MenuItem item = form.GetMenuItem(MC_MainForm.MenuItemAction.StatusScreen);
+		item.PerformClick();
+		Application.DoEvents();
+		Assert.True(form.StatusWindowVisible);
+		Assert.Equal("Hide Status", item.Text);
+		item.PerformClick();
+		Application.DoEvents();
+		Assert.False(form.StatusWindowVisible);
+		Assert.Equal("Show Status", item.Text);
+		MC_UITools.SetMainForm(null);
+	}
+
 	// Left and Right turn the bundle and channel carousels and move between articles, Enter opens a feed
 	// (none in a bundle without feeds) and then an article, the left soft key goes back
 	[Fact]
