@@ -15,9 +15,6 @@ namespace SyvoRia
     public class MC_ArticleListView : OwnerDrawnList, ITouchControl
     {
         #region Inner types
-        /// <summary>
-        /// Type of element being displayed by each item in the list
-        /// </summary>
         public enum ArticleListImages
         {
             podcast = MC_UITools.MediaIcons.DownloadAudio,
@@ -26,6 +23,9 @@ namespace SyvoRia
             spreadsheetDownloading = MC_UITools.MediaIcons.DownloadingVideo,
         }
 
+        /// <summary>
+        /// Type of element being displayed by each item in the list
+        /// </summary>
         public enum ArticleItemAction
         {
             /// <summary>

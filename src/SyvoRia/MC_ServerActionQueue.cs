@@ -45,10 +45,10 @@ namespace SyvoRia
         private string serverActionQueuePath = "";
         private XmlDocument queueDocument;
 
-        //format parameters should be: deviceId, phone, imei
         public const string TYPE_ADD_NOWPLAYINGITEM = "addNowPlayingItem";
         public const string TYPE_SEND_TO_TWITTER = "sendToTwitter";
 
+        //format parameters should be: deviceId, phone, imei
         private const string emptyQueueXmlDocumentFormat = "<?xml version='1.0' encoding='utf-8' ?><actions device_id='{0}' phone='{1}' imei='{2}'>{3}</actions>";
         //format parameters should be: action id, feed id, in feed id, timestamp
         private const string emptySaveActionXmlNodeFormat = "<action id='{0}' type='save' feed_id='{1}' in_feed_id='{2}' timestamp='{3}' />";

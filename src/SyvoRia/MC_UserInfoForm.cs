@@ -237,6 +237,8 @@ namespace SyvoRia
             this.tbxEmailData.Visible = false;
             this.tbxEmailData.TabIndex = 1;
             this.tbxEmailData.Text = MC_Cache.ConfigObj.EmailAddress;
+            //remove textbox border
+            MC_WinAPIHelper.RemoveBorder(this.tbxEmailData);
 			// 
 			// lblInfo
 			// 
@@ -333,8 +335,6 @@ namespace SyvoRia
 
         private void llblEmailData_Click(object sender, EventArgs e)
         {
-            //remove textbox border (its window is made here: on Mono a hidden control's window made before the form's stays outside the form)
-            MC_WinAPIHelper.RemoveBorder(this.tbxEmailData);
             this.tbxEmailData.Visible = true;
             this.llblEmailData.Visible = false;
             this.tbxEmailData.Select( this.tbxEmailData.Text.Length, this.tbxEmailData.Text.Length ); 

@@ -8,8 +8,6 @@ namespace SyvoRia
 	public class MC_WinAPIHelper
 	{
 		#region constants
-		private const int GWL_STYLE = -16;
-		private const int WS_BORDER = 0x00800000;
 		private const int SHFS_SHOWTASKBAR = 0x0001;
 		private const int SHFS_HIDETASKBAR = 0x0002;
 		private const int SW_HIDE = 0;
@@ -57,10 +55,17 @@ namespace SyvoRia
 		private static extern int GetDeviceUniqueID(byte[] appData, int cbApplictionData, int dwDeviceIDVersion, byte[] deviceIDOuput, ref int pcbDeviceIDOutput);
 		#endregion
 
+		/// <summary>
+		/// Through the control's own border style, so its window is not made before the form's.
+		/// </summary>
 		public static void RemoveBorder(Control control)
 		{
-			int style = WinApi.GetWindowLong(control.Handle, GWL_STYLE);
-			WinApi.SetWindowLong(control.Handle, GWL_STYLE, style & ~WS_BORDER);
+			if (control is TextBoxBase)
+				((TextBoxBase)control).BorderStyle = BorderStyle.None;
+			else if (control is Label)
+				((Label)control).BorderStyle = BorderStyle.None;
+			else if (control is UserControl)
+				((UserControl)control).BorderStyle = BorderStyle.None;
 		}
 
 		public static void ShowTaskbar(IntPtr hWnd, bool show)

@@ -108,7 +108,7 @@ namespace SyvoRia
 				sv = this.Items.Count;
 				this.animationTimer.Enabled = false;
 			}
-			this.vs.Value = Math.Min(sv, this.vs.Maximum); // the phone's scroll bar clamps its value; Mono's throws
+			this.vs.Value = Math.Min(sv, this.vs.Maximum);
 		}
 
 		protected Graphics BackBuffer	{ 	get {return backBuffer;} 	}
@@ -623,7 +623,7 @@ namespace SyvoRia
 					nextVal--;
 				}
 				int prev = this.vs.Value;
-				this.vs.Value = Math.Max(this.vs.Minimum, Math.Min(nextVal, this.vs.Maximum));
+				this.vs.Value = Math.Max(this.vs.Minimum, Math.Min(nextVal, this.vs.Maximum)); // the phone's scroll bar clamps its value; Mono's throws
 				if(this.vs.Value - prev == 0) {
 					e.CancelTouchScroll = true;
 				}

@@ -191,8 +191,8 @@ namespace SyvoRia
         /// <summary>
         /// Reads the policy from DataCache.Instance.Policies, not from this instance.
         /// WhenConnectedToPC needs the device cradled and WhenConnectedToPower needs external
-        /// power. WhenConnectedToPCOrPower returns true without checking either; any other policy
-        /// gives false.
+        /// power. Automatically returns true without checking either; any other policy gives
+        /// false.
         /// </summary>
         public bool AutoDownloadMediaForFeed(string feedId) {
             bool response = false;

@@ -176,7 +176,7 @@ namespace SyvoRia
 			// Mono treats arrow keys as dialog keys that move the focus; here they turn the carousel
 			protected override bool IsInputKey(Keys keyData)
 			{
-				return true;
+				return keyData == Keys.Left || keyData == Keys.Right || keyData == Keys.Up || keyData == Keys.Down || base.IsInputKey(keyData);
 			}
 
 			/// <summary>

@@ -6,7 +6,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.Runtime.InteropServices;
 
 namespace Microsoft.WindowsCE.Forms
 {
@@ -46,27 +45,15 @@ namespace Microsoft.WindowsCE.Forms
 		public static event EventHandler Hibernate;
 	}
 
-	public enum LogFontQuality : byte { Default = 0, Draft = 1, AntiAliased = 4, ClearType = 5 }
+	public enum LogFontQuality : byte { AntiAliased = 4 }
 
 	public enum LogFontWeight { Normal = 400, Bold = 700 }
 
-	[StructLayout(LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
 	public class LogFont
 	{
 		public int Height;
-		public int Width;
-		public int Escapement;
-		public int Orientation;
 		public LogFontWeight Weight;
-		public byte Italic;
-		public byte Underline;
-		public byte StrikeOut;
-		public byte CharSet;
-		public byte OutPrecision;
-		public byte ClipPrecision;
 		public LogFontQuality Quality;
-		public byte PitchAndFamily;
-		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
 		public string FaceName;
 
 		/// <summary>

@@ -36,7 +36,6 @@ namespace Microsoft.WindowsMobile.Status
 		public static bool CradlePresent
 		{
 			get { return cradlePresent; }
-			set { cradlePresent = value; }
 		}
 	}
 }

@@ -26,9 +26,11 @@
 #include <string.h>
 #include <sys/stat.h>
 #include <sys/statvfs.h>
+#include <sys/utsname.h>
 #include <time.h>
 #include <unistd.h>
 #include "windbase.h"
+#include "text.h"
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_PATH_NOT_FOUND 3
@@ -63,28 +65,6 @@ static int wsame(const uint16_t *a, const uint16_t *b, int nocase)
 {
 	for (; *a && (nocase ? fold(*a) == fold(*b) : *a == *b); a++, b++);
 	return nocase ? fold(*a) == fold(*b) : *a == *b;
-}
-
-/* UTF-16 (CharSet.Unicode) to a malloc'd UTF-8 path */
-static char *utf8(const uint16_t *s)
-{
-	size_t n = wlen(s), i, o = 0;
-	char *r = malloc(3 * n + 1);
-	for (i = 0; i < n; i++) {
-		uint32_t c = s[i];
-		if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-		if (c < 0x80)
-			r[o++] = c;
-		else {
-			int k = c < 0x800 ? 1 : c < 0x10000 ? 2 : 3;
-			r[o++] = ((0xFF00 >> (k + 1)) & 0xFF) | (c >> 6 * k);
-			while (k--)
-				r[o++] = 0x80 | ((c >> 6 * k) & 63);
-		}
-	}
-	r[o] = 0;
-	return r;
 }
 
 /* ---- handles ---- */
@@ -842,24 +822,16 @@ BOOL FindNextFlashCard(HANDLE h, FindFlashData *data)
 	DIR *d = dir ? opendir(dir) : NULL;
 	struct dirent *e = NULL;
 	struct stat st;
-	uint32_t n = 0, i = 0;
+	uint32_t n = 0;
 	Handle *x;
 	LOCK;
 	if ((x = geth(h, H_FIND))) {
 		while (d && (e = readdir(d)) && (e->d_name[0] == '.' || snprintf(p, sizeof p, "%s/%s", dir, e->d_name) >= (int)sizeof p
 			|| stat(p, &st) || !S_ISDIR(st.st_mode) || n++ < x->pos));
-		if (e) {	/* UTF-8 to UTF-16 */
+		if (e) {
 			x->pos++;
 			memset(data, 0, sizeof *data);
-			for (base = p + 1; *base; ) {
-				uint32_t c = (uint8_t)*base++;
-				int k = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-				for (c &= k ? 0x3F >> k : 0x7F; k-- && (*base & 0xC0) == 0x80; )
-					c = c << 6 | (*base++ & 0x3F);
-				if (c >= 0x10000)
-					data->name[i++] = 0xD800 + ((c - 0x10000) >> 10), c = 0xDC00 + (c & 0x3FF);
-				data->name[i++] = c;
-			}
+			utf16(p + 1, strlen(p + 1), data->name);
 		} else
 			x->kind = H_FREE, fail(ERROR_NO_MORE_FILES);
 	}
@@ -893,9 +865,7 @@ BOOL SHGetSpecialFolderPath(void *hwnd, uint16_t *path, int32_t csidl, BOOL crea
 		if (p[i] == '/')
 			p[i] = 0, mkdir(p, 0777), p[i] = '/';
 	mkdir(p, 0777);
-	for (i = 0; p[i]; i++)
-		path[i] = (unsigned char)p[i];
-	path[i] = 0;
+	path[utf16(p, strlen(p), path)] = 0;
 	return 1;
 }
 
@@ -962,16 +932,15 @@ uint32_t GetSystemPowerStatusEx2(uint8_t *status, uint32_t len, BOOL update)
 }
 
 void SystemIdleTimerReset(void) {}
-/* The device is a touch-screen Pocket PC: SPI_GETPLATFORMTYPE (257) and SPI_GETOEMINFO (258) answer; others fail. */
+/* The device is a touch-screen Pocket PC (SPI_GETPLATFORMTYPE, 257); its OEM info (SPI_GETOEMINFO, 258) is the machine's
+ * hardware name; the others fail. */
 BOOL SystemParametersInfo(uint32_t action, uint32_t param, uint16_t *value, uint32_t ini)
 {
-	const char *answer = action == 257 ? "PocketPC" : action == 258 ? "Linux" : NULL;
-	uint32_t i;
+	struct utsname u;
+	const char *answer = action == 257 ? "PocketPC" : action == 258 && !uname(&u) ? u.machine : NULL;
 	if (!answer || !value || param <= strlen(answer))
 		return fail(ERROR_INVALID_PARAMETER);
-	for (i = 0; answer[i]; i++)
-		value[i] = (unsigned char)answer[i];
-	value[i] = 0;
+	value[utf16(answer, strlen(answer), value)] = 0;
 	return 1;
 }
 

@@ -16,6 +16,7 @@
 #include <string.h>
 #include <strings.h>
 #include <curl/curl.h>
+#include "text.h"
 
 extern void SetLastError(uint32_t err);
 
@@ -54,71 +55,6 @@ static char *sdup(const char *s)
 	return s ? strdup(s) : NULL;
 }
 
-/* UTF-16 (NUL-terminated) to a new UTF-8 string. */
-static char *u8(const uint16_t *s)
-{
-	size_t n = 0, i, o = 0;
-	char *r;
-	if (!s)
-		return NULL;
-	while (s[n])
-		n++;
-	r = malloc(n * 3 + 1);
-	for (i = 0; i < n; i++) {
-		uint32_t c = s[i];
-		if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-		if (c < 0x80)
-			r[o++] = c;
-		else if (c < 0x800) {
-			r[o++] = 0xC0 | c >> 6;
-			r[o++] = 0x80 | (c & 63);
-		} else if (c < 0x10000) {
-			r[o++] = 0xE0 | c >> 12;
-			r[o++] = 0x80 | (c >> 6 & 63);
-			r[o++] = 0x80 | (c & 63);
-		} else {
-			r[o++] = 0xF0 | c >> 18;
-			r[o++] = 0x80 | (c >> 12 & 63);
-			r[o++] = 0x80 | (c >> 6 & 63);
-			r[o++] = 0x80 | (c & 63);
-		}
-	}
-	r[o] = 0;
-	return r;
-}
-
-/* UTF-8 bytes to UTF-16 units (out NULL: count only); a byte that is not valid UTF-8 is taken as Latin-1. */
-static size_t u16(const char *s, size_t n, uint16_t *out)
-{
-	size_t i = 0, o = 0;
-	while (i < n) {
-		unsigned char c = s[i];
-		int k = c >= 0xC2 && c < 0xE0 ? 1 : c >= 0xE0 && c < 0xF0 ? 2 : c >= 0xF0 && c < 0xF5 ? 3 : 0, j;
-		uint32_t v = k ? c & (0x3F >> k) : c;
-		for (j = 1; j <= k; j++) {
-			if (i + j >= n || (s[i + j] & 0xC0) != 0x80) {
-				k = 0;
-				v = c;
-				break;
-			}
-			v = v << 6 | (s[i + j] & 63);
-		}
-		if (v >= 0x10000) {
-			if (out) {
-				out[o] = 0xD800 + ((v - 0x10000) >> 10);
-				out[o + 1] = 0xDC00 + ((v - 0x10000) & 0x3FF);
-			}
-			o += 2;
-		} else {
-			if (out)
-				out[o] = v;
-			o++;
-		}
-		i += k + 1;
-	}
-	return o;
-}
 
 static void append(char **b, size_t *len, size_t *cap, const char *p, size_t n)
 {
@@ -304,7 +240,7 @@ void *InternetOpen(const uint16_t *agent, uint32_t access, const uint16_t *proxy
 	H *h;
 	pthread_once(&once, init_curl);
 	h = create(H_OPEN, NULL);
-	h->agent = u8(agent);
+	h->agent = utf8(agent);
 	return (void *)h->id;
 }
 
@@ -320,7 +256,7 @@ void *InternetConnect(void *hOpen, const uint16_t *host, uint16_t port, void *us
 		return NULL;
 	h = create(H_CONNECT, p);
 	release(p);
-	h->host = u8(host);
+	h->host = utf8(host);
 	h->port = port ? port : 80;
 	return (void *)h->id;
 }
@@ -448,7 +384,7 @@ int32_t HttpQueryInfo(void *hRequest, uint32_t level, void *buffer, uint32_t *le
 		v = num;
 	} else if (h->hdone && level < 64 && names[level])
 		v = find_header(h, names[level], &vn);
-	n = v ? u16(v, vn, NULL) : 0;
+	n = v ? utf16(v, vn, NULL) : 0;
 	if (!v) {
 		*length = 0;
 		fail(12150);	/* ERROR_HTTP_HEADER_NOT_FOUND */
@@ -456,7 +392,7 @@ int32_t HttpQueryInfo(void *hRequest, uint32_t level, void *buffer, uint32_t *le
 		*length = (n + 1) * 2;
 		fail(122);	/* ERROR_INSUFFICIENT_BUFFER */
 	} else {
-		u16(v, vn, buffer);
+		utf16(v, vn, buffer);
 		((uint16_t *)buffer)[n] = 0;
 		*length = n * 2;
 		ok = 1;

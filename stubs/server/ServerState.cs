@@ -41,10 +41,8 @@ namespace SyvoServer
         public Dictionary<string, Dictionary<string, string>> Policies = new Dictionary<string, Dictionary<string, string>>();
         public List<NowPlayingItem> NowPlaying = new List<NowPlayingItem>();
         public List<string> ReadItems = new List<string>();          // "feedId/itemHash"
-        public List<string> AppliedActions = new List<string>();     // type of each action applied
         public HashSet<string> OpenSalts = new HashSet<string>();
-        public int ActionsRepeated, SaltsIssued, TokensAccepted, TokensRejected, SentToFriend, SentToTwitter,
-            ResultsReported, StatisticsReceived, NotModified;
+        public int TokensAccepted, TokensRejected, SentToFriend, SentToTwitter, StatisticsReceived, NotModified;
         public DateTime ListChanged = DateTime.UtcNow;
 
         Dictionary<string, string> done = new Dictionary<string, string>();   // action -> answer attributes
@@ -167,7 +165,6 @@ namespace SyvoServer
         {
             string salt = Guid.NewGuid().ToString("N");
             OpenSalts.Add(salt);
-            SaltsIssued++;
             return salt;
         }
 
@@ -202,18 +199,11 @@ namespace SyvoServer
                 {
                     XmlElement key = (XmlElement)a.CloneNode(true);
                     key.RemoveAttribute("token");
-                    if (done.TryGetValue(key.OuterXml, out answer))
-                    {
-                        ActionsRepeated++;
-                    }
-                    else
+                    if (!done.TryGetValue(key.OuterXml, out answer))
                     {
                         answer = Apply(type, a);
                         if (answer.StartsWith(" success=\"1\""))
-                        {
                             done[key.OuterXml] = answer;
-                            AppliedActions.Add(type);
-                        }
                     }
                 }
                 sb.AppendFormat("<action id=\"{0}\" type=\"{1}\"{2} />", X(a.GetAttribute("id")), X(type), answer);
@@ -334,7 +324,6 @@ namespace SyvoServer
             if (a.HasAttribute("success"))
             {
                 // The client's report on a pushed download (id is the article's GUID).
-                ResultsReported++;
                 return Ok + " item_id=\"" + X(a.GetAttribute("id")) + "\"";
             }
             XmlElement enclosure = (XmlElement)a.SelectSingleNode("enclosure");
