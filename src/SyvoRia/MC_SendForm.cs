@@ -152,7 +152,7 @@ namespace SyvoRia
             }
             else
             {
-                FormPanel.Height = this.Height;
+                FormPanel.Height = this.ClientSize.Height;
                 if (destination == SendDestination.Twitter)
                 {
                     chkSendLink.Visible = true;

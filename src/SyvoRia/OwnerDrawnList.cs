@@ -20,7 +20,16 @@ namespace SyvoRia
 		private int itemHeight = -1;
 		private int firstItemHeight = -1;
 		private int selectedIndex = -1;
-		private VScrollBar vs;
+		// The phone's scroll bar takes a value out of its range as its nearest end; Mono's throws
+		private class ClampingScrollBar : VScrollBar
+		{
+			public new int Value
+			{
+				get { return base.Value; }
+				set { base.Value = Math.Max(Minimum, Math.Min(value, Maximum)); }
+			}
+		}
+		private ClampingScrollBar vs;
 
 		private VScrollBar vsUpdate;
 		private ArrayList items;
@@ -55,7 +64,7 @@ namespace SyvoRia
 		public OwnerDrawnList()
 		{
 			// VSCrollBar
-			vs = new VScrollBar();
+			vs = new ClampingScrollBar();
 			vs.Parent = this;
 			vs.Visible = false;
 			vs.SmallChange = 1;
@@ -108,7 +117,7 @@ namespace SyvoRia
 				sv = this.Items.Count;
 				this.animationTimer.Enabled = false;
 			}
-			this.vs.Value = Math.Min(sv, this.vs.Maximum);
+			this.vs.Value = sv;
 		}
 
 		protected Graphics BackBuffer	{ 	get {return backBuffer;} 	}
@@ -623,7 +632,7 @@ namespace SyvoRia
 					nextVal--;
 				}
 				int prev = this.vs.Value;
-				this.vs.Value = Math.Max(this.vs.Minimum, Math.Min(nextVal, this.vs.Maximum)); // the phone's scroll bar clamps its value; Mono's throws
+				this.vs.Value = nextVal;
 				if(this.vs.Value - prev == 0) {
 					e.CancelTouchScroll = true;
 				}
