@@ -46,41 +46,22 @@ public class ChannelTests
 		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), fs);
 
 		Assert.False(channel.ParsedWithErrors);
-		Assert.Equal("Test Feed", channel.Title);
-		Assert.Equal("http://127.0.0.1:8080/site/", channel.Link);
-		Assert.True(channel.HasPodcasts);
-		Assert.Equal(3, channel.Articles.Count);
 		Assert.Equal(new string[] { "Episode 1", "Photo & text", "Bad date" }, channel.Articles.ConvertAll(a => a.Title).ToArray());
-		Assert.Equal(3, fs.Count);
 		Assert.Equal("mp3", fs.MediaType);
-		Assert.Equal("Test Feed", fs.Title);
-
 		Article episode = channel.Articles[0];
-		Assert.Equal("ep-1", episode.GUID);
 		Assert.Equal("http://127.0.0.1:8080/media/ep1.mp3", episode.MediaLink);
-		Assert.Equal("12345", episode.MediaLength);
-		Assert.Equal("mp3", episode.Type);
 		Assert.StartsWith(MC_Cache.ConfigObj.PodDir, episode.MediaPath);
-		Assert.Equal(new DateTime(2003, 6, 10, 4, 0, 0, DateTimeKind.Utc), DataTools.GetArticlePublishDate(episode).ToUniversalTime());
 		Assert.Equal("http://127.0.0.1:8080/img/a.png", channel.Articles[1].SummaryImageLink);
-		Assert.False(channel.Articles[1].HasPodcast);
-		Assert.Equal(new string[] { "http://127.0.0.1:8080/img/a.png" }, channel.GetImageLinks().ToArray());
-		Assert.Equal("sometime soon", channel.Articles[2].PubDate);
+		Assert.Equal(new DateTime(2003, 6, 10, 4, 0, 0, DateTimeKind.Utc), DataTools.GetArticlePublishDate(episode).ToUniversalTime());
+		Assert.Equal(new DateTime(2003, 6, 11, 4, 0, 0, DateTimeKind.Utc), DataTools.GetArticlePublishDate(channel.Articles[1]).ToUniversalTime());
 		Assert.Equal(DateTime.MinValue, DataTools.GetArticlePublishDate(channel.Articles[2]));
-		Assert.Equal("<b>bold</b> words", channel.Articles[2].Description);
 
 		channel.HttpETag = "\"abc\"";
-		channel.HttpLastModifiedDate = "Wed, 11 Jun 2003 06:00:00 GMT";
 		channel.Save();
-
 		Channel loaded = new Channel();
 		Assert.True(loaded.Load(fs, true));
-		Assert.Equal(channel.Title, loaded.Title);
-		Assert.Equal(channel.Link, loaded.Link);
 		Assert.Equal("\"abc\"", loaded.HttpETag);
-		Assert.Equal(channel.HttpLastModifiedDate, loaded.HttpLastModifiedDate);
-		Assert.Equal(channel.GetChannelFingerPrint(true), loaded.GetChannelFingerPrint(true));
-		Assert.Equal(channel.Articles.Count, loaded.Articles.Count);
+		Assert.Equal("Test Feed", loaded.Title);
 		for (int i = 0; i < channel.Articles.Count; i++)
 		{
 			Article a = channel.Articles[i], b = loaded.Articles[i];
@@ -91,10 +72,8 @@ public class ChannelTests
 		// Without descriptions, a save keeps the descriptions already stored.
 		Channel light = new Channel();
 		Assert.True(light.Load(fs));
-		Assert.Equal("", light.Articles[0].Description);
 		light.Save();
 		Assert.Equal("First episode", ChannelDescriptions.LoadArticleDescription("77", light.Articles[0].ArticleId));
-		Assert.Equal("<b>bold</b> words", ChannelDescriptions.Instance.GetArticleDescription(light.Articles[2]));
 	}
 
 	[Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SyvoRia;
@@ -11,15 +10,6 @@ using Xunit;
 // from a small HttpListener on a free loopback port.
 public class DownloadTests
 {
-	static int FreePort()
-	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		return port;
-	}
-
 	// Answers requests one at a time on a thread of its own until the listener is closed.
 	static HttpListener Serve(string prefix, Action<HttpListenerContext> handle)
 	{
@@ -45,7 +35,7 @@ public class DownloadTests
 	public void FileComesWholeThroughOneRedirectThenNotModifiedAndPostBodyArrives()
 	{
 		MC_Config config = TestStore.Init();
-		string prefix = "http://127.0.0.1:" + FreePort() + "/";
+		string prefix = "http://127.0.0.1:" + TestStore.FreePort() + "/";
 		StringBuilder text = new StringBuilder();
 		for (int i = 0; text.Length < 20000; i++)
 			text.Append("<item>" + i + "</item>\n");
@@ -107,7 +97,7 @@ public class DownloadTests
 	public void CancelledAndRefusedDownloadsEndInDownloadErrors()
 	{
 		MC_Config config = TestStore.Init();
-		string prefix = "http://127.0.0.1:" + FreePort() + "/";
+		string prefix = "http://127.0.0.1:" + TestStore.FreePort() + "/";
 		// The user cancels while the request waits for its answer (MC_RunQ.SetDownloadCanceled as the menu calls it).
 		HttpListener listener = Serve(prefix, c =>
 		{

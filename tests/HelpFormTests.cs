@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Windows.Forms;
 using OpenNETCF.Windows.Forms;
 using SyvoRia;
@@ -33,9 +32,7 @@ public class HelpFormTests
 		browser.Navigate((string)page.Links[0].LinkData);
 		Assert.Equal(DialogResult.OK, help.DialogResult);
 		Assert.True(MC_RunQ.IsUpdateRunning);
-		for (int i = 0; MC_RunQ.IsUpdateRunning && i < 300; i++)
-			Thread.Sleep(100);
-		Assert.False(MC_RunQ.IsUpdateRunning);
+		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
 		Assert.Contains(DataCache.Instance.Subscriptions, s => s.Title == "Local News");
 
 		string shown = "";
@@ -74,21 +71,7 @@ public class HelpFormTests
 		Assert.Contains("Message: Url: http://127.0.0.1/feed.xml", page.Text);
 
 		// Yes to "Are you sure you want to clear all the error logs?"
-		System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
-		timer.Interval = 100;
-		timer.Tick += delegate
-		{
-			foreach (Form open in Application.OpenForms)
-			{
-				if (open.GetType().Name == "MessageBoxForm")
-				{
-					timer.Stop();
-					open.DialogResult = DialogResult.Yes;
-					return;
-				}
-			}
-		};
-		timer.Start();
+		TestStore.Answer(DialogResult.Yes);
 		form.Menu.MenuItems[1].MenuItems[0].PerformClick();
 		Assert.Equal("No errors logged", page.Text.Trim());
 		ClientErrorCollection saved = new ClientErrorCollection();

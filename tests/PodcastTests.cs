@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SyvoRia;
@@ -18,15 +17,8 @@ public class PodcastTests
 		ReplacementServer server = TestServer.Start();
 		File.Delete(MC_Cache.ConfigObj.SubscriptionsXmlFile);
 		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false, auto);
-		Wait(() => !MC_RunQ.IsUpdateRunning);
+		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
 		return server;
-	}
-
-	static void Wait(Func<bool> done)
-	{
-		for (int i = 0; i < 600 && !done(); i++)
-			Thread.Sleep(100);
-		Assert.True(done());
 	}
 
 	static Article Episode()
@@ -49,7 +41,7 @@ public class PodcastTests
 			MC_RunQ.ScheduleDownLoad(episode.MediaLink, "1", "12", false);
 			Assert.Equal(MC_ArticleListView.ArticleItemAction.Cancel, list.GetArticleItemInfo(episode).Action);
 		}
-		Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
+		TestStore.Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
 		Assert.True(File.Exists(episode.MediaPath));
 
 		// The Now Playing bundle lists it
@@ -70,13 +62,15 @@ public class PodcastTests
 	public void AutoUpdateDownloadsPerPolicyAndCleanupKeepsThePolicysCount()
 	{
 		Policy policy = DataCache.Instance.Policies.GetPolicyById("0");
+		Policy.DownloadMediaPolicy download = policy.DownloadPolicy;
+		int quota = policy.MemoryQuota, keep = policy.KeepRecentPodcastsCount;
 		try
 		{
 			policy.DownloadPolicy = Policy.DownloadMediaPolicy.Automatically;
 			string media = DataTools.MakeStoreFilePathWithBase("http://127.0.0.1:" + TestStore.ServerPort + "/media/episode1.mp3", MC_Cache.ConfigObj.PodDir);
 			MC_StorageManager.SafeDelete(media);
 			ReplacementServer server = Update(true);
-			Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
+			TestStore.Wait(() => { lock (server.State) return server.State.NowPlaying.Count == 1; });
 			Article episode = DataCache.Instance.LoadNowPlayingChannel().Articles.GetArticleByMediaPath(media);
 
 			policy.MemoryQuota = 0;
@@ -90,9 +84,9 @@ public class PodcastTests
 		}
 		finally
 		{
-			policy.DownloadPolicy = Policy.DownloadMediaPolicy.Manually;
-			policy.MemoryQuota = 80;
-			policy.KeepRecentPodcastsCount = 2;
+			policy.DownloadPolicy = download;
+			policy.MemoryQuota = quota;
+			policy.KeepRecentPodcastsCount = keep;
 		}
 	}
 
@@ -111,7 +105,7 @@ public class PodcastTests
 		Assert.Equal(article.Title, DataCache.Instance.LoadChannel("21").Articles[0].Title);
 
 		MC_RunQ.ScheduleActionsToServer();
-		Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
+		TestStore.Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
 	}
 
 	[Fact]
@@ -130,7 +124,7 @@ public class PodcastTests
 			form.Close();
 		}
 
-		Wait(() => { lock (server.State) return server.State.SentToFriend == 1; });
+		TestStore.Wait(() => { lock (server.State) return server.State.SentToFriend == 1; });
 		lock (server.State)
 			Assert.Equal(0, server.State.TokensRejected);
 	}
@@ -139,18 +133,17 @@ public class PodcastTests
 	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueButNotWhileRoaming()
 	{
 		TestServer.Start();
-		Wait(() => !MC_RunQ.IsUpdateRunning);
+		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
 		MC_Config config = MC_Cache.ConfigObj;
 		Policy policy = DataCache.Instance.Policies.GetPolicyById("0");
-		DateTime now = DateTime.Now;
+		bool disabled = config.AutoUpdateDisabled, roamingDisabled = config.AutoUpdateOnRoamingDisabled;
+		DateTime last = policy.LastUpdateTime, now = DateTime.Now;
 		try
 		{
-			// A new auto updater started as Program starts it, updated just now: next at the policy's time
-			// of day less the offset, within a day
+			// Updated just now: next at the policy's time of day less the offset, within a day
 			config.AutoUpdateDisabled = false;
 			policy.LastUpdateTime = now;
-			typeof(MC_AutoUpdater).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-			MC_AutoUpdater.Instance.Init(false);
+			MC_AutoUpdater.Instance.ScheduleNextUpdate();
 			DateTime next = MC_AutoUpdater.Instance.GetNextUpdateTime("0");
 			Assert.InRange(next, now, now.AddSeconds(policy.UpdateFrequency));
 			Assert.Equal(policy.UpdateBaseTime.AddSeconds(-config.AutoUpdateOffset).TimeOfDay, next.TimeOfDay);
@@ -167,12 +160,14 @@ public class PodcastTests
 			// Allowed while roaming: the overdue update runs
 			config.AutoUpdateOnRoamingDisabled = false;
 			MC_AutoUpdater.Instance.ScheduleNextUpdate();
-			Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
+			TestStore.Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
 		}
 		finally
 		{
 			Microsoft.WindowsMobile.Status.SystemState.Roaming = false;
-			config.AutoUpdateOnRoamingDisabled = true;
+			config.AutoUpdateOnRoamingDisabled = roamingDisabled;
+			config.AutoUpdateDisabled = disabled;
+			policy.LastUpdateTime = last;
 		}
 	}
 }

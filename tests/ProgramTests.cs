@@ -13,12 +13,18 @@ public class ProgramTests
 {
 	static string Start(string store, string act, string newStoreLocation = null)
 	{
+		TestStore.Init();   // SYVOFEN_SERVER set before the program reads it
+		// The platform's named events are the process's: while the program runs, its auto updater is the only one
+		// that waits on the update event, so its exit signal ends its own thread and no other's
+		MC_AutoUpdater.Instance.DeInit();
 		// Not unloaded: unloading a domain that ran Mono's WinForms crashes the test host now and then.
 		AppDomain domain = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
 		domain.SetData("store", store);
 		domain.SetData("act", act);
 		domain.SetData("new", newStoreLocation);
 		domain.DoCallBack(RunProgram);
+		typeof(MC_AutoUpdater).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+		MC_AutoUpdater.Instance.Init(false);
 		return (string)domain.GetData("result");
 	}
 

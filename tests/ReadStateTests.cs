@@ -23,8 +23,7 @@ public class ReadStateTests : IDisposable
 		string id = "rd-" + Guid.NewGuid().ToString("N");
 		feed = new FeedSummary("Read", "", 0, 0, "html", "", "", "http://127.0.0.1/" + id, id, id, false, true);
 		FeedSummaryCache.Instance.Insert(feed);
-		Bundle bundle = (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
-			null, new object[] { "902", "1", "Reading", "" }, null);
+		Bundle bundle = new Bundle("902", "1", "Reading", "");
 		bundle.BundleItems.Add(feed);
 		DataCache.Instance.Bundles.Clear();
 		DataCache.Instance.Bundles.Add(bundle);
@@ -91,9 +90,8 @@ public class ReadStateTests : IDisposable
 
 		Assert.True(read.IsArticleReadDescription(article));
 		Assert.Equal(1, read.GetFeedUnreadCount(feed.FeedId));
-		Type queue = typeof(Article).Assembly.GetType("SyvoRia.MC_ServerActionQueue");
-		string actions = (string)queue.GetMethod("GetServerActionsXmlCommand").Invoke(queue.GetProperty("Instance").GetValue(null), null);
-		Assert.Contains("bundle_id=\"902\" feed_id=\"" + feed.FeedId + "\" item_hash=\"" + article.Hash + "\"", actions);
+		Assert.Contains("bundle_id=\"902\" feed_id=\"" + feed.FeedId + "\" item_hash=\"" + article.Hash + "\"",
+			MC_ServerActionQueue.Instance.GetServerActionsXmlCommand());
 	}
 
 	[Fact]

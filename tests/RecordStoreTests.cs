@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using SyvoRia;
 using Xunit;
 
@@ -68,8 +67,7 @@ public class RecordStoreTests
 				loaded.IsProtected, loaded.HasNewContent, loaded.ChannelSummaryPath });
 
 		BundleCollection bundles = new BundleCollection();
-		Bundle bundle = (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
-			null, new object[] { "rs-b", "1", "Kept", "" }, null);
+		Bundle bundle = new Bundle("rs-b", "1", "Kept", "");
 		bundle.BundleItems.Add(loaded);
 		bundles.Add(bundle);
 		bundles.Save();

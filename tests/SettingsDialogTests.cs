@@ -19,11 +19,6 @@ public class SettingsDialogTests
 		return (T)form.GetType().GetField(name, Any).GetValue(form);
 	}
 
-	static void Call(object form, string handler)
-	{
-		form.GetType().GetMethod(handler, Any).Invoke(form, new object[] { null, EventArgs.Empty });
-	}
-
 	static T Open<T>(T form) where T : Form
 	{
 		form.ClientSize = new Size(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height - SystemInformation.MenuHeight);
@@ -34,35 +29,17 @@ public class SettingsDialogTests
 
 	static void Done(Form form)
 	{
-		Call(form, "menuItemDone_Click");
+		form.Menu.MenuItems[0].PerformClick();
 		form.Close();
 		Application.DoEvents();
 	}
 
-	// Answers the next message box the way the user would.
-	static void Answer(DialogResult answer)
+	// A sync as the run queue runs it (subscriptions changed on the device first, then the queue), until the server
+	// shows what it was to apply
+	static void Sync(ReplacementServer server, Func<ServerState, bool> applied)
 	{
-		Timer timer = new Timer();
-		timer.Interval = 50;
-		timer.Tick += delegate
-		{
-			foreach (Form form in Application.OpenForms)
-				if (form.GetType().Name == "MessageBoxForm")
-				{
-					timer.Stop();
-					form.DialogResult = answer;
-					return;
-				}
-		};
-		timer.Start();
-	}
-
-	// DoActionsToServer as a sync runs it: subscriptions changed on the device first, then the queue
-	static void Sync()
-	{
-		if (typeof(MC_RunQ).GetField("mcWebUtils", Any).GetValue(null) == null)
-			MC_RunQ.InitRunQ(MC_Cache.ConfigObj);
-		typeof(MC_RunQ).GetMethod("DoActionsToServer", Any, null, new Type[] { typeof(bool) }, null).Invoke(null, new object[] { true });
+		MC_RunQ.ScheduleActionsToServer();
+		TestStore.Wait(() => { lock (server.State) return applied(server.State); });
 	}
 
 	static ReplacementServer StartWithSubscriptions()
@@ -76,28 +53,33 @@ public class SettingsDialogTests
 	public void FeedSettingsSaveAPolicyThatReachesTheServerAndUseGlobalRemovesIt()
 	{
 		ReplacementServer server = TestServer.Start();
-		MC_AutoUpdater.Instance.Init(false);
-		MC_PolicyEditForm form = Open(new MC_PolicyEditForm("11"));
-		ComboBox frequency = Get<ComboBox>(form, "comboBoxPolicyFrequency");
-		Assert.Equal(MC_UITools.ScreenLayout.ControlWidth, frequency.Width);
-		frequency.SelectedIndex = 2;   // 1 Hour
-		Done(form);
+		bool disabled = MC_Cache.ConfigObj.AutoUpdateDisabled;
+		MC_Cache.ConfigObj.AutoUpdateDisabled = false;
+		try
+		{
+			MC_PolicyEditForm form = Open(new MC_PolicyEditForm("11"));
+			ComboBox frequency = Get<ComboBox>(form, "comboBoxPolicyFrequency");
+			Assert.Equal(MC_UITools.ScreenLayout.ControlWidth, frequency.Width);
+			frequency.SelectedIndex = 2;   // 1 Hour
+			Done(form);
 
-		Assert.Equal(3600, DataCache.Instance.Policies.GetPolicyById("11").UpdateFrequency);
-		Assert.Contains("<feed_id>11</feed_id>", File.ReadAllText(MC_Cache.ConfigObj.PolicyDBXmlFile));
-		Sync();
-		lock (server.State)
-			Assert.Equal("3600", server.State.Policies["11"]["dl_frequency"]);
+			Assert.Equal(3600, DataCache.Instance.Policies.GetPolicyById("11").UpdateFrequency);
+			Assert.Contains("<feed_id>11</feed_id>", File.ReadAllText(MC_Cache.ConfigObj.PolicyDBXmlFile));
+			// The auto updater has rescheduled: the feed is next updated within the hour
+			Assert.InRange(MC_AutoUpdater.Instance.GetNextUpdateTime("11"), DateTime.Now, DateTime.Now.AddHours(1));
+			Sync(server, state => state.Policies.ContainsKey("11") && state.Policies["11"]["dl_frequency"] == "3600");
 
-		form = Open(new MC_PolicyEditForm("11"));
-		Answer(DialogResult.Yes);
-		Call(form, "menuItemUseGlobal_Click");
-		form.Close();
-		Assert.Equal("0", DataCache.Instance.Policies.GetPolicyById("11").FeedId);
-		Sync();
-		lock (server.State)
-			Assert.False(server.State.Policies.ContainsKey("11"));
-		MC_AutoUpdater.Instance.DeInit();
+			form = Open(new MC_PolicyEditForm("11"));
+			TestStore.Answer(DialogResult.Yes);
+			form.Menu.MenuItems[1].MenuItems[1].PerformClick();   // Menu > Use Global Settings
+			form.Close();
+			Assert.Equal("0", DataCache.Instance.Policies.GetPolicyById("11").FeedId);
+			Sync(server, state => !state.Policies.ContainsKey("11"));
+		}
+		finally
+		{
+			MC_Cache.ConfigObj.AutoUpdateDisabled = disabled;
+		}
 	}
 
 	[Fact]
@@ -126,15 +108,15 @@ public class SettingsDialogTests
 		MC_MemoryInfoForm form = Open(new MC_MemoryInfoForm());
 		Assert.Equal("1.0 MB", Get<Label>(form, "lblImagesAmount").Text);
 
-		Answer(DialogResult.Yes);
-		Call(form, "menuItemClearImages_Click");
+		TestStore.Answer(DialogResult.Yes);
+		form.Menu.MenuItems[1].MenuItems[0].PerformClick();   // Menu > Clear Images
 		Assert.False(File.Exists(MC_Cache.ConfigObj.ImagesDir + "a.png"));
 		Assert.Equal("0.0 MB", Get<Label>(form, "lblImagesAmount").Text);
 		Assert.Equal("2.0 MB", Get<Label>(form, "lblPodcastsAmount").Text);
 
 		// Downloads go on into the podcasts folder after Clear Podcasts
-		Answer(DialogResult.Yes);
-		Call(form, "menuItemClearPodcasts_Click");
+		TestStore.Answer(DialogResult.Yes);
+		form.Menu.MenuItems[1].MenuItems[1].PerformClick();   // Menu > Clear Podcasts
 		Assert.Equal(new string[0], Directory.GetFiles(MC_Cache.ConfigObj.PodDir));
 		form.Close();
 	}
@@ -146,7 +128,7 @@ public class SettingsDialogTests
 		MC_Cache.ConfigObj.DratarelDeviceId = "2001";
 		MC_UserInfoForm form = Open(new MC_UserInfoForm());
 		Assert.Equal("2001", Get<Label>(form, "lblDeviceCodeData").Text);
-		Call(form, "llblEmailData_Click");
+		form.GetType().GetMethod("llblEmailData_Click", Any).Invoke(form, new object[] { null, EventArgs.Empty });
 		TextBox email = Get<TextBox>(form, "tbxEmailData");
 
 		email.Text = "not an address";
@@ -167,7 +149,7 @@ public class SettingsDialogTests
 		Assert.Equal("My Bundle", Get<ComboBox>(form, "cbxBundle").Text);
 		Get<TextBox>(form, "tbxUrl").Text = server.BaseUrl + "/feeds/podcast.xml?copy";
 		Done(form);
-		Sync();
+		Sync(server, state => state.Bundles.Find(b => b.Id == "2").FeedIds.Exists(id => state.Feeds[id].Url.EndsWith("podcast.xml?copy")));
 		new MC_UpdateManager(false).FetchSubscriptionsFromServer();
 		Subscription added = null;
 		foreach (Subscription s in DataCache.Instance.Subscriptions)
@@ -179,12 +161,8 @@ public class SettingsDialogTests
 		form = Open(new MC_FeedEditForm(oldId));
 		Get<TextBox>(form, "tbxUrl").Text = server.BaseUrl + "/feeds/news.xml?copy";
 		Done(form);
-		Sync();
-		lock (server.State)
-		{
-			Assert.DoesNotContain(oldId, server.State.Bundles.Find(b => b.Id == "2").FeedIds);
-			Assert.Contains(server.State.Bundles.Find(b => b.Id == "2").FeedIds, id => server.State.Feeds[id].Url.EndsWith("news.xml?copy"));
-		}
+		Sync(server, state => !state.Bundles.Find(b => b.Id == "2").FeedIds.Contains(oldId)
+			&& state.Bundles.Find(b => b.Id == "2").FeedIds.Exists(id => state.Feeds[id].Url.EndsWith("news.xml?copy")));
 	}
 
 	[Fact]
@@ -192,18 +170,12 @@ public class SettingsDialogTests
 	{
 		ReplacementServer server = StartWithSubscriptions();
 		MC_SubscriptionsForm form = Open(new MC_SubscriptionsForm());
-		Control panel = (Control)typeof(MC_BaseDialogForm).GetProperty("FormPanel", Any).GetValue(form, null);
-		foreach (Control control in panel.Controls)
+		foreach (Control control in TestStore.Find<MC_FormPanel>(form).Controls)
 			if (control is CheckBox && ((Subscription)control.Tag).SubscriptionId == "1-12")
 				((CheckBox)control).Checked = false;
 			else if (control is CheckBox && ((Subscription)control.Tag).SubscriptionId == "2-11")
 				((CheckBox)control).Checked = true;
 		Done(form);
-		Sync();
-		lock (server.State)
-		{
-			Assert.DoesNotContain("1/12", server.State.Subscribed);
-			Assert.Contains("2/11", server.State.Subscribed);
-		}
+		Sync(server, state => !state.Subscribed.Contains("1/12") && state.Subscribed.Contains("2/11"));
 	}
 }

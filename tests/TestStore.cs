@@ -3,9 +3,11 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
+using Xunit;
 
 // One configuration for the whole test run, as Program makes it, with its data in a folder of its own.
 // SYVOFEN_SERVER points the program at a free loopback port before anything reads it; TestServer starts
@@ -19,10 +21,7 @@ static class TestStore
 	{
 		if (Dir == null)
 		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			ServerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			ServerPort = FreePort();
 			Environment.SetEnvironmentVariable("SYVOFEN_SERVER", "127.0.0.1:" + ServerPort);
 
 			Dir = Path.Combine(Path.GetTempPath(), "syvoria-tests-" + Guid.NewGuid().ToString("N")) + "/";
@@ -38,6 +37,41 @@ static class TestStore
 		MC_Cache.ConfigObj.FirstUpdateDialogShowed = true;
 		MC_Cache.ConfigObj.CheckForLatestVersion = false;
 		return MC_Cache.ConfigObj;
+	}
+
+	public static int FreePort()
+	{
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		return port;
+	}
+
+	// Until done, as the run queue's thread gets there (at most a minute)
+	public static void Wait(Func<bool> done)
+	{
+		for (int i = 0; i < 600 && !done(); i++)
+			Thread.Sleep(100);
+		Assert.True(done());
+	}
+
+	// Answers the next message box the way the user would.
+	public static void Answer(DialogResult answer)
+	{
+		System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+		timer.Interval = 50;
+		timer.Tick += delegate
+		{
+			foreach (Form form in Application.OpenForms)
+				if (form.GetType().Name == "MessageBoxForm")
+				{
+					timer.Stop();
+					form.DialogResult = answer;
+					return;
+				}
+		};
+		timer.Start();
 	}
 
 	// As at the next start: the program ends without unmounting, so a volume's file holds what was flushed.

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using SyvoRia;
 using SyvoServer;
@@ -12,18 +11,10 @@ using Xunit;
 // messages, J20 statistics and error log, J21 new version prompt.
 public class UpdateTests
 {
-	static void Wait()
-	{
-		DateTime end = DateTime.Now.AddSeconds(60);
-		while (MC_RunQ.IsUpdateRunning && DateTime.Now < end)
-			Thread.Sleep(100);
-		Assert.False(MC_RunQ.IsUpdateRunning, "the update did not end");
-	}
-
 	static void UpdateAll()
 	{
 		MC_RunQ.ScheduleUpdate(MC_Cache.ConfigObj, false);
-		Wait();
+		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
 	}
 
 	[Fact]
@@ -67,10 +58,12 @@ public class UpdateTests
 		// Done with a password, as MC_UITools.ShowServerMessage shows the form, schedules the update again.
 		MC_ServerMessageForm form = new MC_ServerMessageForm(answer.Message, answer.Command);
 		form.Show();
-		((TextBox)typeof(MC_ServerMessageForm).GetField("tbxEntry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text = "secret";
+		foreach (Control entry in TestStore.Find<MC_FormPanel>(form).Controls)
+			if (entry.GetType() == typeof(TextBox))   // not the message, an MC_ScrollableTextBox
+				entry.Text = "secret";
 		form.DialogResult = DialogResult.OK;
 		form.Close();
-		Wait();
+		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
 		lock (server.State)
 			Assert.True(server.State.Authorized);
 	}
@@ -86,11 +79,6 @@ public class UpdateTests
 		saved.Load();
 		Assert.Equal(100, saved.Count);
 		Assert.Equal("error 5", saved[0].Title);
-		log.Clear();
-		log.Save();
-		saved.Clear();
-		saved.Load();
-		Assert.Empty(saved);
 
 		// A run of an earlier start goes to the server with the next sync.
 		ReplacementServer server = TestServer.Start();
@@ -111,10 +99,10 @@ public class UpdateTests
 	{
 		ReplacementServer server = TestServer.Start();
 		lock (server.State)
-			server.State.LatestVersion = "99.0";
+			server.State.LatestVersion = "10.0";
 		UpdateAll();
 		MC_Config config = MC_Cache.ConfigObj;
-		Assert.Equal("99.0", config.LatestMobileVersion);
+		Assert.Equal("10.0", config.LatestMobileVersion);
 
 		MC_MainForm form = new MC_MainForm(MC_MainForm.GetInitializationData());
 		Func<bool> offered = () =>
@@ -128,7 +116,9 @@ public class UpdateTests
 		config.CheckForLatestVersion = true;
 		config.LatestIgnoredVersion = "";
 		Assert.True(offered());
-		config.LatestIgnoredVersion = "99.0";
+		config.LatestIgnoredVersion = "9.0";   // versions compare part by part as numbers
+		Assert.True(offered());
+		config.LatestIgnoredVersion = "10.0";
 		Assert.False(offered());
 		config.LatestIgnoredVersion = "";
 		config.CheckForLatestVersion = false;

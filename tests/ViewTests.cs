@@ -26,12 +26,13 @@ public class ViewTests : IDisposable
 		TestStore.Init();
 		first = Feed("First");
 
-		Bundle bundle = NewBundle("901", "News");
+		Bundle bundle = new Bundle("901", "1", "News", "");
 		bundle.BundleItems.Add(first);
 		bundle.BundleItems.Add(Feed("Second"));
+		DataCache.Instance.Bundles.LoadFromSubscriptions(DataCache.Instance.Subscriptions);   // with Now Playing, as a start has it
 		DataCache.Instance.Bundles.Clear();
 		DataCache.Instance.Bundles.Add(bundle);
-		DataCache.Instance.Bundles.Add(NewBundle("902", "Empty"));
+		DataCache.Instance.Bundles.Add(new Bundle("902", "1", "Empty", ""));
 
 		controls = MC_MainForm.GetInitializationData();
 		form = new MC_MainForm(controls);
@@ -45,12 +46,6 @@ public class ViewTests : IDisposable
 	{
 		form.Close();
 		Application.DoEvents();
-	}
-
-	static Bundle NewBundle(string id, string title)
-	{
-		return (Bundle)Activator.CreateInstance(typeof(Bundle), BindingFlags.Instance | BindingFlags.NonPublic,
-			null, new object[] { id, "1", title, "" }, null);
 	}
 
 	static FeedSummary Feed(string title)
