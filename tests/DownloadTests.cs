@@ -122,4 +122,29 @@ public class DownloadTests
 		Assert.Contains(refused.Type, new[] { DownloadException.ExceptionType.NoConnection, DownloadException.ExceptionType.NoDataConnection });
 		Assert.False(File.Exists(dest));
 	}
+
+	// The proxy a download's connection takes (MC_DownloadManager asks NativeHelper, which asks the connection
+	// manager): the machine's http_proxy with its user and password, else none.
+	[Fact]
+	public void ConnectionProxyIsTheMachinesHttpProxyElseNone()
+	{
+		string saved = Environment.GetEnvironmentVariable("http_proxy");
+		StringBuilder name = new StringBuilder(256), user = new StringBuilder(32), password = new StringBuilder(32);
+		Func<string[]> proxy = () =>
+		{
+			WinApi.DratarelGetConnectionProxyString((IntPtr)1, name, name.Capacity, user, user.Capacity, password, password.Capacity);
+			return new[] { name.ToString(), user.ToString(), password.ToString() };
+		};
+		try
+		{
+			Environment.SetEnvironmentVariable("http_proxy", "http://me:secret@proxy.test:3128/");
+			Assert.Equal(new[] { "proxy.test:3128", "me", "secret" }, proxy());
+			Environment.SetEnvironmentVariable("http_proxy", null);
+			Assert.Equal(new[] { "", "", "" }, proxy());
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("http_proxy", saved);
+		}
+	}
 }

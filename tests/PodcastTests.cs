@@ -157,9 +157,10 @@ public class PodcastTests
 			Assert.False(MC_RunQ.IsUpdateRunning);
 			Assert.Equal(now.AddDays(-2), policy.LastUpdateTime);
 
-			// Allowed while roaming: the overdue update runs
-			config.AutoUpdateOnRoamingDisabled = false;
-			MC_AutoUpdater.Instance.ScheduleNextUpdate();
+			// Allowed while roaming in Application Settings: the overdue update runs
+			MC_DratarelOptions form = SettingsDialogTests.Open(new MC_DratarelOptions());
+			SettingsDialogTests.Get<ComboBox>(form, "cbxUpdateOnRoaming").SelectedItem = "Yes";
+			SettingsDialogTests.Done(form);
 			TestStore.Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
 		}
 		finally

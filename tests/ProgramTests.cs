@@ -92,16 +92,8 @@ public class ProgramTests
 			Start(NewStore(), "look"));
 	}
 
-	[Fact]
-	public void ExitSavesTheStateTheNextStartFinds()
-	{
-		string store = NewStore();
-		Start(store, "exit");
-		Assert.EndsWith("; read True, " + Path.GetFileName(Path.GetDirectoryName(store)) + "@example.com", Start(store, "look"));
-	}
-
-	// Data Location stores the chosen card as NewStoreLocation ("/" + its name, as Memory Info does); the next start
-	// moves the data into the card's folder and runs from there.
+	// Exit saves the state that the next start finds. Data Location stores the chosen card as NewStoreLocation
+	// ("/" + its name, as Memory Info does); the next start moves the data into the card's folder and runs from there.
 	[Fact]
 	public void NextStartMovesTheDataToTheChosenCard()
 	{

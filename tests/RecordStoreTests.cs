@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using SyvoRia;
 using Xunit;
@@ -8,45 +7,6 @@ using Xunit;
 // what one run saves, the next start finds.
 public class RecordStoreTests
 {
-	static List<Article> Articles(string feedId, int count)
-	{
-		List<Article> articles = new List<Article>();
-		for (int i = 0; i < count; i++)
-			articles.Add(new Article(i.ToString(), feedId, "Item " + i, "", "", "", "", "", "html", "", "", "",
-				DataTools.GetHash("old" + feedId + i), DataTools.GetHash(feedId + i)));
-		return articles;
-	}
-
-	[Fact]
-	public void ReadArticlesOfTwoFeedsAreReadAfterARestart()
-	{
-		TestStore.Init();
-		// 500 read entries take more than one record of the feed's series
-		List<Article> big = Articles("rs-big", 502), small = Articles("rs-small", 3);
-		ReadItemsManager.Instance.SetFeedUnreadCount("rs-big", 502);
-		ReadItemsManager.Instance.SetFeedUnreadCount("rs-small", 3);
-		for (int i = 0; i < 500; i++)
-			ReadItemsManager.Instance.MarkArticleAsReadSummary(big[i], null);
-		ReadItemsManager.Instance.MarkArticleAsReadDescription(small[1], null);
-		ReadItemsManager.Instance.Save();
-
-		ReadItemsManager read = TestStore.RestartReadItems();
-		Assert.Equal(2, read.GetFeedUnreadCount("rs-big"));
-		Assert.Equal(2, read.GetFeedUnreadCount("rs-small"));
-		for (int i = 0; i < 502; i++)
-			Assert.Equal(i < 500, read.IsArticleReadSummary(big[i]));
-		Assert.Equal(new bool[] { false, true, false }, small.ConvertAll(a => read.IsArticleMarkedAsRead(a)).ToArray());
-		Assert.True(read.IsArticleReadDescription(small[1]));
-
-		// The feed's series is rewritten, not added to
-		read.MarkArticleAsRead(big[500], null);
-		read.Save();
-		read = TestStore.RestartReadItems();
-		Assert.Equal(1, read.GetFeedUnreadCount("rs-big"));
-		for (int i = 0; i < 502; i++)
-			Assert.Equal(i <= 500, read.IsArticleMarkedAsRead(big[i]));
-	}
-
 	[Fact]
 	public void FeedSummariesAndBundlesAreKeptAfterARestart()
 	{

@@ -14,12 +14,12 @@ public class SettingsDialogTests
 {
 	const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-	static T Get<T>(object form, string name)
+	internal static T Get<T>(object form, string name)
 	{
 		return (T)form.GetType().GetField(name, Any).GetValue(form);
 	}
 
-	static T Open<T>(T form) where T : Form
+	internal static T Open<T>(T form) where T : Form
 	{
 		form.ClientSize = new Size(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height - SystemInformation.MenuHeight);
 		form.Show();
@@ -27,7 +27,7 @@ public class SettingsDialogTests
 		return form;
 	}
 
-	static void Done(Form form)
+	internal static void Done(Form form)
 	{
 		form.Menu.MenuItems[0].PerformClick();
 		form.Close();
@@ -54,6 +54,7 @@ public class SettingsDialogTests
 	{
 		ReplacementServer server = TestServer.Start();
 		bool disabled = MC_Cache.ConfigObj.AutoUpdateDisabled;
+		int quota = DataCache.Instance.Policies.GetPolicyById("0").MemoryQuota;
 		MC_Cache.ConfigObj.AutoUpdateDisabled = false;
 		try
 		{
@@ -75,10 +76,17 @@ public class SettingsDialogTests
 			form.Close();
 			Assert.Equal("0", DataCache.Instance.Policies.GetPolicyById("11").FeedId);
 			Sync(server, state => !state.Policies.ContainsKey("11"));
+
+			// Settings > Channel Settings: a new storage card share alone is saved too
+			form = Open(new MC_PolicyEditForm(""));
+			Get<ComboBox>(form, "comboBoxPolicyQuota").SelectedIndex = 4;   // 90 %
+			Done(form);
+			Assert.Contains("<dl_quota>90</dl_quota>", File.ReadAllText(MC_Cache.ConfigObj.PolicyDBXmlFile));
 		}
 		finally
 		{
 			MC_Cache.ConfigObj.AutoUpdateDisabled = disabled;
+			DataCache.Instance.Policies.GetPolicyById("0").MemoryQuota = quota;
 		}
 	}
 

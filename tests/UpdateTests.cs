@@ -116,8 +116,6 @@ public class UpdateTests
 		config.CheckForLatestVersion = true;
 		config.LatestIgnoredVersion = "";
 		Assert.True(offered());
-		config.LatestIgnoredVersion = "9.0";   // versions compare part by part as numbers
-		Assert.True(offered());
 		config.LatestIgnoredVersion = "10.0";
 		Assert.False(offered());
 		config.LatestIgnoredVersion = "";

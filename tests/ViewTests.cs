@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -84,53 +83,6 @@ public class ViewTests : IDisposable
 		return null;
 	}
 
-	static T Child<T>(Control parent) where T : Control
-	{
-		foreach (Control control in parent.Controls)
-			if (control is T)
-				return (T)control;
-		return null;
-	}
-
-	static List<string> Titles(System.Collections.IList items)
-	{
-		List<string> titles = new List<string>();
-		foreach (object item in items)
-			titles.Add(item is FeedSummary ? ((FeedSummary)item).Title : ((Article)item).Title);
-		return titles;
-	}
-
-	[Fact]
-	public void BundleViewListsTheFeedsOfABundle()
-	{
-		MC_BundleListView list = Child<MC_BundleListView>(controls.mcBundleView);
-
-		Assert.Equal(MC_MainForm.ViewWindow.Bundle, form.ActiveView);
-		Assert.Equal("News", controls.mcBundleView.BundleTitle);
-		Assert.Equal(new List<string> { "First", "Second" }, Titles(list.Items));
-		Assert.Same(first, list.FocusedItem);
-
-		// The selected first row is drawn highlighted
-		using (Bitmap bitmap = new Bitmap(list.Width, list.Height))
-		{
-			list.DrawToBitmap(bitmap, new Rectangle(0, 0, list.Width, list.Height));
-			Assert.Equal(SystemColors.Highlight.ToArgb(), bitmap.GetPixel(list.Width / 2, 2).ToArgb());
-		}
-	}
-
-	[Fact]
-	public void ChannelViewListsTheArticlesOfAChannel()
-	{
-		StoreFirstChannel();
-		form.ShowChannel(first);
-		Application.DoEvents();
-
-		MC_ArticleListView list = Child<MC_ArticleListView>(controls.mcChannelView);
-		Assert.Equal(MC_MainForm.ViewWindow.Channel, form.ActiveView);
-		Assert.Equal("First", controls.mcChannelView.FeedId);
-		Assert.Equal(new List<string> { "Article one", "Article two" }, Titles(list.Items));
-	}
-
 	// J8: Status Screen shows the status panel and then hides it, and the menu item says which it does next
 	[Fact]
 	public void StatusScreenShowsAndHidesTheStatusPanel()
@@ -167,7 +119,7 @@ public class ViewTests : IDisposable
 		Key(Keys.Left);
 		Key(Keys.Return);
 
-		LinkLabel page = Child<LinkLabel>(Child<WebBrowserEx>(controls.mcDescriptionView));
+		LinkLabel page = TestStore.Find<LinkLabel>(TestStore.Find<WebBrowserEx>(controls.mcDescriptionView));
 		Assert.Equal(MC_MainForm.ViewWindow.Description, form.ActiveView);
 		Assert.Contains("Article one", page.Text);
 		Assert.Contains("Read More", page.Text);

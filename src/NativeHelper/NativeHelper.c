@@ -12,6 +12,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <windbase.h>
+#include <notify.h>
+#include <connmgr.h>
 
 /* Per thread and reused: C# copies a read buffer out at once and never frees it. */
 static __thread uint8_t *cebuf, *outbuf;
@@ -20,6 +22,7 @@ static __thread uint32_t cesize, outsize;
 static uint32_t rd32(const uint8_t *p) { uint32_t x; memcpy(&x, p, 4); return x; }
 static void wr32(uint8_t *p, uint32_t x) { memcpy(p, &x, 4); }
 static uint32_t align4(uint32_t n) { return (n + 3) & ~3u; }
+static uint16_t fold(uint16_t c) { return c >= 'a' && c <= 'z' ? c - 32 : c; }
 
 static SORTORDERSPECEX sortspec(CEPROPID prop, uint32_t flags)
 {
@@ -157,18 +160,57 @@ CEOID DratarelDBSeekFirstEqualString(HANDLE db, CEPROPID propId, const uint16_t 
 	return CeSeekDatabaseEx(db, CEDB_SEEK_VALUEFIRSTEQUAL, (uintptr_t)&pv, 1, &index);
 }
 
-/* Nothing to remove: coredll schedules no notifications here. */
-void DratarelRemoveAllNotifications(const uint16_t *appName) {}
+/* Clears every notification whose application's file name is appName (without regard to case). */
+void DratarelRemoveAllNotifications(const uint16_t *appName)
+{
+	int32_t *handles;
+	uint32_t n = 0, i, size;
+	CeGetUserNotificationHandles(NULL, 0, &n);
+	handles = calloc(n + 1, sizeof *handles);
+	if (!CeGetUserNotificationHandles(handles, n, &n))
+		n = 0;
+	for (i = 0; i < n; i++) {
+		CE_NOTIFICATION_INFO_HEADER *info;
+		const uint16_t *app, *p;
+		size = 0;
+		CeGetUserNotification(handles[i], 0, &size, NULL);
+		info = malloc(size + 1);
+		if (CeGetUserNotification(handles[i], size, &size, (uint8_t *)info) && info->pcent &&
+			(app = info->pcent->lpszApplication)) {
+			for (p = app; *p; p++)
+				if (*p == '\\' || *p == '/')
+					app = p + 1;
+			for (p = appName; *app && *p && fold(*app) == fold(*p); app++, p++)
+				;
+			if (!*app && !*p)
+				CeClearUserNotification(handles[i]);
+		}
+		free(info);
+	}
+	free(handles);
+}
 
-/* No proxy: the three buffers are left empty. */
+static void copy(uint16_t *to, int32_t size, const uint16_t *from)
+{
+	int32_t i;
+	for (i = 0; i < size - 1 && from[i]; i++)
+		to[i] = from[i];
+	if (size > 0)
+		to[i] = 0;
+}
+
+/* Asks the connection manager for the connection's HTTP proxy; the three buffers are left empty when it has none. */
 BOOL DratarelGetConnectionProxyString(HANDLE connection, uint16_t *proxy, int32_t proxySize, uint16_t *user,
 	int32_t userSize, uint16_t *password, int32_t passwordSize)
 {
-	if (proxySize > 0)
-		proxy[0] = 0;
-	if (userSize > 0)
-		user[0] = 0;
-	if (passwordSize > 0)
-		password[0] = 0;
+	PROXY_CONFIG config;
+	memset(&config, 0, sizeof config);
+	config.dwType = CONNMGR_FLAG_PROXY_HTTP;
+	if (ConnMgrProviderMessage(connection, &IID_ConnPrv_IProxyExtension, NULL, 0, 0, (uint8_t *)&config,
+		sizeof config) != S_OK || !config.dwEnable)
+		memset(&config, 0, sizeof config);
+	copy(proxy, proxySize, config.szProxyServer);
+	copy(user, userSize, config.szUsername);
+	copy(password, passwordSize, config.szPassword);
 	return 1;
 }

@@ -379,6 +379,8 @@ namespace SyvoRia
                 {
                     changed = true;
                     MC_Cache.ConfigObj.AutoUpdateOnRoamingDisabled = updateOnRoamingDisabled;
+
+                    MC_AutoUpdater.Instance.ScheduleNextUpdate();
                 }
 
                 if (MC_Cache.ConfigObj.ShowArticlesMode != showArticlesMode)
@@ -518,6 +520,7 @@ namespace SyvoRia
 
         public ComboBoxEx()
         {
+            DropDownStyle = ComboBoxStyle.DropDownList;
             wndHook = new MC_WindowHook(this);
             wndHook.WndMessageHandler += new WndMessageEventHandler(wndHook_WndMessageHandler);
         }

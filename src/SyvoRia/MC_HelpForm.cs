@@ -6,8 +6,6 @@ using System.Globalization;
 using OpenNETCF.Windows.Forms;
 using WebBrowserNavigatingEventArgs = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventArgs;
 using WebBrowserNavigatingEventHandler = OpenNETCF.Windows.Forms.WebBrowserNavigatingEventHandler;
-using WebBrowserDocumentCompletedEventArgs = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventArgs;
-using WebBrowserDocumentCompletedEventHandler = OpenNETCF.Windows.Forms.WebBrowserDocumentCompletedEventHandler;
 
 
 namespace SyvoRia

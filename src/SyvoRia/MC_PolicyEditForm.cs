@@ -703,6 +703,8 @@ namespace SyvoRia
 
                     if(policy != globalPolicy || (policy == globalPolicy && !changed))
                         MC_ServerActionQueue.Instance.AddUpdateServerPolicy(globalPolicy.FeedId, globalPolicy);
+
+                    DataCache.Instance.Policies.Save();
                 }
 
                 if(changed)

@@ -127,7 +127,7 @@ namespace SyvoRia
 			}
 			else
 			{
-				FormPanel.Height = this.ClientSize.Height;
+				FormPanel.Height = this.Height;
 			}
 			// Scrolling goes back to the top before relayout, so bounds measured from y = padding
 			// are not shifted by an earlier scroll.

@@ -303,6 +303,12 @@ namespace SyvoRia
                 }
                 else
                 {
+                    int nToSkip = 0;
+                    // Used only when no encoding is declared and a DOCTYPE appears in the sample;
+                    // nToSkip covers the sample up to and including its first '>'.
+                    if (tempContent.IndexOf("<!DOCTYPE", StringComparison.OrdinalIgnoreCase) >= 0)
+                        nToSkip = tempContent.IndexOf('>') + 1;
+
                     if (this.XmlFileName != null)
                     {
                         streamXML.Close();
@@ -314,6 +320,12 @@ namespace SyvoRia
                     {
                         XmlSourceStream.Seek(0, System.IO.SeekOrigin.Begin);
                         streamXML = new System.IO.StreamReader(this.XmlSourceStream);
+                    }
+                    if (nToSkip != 0)
+                    {
+                        Char[] chars = new Char[nToSkip];
+                        // Discards nToSkip characters before the XmlReader sees the stream.
+                        streamXML.Read(chars, 0, nToSkip);
                     }
                 }
             }

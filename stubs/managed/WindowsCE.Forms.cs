@@ -19,19 +19,11 @@ namespace Microsoft.WindowsCE.Forms
 
 	public class InputPanel : Component
 	{
-		private bool enabled;
-
 		public event EventHandler EnabledChanged;
 
 		public bool Enabled
 		{
-			get { return enabled; }
-			set
-			{
-				if (enabled == value) return;
-				enabled = value;
-				if (EnabledChanged != null) EnabledChanged(this, EventArgs.Empty);
-			}
+			get { return false; }
 		}
 
 		public Rectangle Bounds

@@ -16,7 +16,7 @@ namespace Microsoft.WindowsMobile.Status
 	{
 		private const int PhoneRoamingBit = 0x200;
 		public static bool Roaming = Environment.GetEnvironmentVariable("PHONE_ROAMING") == "1";
-		private static bool cradlePresent = Environment.GetEnvironmentVariable("CRADLE_PRESENT") == "1";
+		public static bool CradlePresent = Environment.GetEnvironmentVariable("CRADLE_PRESENT") == "1";
 		private SystemProperty property;
 
 		public SystemState(SystemProperty property)
@@ -31,11 +31,6 @@ namespace Microsoft.WindowsMobile.Status
 				if (property == SystemProperty.PhoneRoaming) return Roaming ? PhoneRoamingBit : 0;
 				return "";
 			}
-		}
-
-		public static bool CradlePresent
-		{
-			get { return cradlePresent; }
 		}
 	}
 }
@@ -75,6 +70,7 @@ namespace Microsoft.WindowsMobile.Forms
 				form.Controls.Add(ok);
 				form.Controls.Add(email);
 				form.AcceptButton = ok;
+				form.ActiveControl = email;
 				DialogResult result = form.ShowDialog();
 				if (result != DialogResult.OK || email.Text.Length == 0) return DialogResult.Cancel;
 				SelectedContact = new Contact();

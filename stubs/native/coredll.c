@@ -30,6 +30,7 @@
 #include <time.h>
 #include <unistd.h>
 #include "windbase.h"
+#include "notify.h"
 #include "text.h"
 
 #define ERROR_FILE_NOT_FOUND 2
@@ -41,7 +42,6 @@
 #define ERROR_SHARING_VIOLATION 32
 #define ERROR_DUP_NAME 52
 #define ERROR_INVALID_PARAMETER 87
-#define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_NO_MORE_ITEMS 259
 #define ERROR_INTERNAL_DB_CORRUPTION 1358
@@ -343,8 +343,6 @@ BOOL CeMountDBVolEx(CEGUID *g, const uint16_t *wpath, CEVOLUMEOPTIONS *options, 
 	Vol *v;
 	FILE *f;
 	int ok = 1;
-	if (!g || !wpath)
-		return fail(ERROR_INVALID_PARAMETER);
 	path = utf8(wpath);
 	LOCK;
 	for (v = vols; v && strcmp(v->path, path); v = v->next);
@@ -352,7 +350,6 @@ BOOL CeMountDBVolEx(CEGUID *g, const uint16_t *wpath, CEVOLUMEOPTIONS *options, 
 		v->refs++;
 		free(path);
 	} else {
-		/* flags: OPEN_ALWAYS (4), the only one the callers use */
 		v = calloc(1, sizeof *v);
 		v->path = path;
 		v->nextoid = 1;
@@ -504,7 +501,7 @@ CEOID CeSeekDatabaseEx(HANDLE h, uint32_t type, uintptr_t value, uint16_t nvals,
 	Handle *x;
 	int32_t off = (int32_t)(uint32_t)value;
 	int64_t i = -1;
-	uint32_t k, err = ERROR_NO_MORE_ITEMS;
+	uint32_t k;
 	CEOID oid = 0;
 	LOCK;
 	if ((x = dbh(h))) {
@@ -522,16 +519,13 @@ CEOID CeSeekDatabaseEx(HANDLE h, uint32_t type, uintptr_t value, uint16_t nvals,
 			for (k = 0; k < d->n && i < 0; k++)
 				if (hasval(&d->r[k], (const CEPROPVAL *)value))
 					i = k;
-			break;
-		default: err = ERROR_INVALID_PARAMETER;
 		}
 		if (i >= 0 && i < d->n) {
 			x->pos = i;
 			oid = d->r[i].oid;
-			if (index)
-				*index = i;
+			*index = i;
 		} else
-			fail(err);
+			fail(ERROR_NO_MORE_ITEMS);
 	}
 	UNLOCK;
 	return oid;
@@ -543,16 +537,14 @@ CEOID CeSeekDatabase(HANDLE h, uint32_t type, uintptr_t value, uint32_t *index)
 }
 
 /*
- * Reads all properties (ids must be NULL) of the record under the cursor into *buf: the CEPROPVALs, then the
- * texts and blobs they point to. With CEDB_AUTOINCREMENT the cursor then moves to the next record.
+ * Reads all properties (ids must be NULL) of the record under the cursor into *buf, grown as needed (NativeHelper
+ * asks CEDB_ALLOWREALLOC): the CEPROPVALs, then the texts and blobs they point to. With CEDB_AUTOINCREMENT the cursor then moves to the next record.
  */
 CEOID CeReadRecordPropsEx(HANDLE h, uint32_t flags, uint16_t *nprops, CEPROPID *ids, uint8_t **buf, uint32_t *size,
 	HANDLE heap)
 {
 	Handle *x;
 	CEOID oid = 0;
-	if (ids || !nprops || !buf || !size)
-		return fail(ERROR_INVALID_PARAMETER);
 	LOCK;
 	if ((x = dbh(h)) && x->pos >= x->d->n)
 		fail(ERROR_NO_MORE_ITEMS);
@@ -560,36 +552,31 @@ CEOID CeReadRecordPropsEx(HANDLE h, uint32_t flags, uint16_t *nprops, CEPROPID *
 		Rec *r = &x->d->r[x->pos];
 		size_t need = r->np * sizeof(CEPROPVAL);
 		uint32_t j;
+		CEPROPVAL *pv;
+		uint8_t *data;
 		for (j = 0; j < r->np; j++)
 			need += (r->pr[j].n + 7) & ~7u;
-		if (need > *size && !(flags & CEDB_ALLOWREALLOC)) {
-			*size = need;
-			fail(ERROR_INSUFFICIENT_BUFFER);
-		} else {
-			CEPROPVAL *pv;
-			uint8_t *data;
-			if (need > *size)
-				*buf = realloc(*buf, *size = need);
-			pv = (CEPROPVAL *)*buf;
-			data = *buf + r->np * sizeof *pv;
-			for (j = 0; j < r->np; j++) {
-				Prop *p = &r->pr[j];
-				memset(&pv[j], 0, sizeof *pv);
-				pv[j].propid = p->id;
-				pv[j].val = p->v;
-				if (p->n)
-					memcpy(data, p->p, p->n);
-				if (TypeFromPropID(p->id) == CEVT_LPWSTR)
-					pv[j].val.lpwstr = (uint16_t *)data;
-				else if (TypeFromPropID(p->id) == CEVT_BLOB)
-					pv[j].val.blob.dwCount = p->n, pv[j].val.blob.lpb = data;
-				data += (p->n + 7) & ~7u;
-			}
-			*nprops = r->np;
-			oid = r->oid;
-			if (x->flags & CEDB_AUTOINCREMENT)
-				x->pos++;
+		if (need > *size)
+			*buf = realloc(*buf, *size = need);
+		pv = (CEPROPVAL *)*buf;
+		data = *buf + r->np * sizeof *pv;
+		for (j = 0; j < r->np; j++) {
+			Prop *p = &r->pr[j];
+			memset(&pv[j], 0, sizeof *pv);
+			pv[j].propid = p->id;
+			pv[j].val = p->v;
+			if (p->n)
+				memcpy(data, p->p, p->n);
+			if (TypeFromPropID(p->id) == CEVT_LPWSTR)
+				pv[j].val.lpwstr = (uint16_t *)data;
+			else if (TypeFromPropID(p->id) == CEVT_BLOB)
+				pv[j].val.blob.dwCount = p->n, pv[j].val.blob.lpb = data;
+			data += (p->n + 7) & ~7u;
 		}
+		*nprops = r->np;
+		oid = r->oid;
+		if (x->flags & CEDB_AUTOINCREMENT)
+			x->pos++;
 	}
 	UNLOCK;
 	return oid;
@@ -695,21 +682,17 @@ BOOL EventModify(HANDLE h, uint32_t func)
 			pthread_cond_broadcast(&cv);
 		} else if (func == 2)	/* EVENT_RESET */
 			x->ev->set = 0, ok = 1;
-		else
-			fail(ERROR_INVALID_PARAMETER);
 	}
 	UNLOCK;
 	return ok;
 }
 
-/* WAIT_OBJECT_0 0, WAIT_TIMEOUT 258, WAIT_FAILED -1; an auto-reset event is reset by the wait it ends */
+/* WAIT_OBJECT_0 0, WAIT_FAILED -1; the one caller waits without end (INFINITE). An auto-reset event is reset by
+ * the wait it ends. */
 uint32_t WaitForSingleObject(HANDLE h, uint32_t ms)
 {
 	Handle *x;
 	Ev *e;
-	struct timespec t;
-	uint32_t rc = 0;
-	int r = 0;
 	LOCK;
 	if (!(x = geth(h, H_EVENT))) {
 		UNLOCK;
@@ -717,37 +700,25 @@ uint32_t WaitForSingleObject(HANDLE h, uint32_t ms)
 	}
 	e = x->ev;
 	e->refs++;
-	clock_gettime(CLOCK_REALTIME, &t);
-	t.tv_sec += ms / 1000;
-	if ((t.tv_nsec += ms % 1000 * 1000000L) >= 1000000000L)
-		t.tv_sec++, t.tv_nsec -= 1000000000L;
-	while (!e->set && r != ETIMEDOUT)
-		r = ms == 0xFFFFFFFF ? pthread_cond_wait(&cv, &mu) : pthread_cond_timedwait(&cv, &mu, &t);
-	if (!e->set)
-		rc = 258;
-	else if (!e->manual)
+	while (!e->set)
+		pthread_cond_wait(&cv, &mu);
+	if (!e->manual)
 		e->set = 0;
 	unref(e);
 	UNLOCK;
-	return rc;
+	return 0;
 }
 
 /* ---- files ---- */
+/* For SetFileTime: the one caller opens an existing file for writing (OPEN_EXISTING). */
 HANDLE CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t disposition,
 	uint32_t attributes, HANDLE template)
 {
-	static const int disp[6] = { -1, O_CREAT | O_EXCL, O_CREAT | O_TRUNC, 0, O_CREAT, O_TRUNC };
-	int rw = access & 0x40000000 ? (access & 0x80000000 ? O_RDWR : O_WRONLY) : O_RDONLY;
 	Handle x = { H_FILE };
 	HANDLE h = INVALID_HANDLE_VALUE;
-	char *path;
-	if (!name || disposition < 1 || disposition > 5) {
-		fail(ERROR_INVALID_PARAMETER);
-		return h;
-	}
-	path = utf8(name);
-	if ((x.fd = open(path, rw | disp[disposition], 0666)) < 0)
-		fail(errno == ENOENT ? ERROR_FILE_NOT_FOUND : errno == EEXIST ? 80 : oserr());
+	char *path = utf8(name);
+	if ((x.fd = open(path, O_WRONLY)) < 0)
+		fail(errno == ENOENT ? ERROR_FILE_NOT_FOUND : oserr());
 	else {
 		LOCK;
 		h = newh(x);
@@ -786,14 +757,11 @@ BOOL SetFileTime(HANDLE h, const FILETIME *created, const FILETIME *accessed, co
 BOOL GetDiskFreeSpaceEx(const char *dir, uint64_t *avail, uint64_t *total, uint64_t *totalfree)
 {
 	struct statvfs s;
-	if (!dir || statvfs(dir, &s))
-		return fail(dir ? oserr() : ERROR_INVALID_PARAMETER);
-	if (avail)
-		*avail = (uint64_t)s.f_bavail * s.f_frsize;
-	if (total)
-		*total = (uint64_t)s.f_blocks * s.f_frsize;
-	if (totalfree)
-		*totalfree = (uint64_t)s.f_bfree * s.f_frsize;
+	if (statvfs(dir, &s))
+		return fail(oserr());
+	*avail = (uint64_t)s.f_bavail * s.f_frsize;
+	*total = (uint64_t)s.f_blocks * s.f_frsize;
+	*totalfree = (uint64_t)s.f_bfree * s.f_frsize;
 	return 1;
 }
 
@@ -891,11 +859,6 @@ int32_t GetDeviceUniqueID(const uint8_t *app, uint32_t napp, uint32_t version, u
 	uint64_t h = 1469598103934665603ULL;
 	uint32_t i;
 	FILE *f;
-	if (!out || !nout || *nout < 20) {
-		if (nout)
-			*nout = 20;
-		return (int32_t)0x8007007A;	/* HRESULT of ERROR_INSUFFICIENT_BUFFER */
-	}
 	if ((f = fopen("/etc/machine-id", "r"))) {
 		if (!fgets(id, sizeof id, f))
 			id[0] = 0;
@@ -915,9 +878,11 @@ int32_t GetDeviceUniqueID(const uint8_t *app, uint32_t napp, uint32_t version, u
 	return 0;
 }
 
-/* No notification service: nothing is scheduled (0 = failure), and clearing succeeds. */
+/* No notification service: nothing is scheduled (0 = failure) or kept, and clearing succeeds. */
 int32_t CeSetUserNotificationEx(int32_t h, void *trigger, void *notification) { return fail(ERROR_INVALID_PARAMETER); }
 BOOL CeClearUserNotification(int32_t h) { return 1; }
+BOOL CeGetUserNotificationHandles(int32_t *handles, uint32_t count, uint32_t *needed) { *needed = 0; return 1; }
+BOOL CeGetUserNotification(int32_t h, uint32_t size, uint32_t *needed, uint8_t *buffer) { return fail(ERROR_INVALID_HANDLE); }
 
 /* Always on mains power, no battery: ACLineStatus 1, BatteryFlag 128, BatteryLifePercent 255 (unknown). */
 uint32_t GetSystemPowerStatusEx2(uint8_t *status, uint32_t len, BOOL update)

@@ -5,7 +5,7 @@
 #include <stdlib.h>
 
 /* A NUL-terminated UTF-16 string as a new UTF-8 one (NULL for NULL). */
-static char *utf8(const uint16_t *s)
+static inline char *utf8(const uint16_t *s)
 {
 	size_t n = 0, i, o = 0;
 	char *r;
@@ -32,7 +32,7 @@ static char *utf8(const uint16_t *s)
 }
 
 /* n UTF-8 bytes as UTF-16 units in out (NULL: count only); a byte that is not valid UTF-8 is taken as Latin-1. */
-static size_t utf16(const char *s, size_t n, uint16_t *out)
+static inline size_t utf16(const char *s, size_t n, uint16_t *out)
 {
 	size_t i = 0, o = 0;
 	while (i < n) {

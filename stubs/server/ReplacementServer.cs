@@ -1,16 +1,11 @@
-// A stand-in for the maker's server (http://<server>/request.mobile.php) that the SyvoRia client
-// talks to, for tries and tests on 127.0.0.1 only. It answers the subscription list (E1 GET
-// r=subscriptions), posted actions (E2), salts (E3), statistics (E4) and protected feeds (E5 GET
-// r=feed&sub_id=&token=), and serves the files under --root (feeds, favicons, images, media) with
-// ETag / Last-Modified and 304. In .xml/.rss/.htm(l)/.txt files "%BASE%" becomes
-// http://127.0.0.1:PORT. State and formats: ServerState.cs, loaded from <root>/bundles.xml.
+// A stand-in for the maker's server (request.mobile.php, SERVER.md E1-E5) on 127.0.0.1, for tries and tests. It
+// also serves the files under --root with ETag, Last-Modified and 304; in text files "%BASE%" becomes its address.
 // Run: mono SyvoServer.exe --port 8080 --root stubs/server/sample
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -42,16 +37,8 @@ namespace SyvoServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        // Port 0 takes a free loopback port (see Port).
         public void Start(int port, string root)
         {
-            if (port == 0)
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
             Port = port;
             Root = Path.GetFullPath(root);
             State = new ServerState();
@@ -146,16 +133,8 @@ namespace SyvoServer
         void Post(HttpListenerContext ctx)
         {
             XmlDocument doc = new XmlDocument();
-            try
-            {
-                using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
-                    doc.LoadXml(reader.ReadToEnd());
-            }
-            catch (XmlException)
-            {
-                Reply(ctx, 400, "text/plain", Ascii("Bad XML"));
-                return;
-            }
+            using (StreamReader reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
+                doc.LoadXml(reader.ReadToEnd());
             if (doc.DocumentElement.Name == "statistics")
             {
                 State.StatisticsReceived++;

@@ -1,7 +1,4 @@
-// State of the replacement server (see ReplacementServer.cs): bundles and feeds read from
-// <root>/bundles.xml, the device's subscriptions, policies, saved articles, now-playing items,
-// salts and tokens, the password flag and counters. It builds the subscription list (E1), applies
-// posted actions (E2, E3) and renders a custom folder as RSS. Kept in memory only.
+// State of the replacement server, in memory only: loaded from <root>/bundles.xml, changed by posted actions.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -26,7 +23,7 @@ namespace SyvoServer
 
     public class NowPlayingItem
     {
-        public string ItemId, FeedId, Title, EnclosureUrl;
+        public string ItemId, EnclosureUrl;
     }
 
     public class ServerState
@@ -40,9 +37,8 @@ namespace SyvoServer
         public HashSet<string> Subscribed = new HashSet<string>();   // "bundleId/feedId"
         public Dictionary<string, Dictionary<string, string>> Policies = new Dictionary<string, Dictionary<string, string>>();
         public List<NowPlayingItem> NowPlaying = new List<NowPlayingItem>();
-        public List<string> ReadItems = new List<string>();          // "feedId/itemHash"
         public HashSet<string> OpenSalts = new HashSet<string>();
-        public int TokensAccepted, TokensRejected, SentToFriend, SentToTwitter, StatisticsReceived, NotModified;
+        public int TokensRejected, SentToFriend, StatisticsReceived, NotModified;
         public DateTime ListChanged = DateTime.UtcNow;
 
         Dictionary<string, string> done = new Dictionary<string, string>();   // action -> answer attributes
@@ -175,7 +171,6 @@ namespace SyvoServer
                 if (Md5(salt) == token)
                 {
                     OpenSalts.Remove(salt);
-                    TokensAccepted++;
                     return true;
                 }
             TokensRejected++;
@@ -232,7 +227,6 @@ namespace SyvoServer
                 case "deleteFeed":
                     return DeleteFeed(feedId);
                 case "read":
-                    ReadItems.Add(feedId + "/" + a.GetAttribute("item_hash"));
                     return Ok;
                 case "policy":
                     Dictionary<string, string> policy = new Dictionary<string, string>();
@@ -253,12 +247,6 @@ namespace SyvoServer
                     return Ok;
                 case "addNowPlayingItem":
                     return AddNowPlaying(a);
-                case "removeNowPlayingItem":
-                    NowPlaying.RemoveAll(i => i.ItemId == a.GetAttribute("item_id"));
-                    return Ok;
-                case "resetNowPlayingList":
-                    NowPlaying.Clear();
-                    return Ok;
                 case "s2f":
                     if (!CheckToken(a.GetAttribute("token")))
                         return Fail("Invalid token");
@@ -267,7 +255,6 @@ namespace SyvoServer
                 case "sendToTwitter":
                     if (!TwitterEnabled)
                         return Fail("Twitter is not enabled for this account");
-                    SentToTwitter++;
                     return Ok;
             }
             return Fail("Unknown action " + type);
@@ -321,18 +308,12 @@ namespace SyvoServer
 
         string AddNowPlaying(XmlElement a)
         {
-            if (a.HasAttribute("success"))
-            {
-                // The client's report on a pushed download (id is the article's GUID).
-                return Ok + " item_id=\"" + X(a.GetAttribute("id")) + "\"";
-            }
             XmlElement enclosure = (XmlElement)a.SelectSingleNode("enclosure");
             string url = enclosure == null ? "" : enclosure.GetAttribute("url");
             NowPlayingItem item = NowPlaying.Find(i => i.EnclosureUrl == url);
             if (item == null)
             {
-                item = new NowPlayingItem { ItemId = (nextItemId++).ToString(), FeedId = a.GetAttribute("feed_id"),
-                    Title = Text(a, "title"), EnclosureUrl = url };
+                item = new NowPlayingItem { ItemId = (nextItemId++).ToString(), EnclosureUrl = url };
                 NowPlaying.Add(item);
             }
             return Ok + " item_id=\"" + item.ItemId + "\"";
