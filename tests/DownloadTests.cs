@@ -123,8 +123,8 @@ public class DownloadTests
 		Assert.False(File.Exists(dest));
 	}
 
-	// The proxy a download's connection takes (MC_DownloadManager asks NativeHelper, which asks the connection
-	// manager): the machine's http_proxy with its user and password, else none.
+	// A download's proxy (MC_DownloadManager asks NativeHelper, which asks the connection manager): http_proxy with
+	// its user and password, else none.
 	[Fact]
 	public void ConnectionProxyIsTheMachinesHttpProxyElseNone()
 	{

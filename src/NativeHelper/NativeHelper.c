@@ -199,7 +199,7 @@ static void copy(uint16_t *to, int32_t size, const uint16_t *from)
 		to[i] = 0;
 }
 
-/* Asks the connection manager for the connection's HTTP proxy; the three buffers are left empty when it has none. */
+/* The connection's HTTP proxy as the connection manager gives it; the buffers stay empty without one. */
 BOOL DratarelGetConnectionProxyString(HANDLE connection, uint16_t *proxy, int32_t proxySize, uint16_t *user,
 	int32_t userSize, uint16_t *password, int32_t passwordSize)
 {

@@ -704,7 +704,8 @@ namespace SyvoRia
                     if(policy != globalPolicy || (policy == globalPolicy && !changed))
                         MC_ServerActionQueue.Instance.AddUpdateServerPolicy(globalPolicy.FeedId, globalPolicy);
 
-                    DataCache.Instance.Policies.Save();
+                    if(!changed)   // else the save below writes all policies
+                        DataCache.Instance.Policies.Save();
                 }
 
                 if(changed)

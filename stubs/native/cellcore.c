@@ -44,7 +44,8 @@ int32_t ConnMgrProviderMessage(void *connection, const GUID *provider, uint32_t 
 	size_t end;
 	if (!proxy || !*proxy)
 		return E_NOINTERFACE;
-	host = strstr(proxy, "://") ? strstr(proxy, "://") + 3 : proxy;
+	host = strstr(proxy, "://");
+	host = host ? host + 3 : proxy;
 	end = strcspn(host, "/");
 	at = memchr(host, '@', end);
 	if (at) {

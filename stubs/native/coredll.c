@@ -538,7 +538,8 @@ CEOID CeSeekDatabase(HANDLE h, uint32_t type, uintptr_t value, uint32_t *index)
 
 /*
  * Reads all properties (ids must be NULL) of the record under the cursor into *buf, grown as needed (NativeHelper
- * asks CEDB_ALLOWREALLOC): the CEPROPVALs, then the texts and blobs they point to. With CEDB_AUTOINCREMENT the cursor then moves to the next record.
+ * asks CEDB_ALLOWREALLOC): the CEPROPVALs, then the texts and blobs they point to. With CEDB_AUTOINCREMENT the
+ * cursor then moves to the next record.
  */
 CEOID CeReadRecordPropsEx(HANDLE h, uint32_t flags, uint16_t *nprops, CEPROPID *ids, uint8_t **buf, uint32_t *size,
 	HANDLE heap)
@@ -687,8 +688,7 @@ BOOL EventModify(HANDLE h, uint32_t func)
 	return ok;
 }
 
-/* WAIT_OBJECT_0 0, WAIT_FAILED -1; the one caller waits without end (INFINITE). An auto-reset event is reset by
- * the wait it ends. */
+/* Without end (INFINITE), as the one caller waits: 0, or -1 for a bad handle; an auto-reset event is then reset. */
 uint32_t WaitForSingleObject(HANDLE h, uint32_t ms)
 {
 	Handle *x;
@@ -710,7 +710,7 @@ uint32_t WaitForSingleObject(HANDLE h, uint32_t ms)
 }
 
 /* ---- files ---- */
-/* For SetFileTime: the one caller opens an existing file for writing (OPEN_EXISTING). */
+/* An existing file, for writing (SetFileTime), as the one caller asks. */
 HANDLE CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t disposition,
 	uint32_t attributes, HANDLE template)
 {
