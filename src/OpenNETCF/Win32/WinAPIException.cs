@@ -16,9 +16,8 @@ namespace OpenNETCF.Win32
         /// Used for indicating WIN API exceptions
         /// </summary>
         public WinAPIException(string Message) :
-            base(Message + " " + GetErrorMessage(MarshalEx.GetLastWin32Error()))
+            this(Message, MarshalEx.GetLastWin32Error())
         {
-            this.win32Error = MarshalEx.GetLastWin32Error();
         }
 
         /// <summary>
