@@ -413,9 +413,12 @@ namespace SyvoFen.CeDb
         /// <param name="record"></param>
         public void Update( CeDbRecord record )
         {
-            // Writes the record's properties back under its existing id; the return value is not
-            // checked, and the count does not change.
-            record.Write( m_hTable, record.Id );		
+            // Writes the record's properties back under its existing id, and a result of 0 is taken
+            // as failure, as in Insert; the count does not change.
+            if( record.Write( m_hTable, record.Id ) == 0 )
+            {
+                throw( new CeDbException( "Failed to write record to database. LastError: " + WinApi.GetLastError() ) );
+            }
         }
 
 
