@@ -82,8 +82,8 @@ namespace SyvoRia
         byte[] recordBuffer = new byte[ 8000 ];
 
         /// <summary>
-        /// Fetch and insert lock on this, because they share the records, buffers and record-set
-        /// cursors above.
+        /// Fetch, insert and removal lock on this, because they share the records, buffers and
+        /// record-set cursors above.
         /// </summary>
         object accessMonitor = new object();
         CeDbProperty urlHashProp = new CeDbProperty(CeDbType.CEVT_LPWSTR,(ushort)DataFields.URLHash);
@@ -190,6 +190,7 @@ namespace SyvoRia
                 }
                 CeDbRecord record = GetNewSmallDBRecord();
 
+                lock (accessMonitor)
                 {
                     // Copy all the url hashes to a list because DeleteCurrRecord changes the table
                     List<String> deleteList = new List<String>();
@@ -445,11 +446,14 @@ namespace SyvoRia
 
         public void InsertThumbnail(String imageURL, Bitmap thumbnail)
         {
-            streamBuffer.SetLength(0);
-            // Thumbnails are stored as PNG whatever their source format, so FetchThumbnail decodes
-            // PNG data.
-            thumbnail.Save(streamBuffer, System.Drawing.Imaging.ImageFormat.Png);
-            InsertImageInternal(imageURL, streamBuffer, true);
+            lock (accessMonitor)
+            {
+                streamBuffer.SetLength(0);
+                // Thumbnails are stored as PNG whatever their source format, so FetchThumbnail decodes
+                // PNG data.
+                thumbnail.Save(streamBuffer, System.Drawing.Imaging.ImageFormat.Png);
+                InsertImageInternal(imageURL, streamBuffer, true);
+            }
         }
 
         public void InsertImage(String imageURL, MemoryStream stream)
@@ -723,9 +727,12 @@ namespace SyvoRia
             }
             String urlHash = GetURLHash(url);
 
-            if (dbMainRecords.MoveFirstEqual(urlHashProp.PropID, urlHash))
+            lock (accessMonitor)
             {
-                return true;
+                if (dbMainRecords.MoveFirstEqual(urlHashProp.PropID, urlHash))
+                {
+                    return true;
+                }
             }
 
             return false;
@@ -739,9 +746,12 @@ namespace SyvoRia
             }
             String urlHash = GetURLThumbnailHash(url);
 
-            if (dbMainRecords.MoveFirstEqual(urlHashProp.PropID, urlHash))
+            lock (accessMonitor)
             {
-                return true;
+                if (dbMainRecords.MoveFirstEqual(urlHashProp.PropID, urlHash))
+                {
+                    return true;
+                }
             }
 
             return false;
