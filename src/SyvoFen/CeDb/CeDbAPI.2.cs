@@ -85,8 +85,10 @@ namespace SyvoFen.CeDb
         public void UseSystem()
         {
             // Any volume that is already mounted is unmounted first, so its count and map entry
-            // are released before the GUID is replaced.
+            // are released before the GUID is replaced; if that fails the volume is kept.
             Unmount();
+            if ( m_bMount )
+                throw new CeDbException("Failed to unmount CeDBVolume");
             m_ceguid = CEGUID.SystemGuid();
             m_bMount = false;
         }

@@ -133,10 +133,11 @@ namespace SyvoFen.CeDb
 				if (!CeDbApi.CeDeleteDatabaseEx(ref guidVolume, oid))
 				{
 					SyvoRia.MC_Logger.logit("Failed to delete database: " + strName);
+					return false;
 				}
 				return true;				
 			}
-			return true;
+			return false;
 		}
 
 		public string Name
