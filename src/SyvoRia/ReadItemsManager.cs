@@ -1306,7 +1306,7 @@ namespace SyvoRia
             /// itemHashBuilderLock while filling it.
             /// </summary>
             static StringBuilder itemHashBuilder = new StringBuilder(4);
-            object itemHashBuilderLock = new object();
+            static object itemHashBuilderLock = new object();
 
             #region Constructor
 
