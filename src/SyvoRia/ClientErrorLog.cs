@@ -154,9 +154,10 @@ namespace SyvoRia
                 dataSet.Tables.Add(metaTable);
                 dataSet.Tables.Add(errorsTable);
 
-                System.IO.FileStream fs = new System.IO.FileStream(workFile,System.IO.FileMode.OpenOrCreate);
-                dataSet.WriteXml(fs);
-                fs.Close();
+                using (System.IO.FileStream fs = new System.IO.FileStream(workFile,System.IO.FileMode.Create))
+                {
+                    dataSet.WriteXml(fs);
+                }
 
                 MC_StorageManager.SafeMove(workFile, saveFile);
             }

@@ -313,9 +313,9 @@ namespace SyvoRia
                 // DataVersion element ahead of the policy rows that Load parses.
                 set.Tables.Add(dataVersion);
                 set.Tables.Add(policyItems);
-                FileStream stream = new FileStream(tempFile, FileMode.OpenOrCreate);
-                set.WriteXml(stream);
-                stream.Close();
+                using (FileStream stream = new FileStream(tempFile, FileMode.Create)) {
+                    set.WriteXml(stream);
+                }
                 MC_StorageManager.SafeMove(tempFile, xmlFile);
             }
             catch (Exception ex) {

@@ -154,6 +154,7 @@ namespace SyvoRia
                 {
                     MC_Logger.logit("InsertNewClientRunNode Warning: statistics node is null");
                     Load();
+                    xmlNode = UsageStatisticsDocument.SelectSingleNode("//statistics");
                 }
 
                 // Assigning InnerXml re-parses the statistics element's content and replaces every
