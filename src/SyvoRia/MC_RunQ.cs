@@ -594,13 +594,19 @@ namespace SyvoRia
               break;
 
             case TASK.NoJob:
+              // Under the queue's lock, as ScheduleJob queues: a job queued since getJob keeps the event set
+              Monitor.Enter(jobQ);
               if (ThreadCount > 0)
               {
                 ThreadCount--;
               }
 
               // Reset this and wait for the next job.
-              newJobInTheQueue.Reset();
+              if (jobQ.Count == 0)
+              {
+                newJobInTheQueue.Reset();
+              }
+              Monitor.Exit(jobQ);
               break;
           } // switch
         }
