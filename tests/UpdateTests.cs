@@ -22,6 +22,7 @@ public class UpdateTests
 	{
 		ReplacementServer server = TestServer.Start();
 		File.Delete(Path.Combine(server.Root, "feeds/members.xml"));
+		File.Delete(DataTools.CreateChannelDBPath("13"));   // new to the client
 		MC_ServerActionQueue.Instance.AddSaveArticle("11", "21", "Kept", "", "http://127.0.0.1/a?b=1&c=2", "", "", "", "");
 
 		UpdateAll();
@@ -33,6 +34,7 @@ public class UpdateTests
 		Assert.True(new FileInfo(DataTools.GetFeedFavIconPath("12")).Length > 0);
 		// The protected feed that fails is logged; the others are stored.
 		Assert.Contains(DataCache.Instance.ErrorsLog, e => e.Title.Contains("r=feed&sub_id=2-13"));
+		Assert.False(File.Exists(DataTools.CreateChannelDBPath("")));   // no empty channel is stored for it
 
 		int notModified = server.State.NotModified;
 		UpdateAll();

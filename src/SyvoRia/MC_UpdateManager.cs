@@ -149,6 +149,11 @@ namespace SyvoRia
                             downloadExceptionList.Add(new DownloadException(DownloadException.ExceptionType.NotFound, newChannel.Link));
                         }
                     }
+                    else
+                    {
+                        // A new feed whose download failed: there is no channel to save
+                        newChannel = null;
+                    }
                     saveNewChannel = true;
                 }
 
