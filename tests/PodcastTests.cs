@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using SyvoRia;
 using SyvoServer;
 using Xunit;
@@ -106,6 +107,19 @@ public class PodcastTests
 
 		MC_RunQ.ScheduleActionsToServer();
 		TestStore.Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
+
+		// An episode goes with its enclosure's length and type
+		Article episode = DataCache.Instance.LoadChannel("12").Articles[0];
+		using (MC_SaveArticleForm form = new MC_SaveArticleForm(episode, "12"))
+		{
+			form.Show();
+			form.Menu.MenuItems[0].PerformClick();
+			form.Close();
+		}
+		MC_RunQ.ScheduleActionsToServer();
+		TestStore.Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 2; });
+		XmlElement enclosure = (XmlElement)server.State.Feeds["21"].SavedItems[1].SelectSingleNode("enclosure");
+		Assert.Equal("1251 " + episode.Type, enclosure.GetAttribute("length") + " " + enclosure.GetAttribute("type"));
 	}
 
 	[Fact]

@@ -223,7 +223,7 @@ namespace SyvoRia
 
             string innerText = string.Format(actionSaveItemInnerTextFormat,
                 CData(title), XmlText(publishDate), linkTemp, string.IsNullOrEmpty(description) ? " " : CData(description), 
-                enclosureTemp, "", "");
+                enclosureTemp, XmlText(enclosureLenght), XmlText(enclosureType));
             
             lastActionNode.InnerXml = innerText;
         }
