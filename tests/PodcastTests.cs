@@ -144,7 +144,7 @@ public class PodcastTests
 	}
 
 	[Fact]
-	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueButNotWhileRoaming()
+	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueOrForcedButNotWhileRoaming()
 	{
 		TestServer.Start();
 		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
@@ -161,6 +161,10 @@ public class PodcastTests
 			DateTime next = MC_AutoUpdater.Instance.GetNextUpdateTime("0");
 			Assert.InRange(next, now, now.AddSeconds(policy.UpdateFrequency));
 			Assert.Equal(policy.UpdateBaseTime.AddSeconds(-config.AutoUpdateOffset).TimeOfDay, next.TimeOfDay);
+
+			// Forced, as a start with -autoupdate asks: it runs now though not yet due
+			MC_AutoUpdater.Instance.ScheduleNextUpdate(true);
+			TestStore.Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
 
 			// Overdue while roaming: nothing is scheduled or run
 			Microsoft.WindowsMobile.Status.SystemState.Roaming = true;

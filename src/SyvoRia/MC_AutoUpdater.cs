@@ -273,7 +273,11 @@ namespace SyvoRia
 				if(ts.TotalSeconds < 0 || forceNow)
 				{
 					if(forceNow)
+					{
 						MC_Logger.logit("Forcing autoUpdate() now... [FeedId: "  + currentAutoUpdateJob.FeedId + "]");
+						// A forced job is due now, so the wakeup does not take it as too early
+						currentAutoUpdateJob.UpdateTime = DateTime.Now;
+					}
 					WinApi.SetEvent(autoUpdateEvent);
 				}
 				else
