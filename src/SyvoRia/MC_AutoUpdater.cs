@@ -131,8 +131,8 @@ namespace SyvoRia
 		// 
 		public void DeInit()
 		{
-			// Sets the exit flag before signaling, so the woken thread's loop ends after its
-			// current pass; the thread is then aborted and the handle closed.
+			// Sets the exit flag before signaling, so the woken thread ends without an update
+			// pass; the thread is then aborted and the handle closed.
 			try
 			{
 				exitAutoUpdateMonitorThread = true;
@@ -542,6 +542,8 @@ namespace SyvoRia
 					// The event is auto-reset, so each SetEvent wakes this wait once and then the
 					// event clears itself.
 					WinApi.WaitForSingleObject(instance.autoUpdateEvent, uint.MaxValue); // INFINITE
+					if(instance.exitAutoUpdateMonitorThread)
+						break;
 					instance.OnAutoUpdate();
 				}
 			}
