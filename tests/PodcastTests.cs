@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using SyvoRia;
 using SyvoServer;
 using Xunit;
@@ -106,6 +107,19 @@ public class PodcastTests
 
 		MC_RunQ.ScheduleActionsToServer();
 		TestStore.Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 1; });
+
+		// An episode goes with its enclosure's length and type
+		Article episode = DataCache.Instance.LoadChannel("12").Articles[0];
+		using (MC_SaveArticleForm form = new MC_SaveArticleForm(episode, "12"))
+		{
+			form.Show();
+			form.Menu.MenuItems[0].PerformClick();
+			form.Close();
+		}
+		MC_RunQ.ScheduleActionsToServer();
+		TestStore.Wait(() => { lock (server.State) return server.State.Feeds["21"].SavedItems.Count == 2; });
+		XmlElement enclosure = (XmlElement)server.State.Feeds["21"].SavedItems[1].SelectSingleNode("enclosure");
+		Assert.Equal("1251 " + episode.Type, enclosure.GetAttribute("length") + " " + enclosure.GetAttribute("type"));
 	}
 
 	[Fact]
@@ -130,7 +144,7 @@ public class PodcastTests
 	}
 
 	[Fact]
-	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueButNotWhileRoaming()
+	public void AutoUpdaterSchedulesFromThePolicyAndRunsWhenDueOrForcedButNotWhileRoaming()
 	{
 		TestServer.Start();
 		TestStore.Wait(() => !MC_RunQ.IsUpdateRunning);
@@ -147,6 +161,10 @@ public class PodcastTests
 			DateTime next = MC_AutoUpdater.Instance.GetNextUpdateTime("0");
 			Assert.InRange(next, now, now.AddSeconds(policy.UpdateFrequency));
 			Assert.Equal(policy.UpdateBaseTime.AddSeconds(-config.AutoUpdateOffset).TimeOfDay, next.TimeOfDay);
+
+			// Forced, as a start with -autoupdate asks: it runs now though not yet due
+			MC_AutoUpdater.Instance.ScheduleNextUpdate(true);
+			TestStore.Wait(() => policy.LastUpdateTime > now && !MC_RunQ.IsUpdateRunning);
 
 			// Overdue while roaming: nothing is scheduled or run
 			Microsoft.WindowsMobile.Status.SystemState.Roaming = true;
