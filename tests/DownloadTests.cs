@@ -40,6 +40,8 @@ public class DownloadTests
 		for (int i = 0; text.Length < 20000; i++)
 			text.Append("<item>" + i + "</item>\n");
 		string feed = text.ToString();
+		// Three-byte characters after one ASCII one, over several reads: some cross a read's end.
+		string words = "x" + new string('\u20AC', 8000);
 		string posted = null;
 		HttpListener listener = Serve(prefix, c =>
 		{
@@ -54,6 +56,8 @@ public class DownloadTests
 				posted = c.Request.ContentType + " " + new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
 				Reply(c.Response, 200, Encoding.UTF8.GetBytes("<ok>é</ok>"));
 			}
+			else if (path == "/words.txt")
+				Reply(c.Response, 200, Encoding.UTF8.GetBytes(words));
 			else if (path == "/feed.xml")
 			{
 				c.Response.AddHeader("ETag", "\"v1\"");
@@ -86,6 +90,7 @@ public class DownloadTests
 				Assert.Equal("<ok>é</ok>", MC_DownloadManager.Instance.DownloadURL(prefix + "request.mobile.php", null, "<a>ü</a>"));
 			}
 			Assert.Equal("application/xml <a>ü</a>", posted);
+			Assert.Equal(words, MC_DownloadManager.Instance.DownloadURL(prefix + "words.txt", null));
 		}
 		finally
 		{

@@ -649,7 +649,7 @@ namespace SyvoRia
 			uint postDataLen = 0;
 
 			bool cacheRequest = false;
-			StringBuilder httpResult = new StringBuilder();
+			MemoryStream httpResult = new MemoryStream();
 			
 			// Any non-null body, even an empty one, makes this a POST.
 			if (requestParams.PostXMLData != null)
@@ -878,7 +878,7 @@ namespace SyvoRia
 
 				// A file path takes precedence over a caller stream, and FileMode.Create replaces
 				// an existing file. With neither, saveStreamLocal stays null and the body is
-				// decoded into httpResult.
+				// collected in httpResult and decoded once it is whole.
 				if (requestParams.SavePath != null && requestParams.SavePath.Length != 0)
 				{
 					saveStreamLocal = new FileStream(requestParams.SavePath, FileMode.Create);
@@ -926,13 +926,13 @@ namespace SyvoRia
 					}
 					else
 					{
-						httpResult.Append(Encoding.UTF8.GetString(httpGetBuffer, 0, (int)bytesRead));
+						httpResult.Write(httpGetBuffer, 0, (int)bytesRead);
 					}
 				}while (bytesRead != 0);
 
 				if (DownloadByteCountChanged_Event != null)
 					DownloadByteCountChanged_Event(this, null);
-				requestParams.Result = httpResult.ToString();
+				requestParams.Result = Encoding.UTF8.GetString(httpResult.ToArray(), 0, (int)httpResult.Length);
 			}
 			catch (ThreadAbortException)
 			{
