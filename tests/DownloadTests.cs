@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SyvoRia;
@@ -95,6 +96,28 @@ public class DownloadTests
 		finally
 		{
 			listener.Close();
+		}
+	}
+
+	// There is no TLS server here: the first byte an https URL's request sends must be a TLS handshake's.
+	[Fact]
+	public void HttpsUrlIsAskedForOverTls()
+	{
+		TestStore.Init();
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int first = -1;
+		Thread server = new Thread(() => { try { using (TcpClient client = listener.AcceptTcpClient()) first = client.GetStream().ReadByte(); } catch (Exception) { } }) { IsBackground = true };
+		server.Start();
+		try
+		{
+			Assert.ThrowsAny<Exception>(() => MC_DownloadManager.Instance.DownloadURL("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/feed.xml", null));
+			server.Join(5000);
+			Assert.Equal(0x16, first);
+		}
+		finally
+		{
+			listener.Stop();
 		}
 	}
 

@@ -57,6 +57,7 @@ namespace SyvoRia
 		private static readonly uint INTERNET_FLAG_DONT_CACHE = 0x04000000;  // don't write this item to the cache
 		private static readonly uint INTERNET_FLAG_NO_AUTH = 0x00040000;  // no automatic authentication handling
 		private static readonly uint INTERNET_FLAG_NO_COOKIES = 0x00080000;  // no automatic cookie handling
+		private static readonly uint INTERNET_FLAG_SECURE = 0x00800000;  // use SSL/TLS (https)
 
 		private static readonly uint HTTP_ADDREQ_FLAG_ADD = 0x20000000;
 
@@ -692,7 +693,8 @@ namespace SyvoRia
 														 null, acceptTypes, INTERNET_FLAG_KEEP_CONNECTION |
 														 INTERNET_FLAG_DONT_CACHE |
 														 INTERNET_FLAG_NO_COOKIES |
-														 INTERNET_FLAG_NO_AUTH, 0);
+														 INTERNET_FLAG_NO_AUTH |
+														 (requestParams.URL.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase) ? INTERNET_FLAG_SECURE : 0), 0);
 				CheckIfAborted();
 				RestartRequestTimeout();
 				if (activeRequest.hRequest == IntPtr.Zero)

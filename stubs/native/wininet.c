@@ -271,7 +271,7 @@ void *HttpOpenRequest(void *hConnect, const char *verb, const char *object, cons
 	release(p);
 	h->verb = strdup(verb ? verb : "GET");
 	h->path = strdup(object ? object : "/");
-	h->secure = (flags & 0x00800000) || h->port == 443;	/* INTERNET_FLAG_SECURE or the HTTPS port */
+	h->secure = (flags & 0x00800000) != 0;	/* INTERNET_FLAG_SECURE, whatever the port, as wininet */
 	return (void *)h->id;
 }
 
