@@ -121,6 +121,34 @@ public class DownloadTests
 		}
 	}
 
+	// The subscription request carries the configured values as they are, a '+' of an e-mail address too.
+	[Fact]
+	public void SubscriptionRequestCarriesTheEmailAsGiven()
+	{
+		MC_Config config = TestStore.Init();
+		if (TestServer.Server != null)
+			TestServer.Server.Stop();
+		TestServer.Server = null;
+		string saved = config.EmailAddress;
+		string email = null;
+		HttpListener listener = Serve("http://127.0.0.1:" + TestStore.ServerPort + "/", c =>
+		{
+			email = c.Request.QueryString["email"];
+			Reply(c.Response, 304, null);   // the saved list stays
+		});
+		try
+		{
+			config.EmailAddress = "first+last@example.com";
+			new MC_WebUtils(config).FetchSubscriptionsFromServer();
+			Assert.Equal("first+last@example.com", email);
+		}
+		finally
+		{
+			config.EmailAddress = saved;
+			listener.Close();
+		}
+	}
+
 	[Fact]
 	public void CancelledAndRefusedDownloadsEndInDownloadErrors()
 	{

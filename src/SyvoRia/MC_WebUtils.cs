@@ -150,10 +150,10 @@ namespace SyvoRia
 			}
 		}
 
-		// To replace spaces as '+'
+		// URL-encodes a query value, spaces as '+'
 		private string url_encode(string input)
 		{
-			string output = input.Replace(" ","+");
+			string output = Uri.EscapeDataString(input).Replace("%20","+");
 			return output;
 		}
 		
