@@ -332,6 +332,7 @@ namespace SyvoRia
 					// setting to null will prevent that from happening
 					tempFile = null;
 				}
+				ByteCount = MC_DownloadManager.Instance.DownloadedContentLenght;
 
 				if (IgnoreHttpPageNotModified == false)
 				{
