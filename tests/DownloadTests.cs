@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SyvoRia;
@@ -40,6 +41,8 @@ public class DownloadTests
 		for (int i = 0; text.Length < 20000; i++)
 			text.Append("<item>" + i + "</item>\n");
 		string feed = text.ToString();
+		// Three-byte characters after one ASCII one, over several reads: some cross a read's end.
+		string words = "x" + new string('\u20AC', 8000);
 		string posted = null;
 		HttpListener listener = Serve(prefix, c =>
 		{
@@ -54,6 +57,8 @@ public class DownloadTests
 				posted = c.Request.ContentType + " " + new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
 				Reply(c.Response, 200, Encoding.UTF8.GetBytes("<ok>é</ok>"));
 			}
+			else if (path == "/words.txt")
+				Reply(c.Response, 200, Encoding.UTF8.GetBytes(words));
 			else if (path == "/feed.xml")
 			{
 				c.Response.AddHeader("ETag", "\"v1\"");
@@ -86,9 +91,60 @@ public class DownloadTests
 				Assert.Equal("<ok>é</ok>", MC_DownloadManager.Instance.DownloadURL(prefix + "request.mobile.php", null, "<a>ü</a>"));
 			}
 			Assert.Equal("application/xml <a>ü</a>", posted);
+			Assert.Equal(words, MC_DownloadManager.Instance.DownloadURL(prefix + "words.txt", null));
 		}
 		finally
 		{
+			listener.Close();
+		}
+	}
+
+	// There is no TLS server here: the first byte an https URL's request sends must be a TLS handshake's.
+	[Fact]
+	public void HttpsUrlIsAskedForOverTls()
+	{
+		TestStore.Init();
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int first = -1;
+		Thread server = new Thread(() => { try { using (TcpClient client = listener.AcceptTcpClient()) first = client.GetStream().ReadByte(); } catch (Exception) { } }) { IsBackground = true };
+		server.Start();
+		try
+		{
+			Assert.ThrowsAny<Exception>(() => MC_DownloadManager.Instance.DownloadURL("https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/feed.xml", null));
+			server.Join(5000);
+			Assert.Equal(0x16, first);
+		}
+		finally
+		{
+			listener.Stop();
+		}
+	}
+
+	// The subscription request carries the configured values as they are, a '+' of an e-mail address too.
+	[Fact]
+	public void SubscriptionRequestCarriesTheEmailAsGiven()
+	{
+		MC_Config config = TestStore.Init();
+		if (TestServer.Server != null)
+			TestServer.Server.Stop();
+		TestServer.Server = null;
+		string saved = config.EmailAddress;
+		string email = null;
+		HttpListener listener = Serve("http://127.0.0.1:" + TestStore.ServerPort + "/", c =>
+		{
+			email = c.Request.QueryString["email"];
+			Reply(c.Response, 304, null);   // the saved list stays
+		});
+		try
+		{
+			config.EmailAddress = "first+last@example.com";
+			new MC_WebUtils(config).FetchSubscriptionsFromServer();
+			Assert.Equal("first+last@example.com", email);
+		}
+		finally
+		{
+			config.EmailAddress = saved;
 			listener.Close();
 		}
 	}

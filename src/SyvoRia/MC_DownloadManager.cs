@@ -57,6 +57,7 @@ namespace SyvoRia
 		private static readonly uint INTERNET_FLAG_DONT_CACHE = 0x04000000;  // don't write this item to the cache
 		private static readonly uint INTERNET_FLAG_NO_AUTH = 0x00040000;  // no automatic authentication handling
 		private static readonly uint INTERNET_FLAG_NO_COOKIES = 0x00080000;  // no automatic cookie handling
+		private static readonly uint INTERNET_FLAG_SECURE = 0x00800000;  // use SSL/TLS (https)
 
 		private static readonly uint HTTP_ADDREQ_FLAG_ADD = 0x20000000;
 
@@ -649,7 +650,7 @@ namespace SyvoRia
 			uint postDataLen = 0;
 
 			bool cacheRequest = false;
-			StringBuilder httpResult = new StringBuilder();
+			MemoryStream httpResult = new MemoryStream();
 			
 			// Any non-null body, even an empty one, makes this a POST.
 			if (requestParams.PostXMLData != null)
@@ -692,7 +693,8 @@ namespace SyvoRia
 														 null, acceptTypes, INTERNET_FLAG_KEEP_CONNECTION |
 														 INTERNET_FLAG_DONT_CACHE |
 														 INTERNET_FLAG_NO_COOKIES |
-														 INTERNET_FLAG_NO_AUTH, 0);
+														 INTERNET_FLAG_NO_AUTH |
+														 (requestParams.URL.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase) ? INTERNET_FLAG_SECURE : 0), 0);
 				CheckIfAborted();
 				RestartRequestTimeout();
 				if (activeRequest.hRequest == IntPtr.Zero)
@@ -878,7 +880,7 @@ namespace SyvoRia
 
 				// A file path takes precedence over a caller stream, and FileMode.Create replaces
 				// an existing file. With neither, saveStreamLocal stays null and the body is
-				// decoded into httpResult.
+				// collected in httpResult and decoded once it is whole.
 				if (requestParams.SavePath != null && requestParams.SavePath.Length != 0)
 				{
 					saveStreamLocal = new FileStream(requestParams.SavePath, FileMode.Create);
@@ -926,13 +928,13 @@ namespace SyvoRia
 					}
 					else
 					{
-						httpResult.Append(Encoding.UTF8.GetString(httpGetBuffer, 0, (int)bytesRead));
+						httpResult.Write(httpGetBuffer, 0, (int)bytesRead);
 					}
 				}while (bytesRead != 0);
 
 				if (DownloadByteCountChanged_Event != null)
 					DownloadByteCountChanged_Event(this, null);
-				requestParams.Result = httpResult.ToString();
+				requestParams.Result = Encoding.UTF8.GetString(httpResult.ToArray(), 0, (int)httpResult.Length);
 			}
 			catch (ThreadAbortException)
 			{

@@ -150,10 +150,10 @@ namespace SyvoRia
 			}
 		}
 
-		// To replace spaces as '+'
+		// URL-encodes a query value, spaces as '+'
 		private string url_encode(string input)
 		{
-			string output = input.Replace(" ","+");
+			string output = Uri.EscapeDataString(input).Replace("%20","+");
 			return output;
 		}
 		
@@ -332,6 +332,7 @@ namespace SyvoRia
 					// setting to null will prevent that from happening
 					tempFile = null;
 				}
+				ByteCount = MC_DownloadManager.Instance.DownloadedContentLenght;
 
 				if (IgnoreHttpPageNotModified == false)
 				{
