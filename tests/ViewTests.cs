@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using OpenNETCF.Windows.Forms;
 using SyvoRia;
@@ -72,6 +73,20 @@ public class ViewTests : IDisposable
 		Application.DoEvents();
 	}
 
+	// The pointer pressed, moved and lifted over a control (as fast as a swipe), as the message loop hands it
+	static void Swipe(Control control, int x, int fromY, int toY)
+	{
+		foreach (int[] m in new int[][] { new int[] { 0x201, fromY }, new int[] { 0x200, toY }, new int[] { 0x202, toY } })
+			typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control,
+				new object[] { Message.Create(control.Handle, m[0], IntPtr.Zero, (IntPtr)((m[1] << 16) | x)) });
+	}
+
+	static void Wait(int ms)
+	{
+		for (int end = Environment.TickCount + ms; Environment.TickCount < end; Thread.Sleep(10))
+			Application.DoEvents();
+	}
+
 	static Control Focused(Control parent)
 	{
 		foreach (Control control in parent.Controls)
@@ -130,5 +145,26 @@ public class ViewTests : IDisposable
 
 		controls.menuItemLeftSoftKey.PerformClick();
 		Assert.Equal(MC_MainForm.ViewWindow.Channel, form.ActiveView);
+	}
+
+	// A tap on the feed list while a swipe scrolls it stops it and selects nothing; a swipe at its end stops there;
+	// the list scrolled to its end shows its feeds again when an update leaves the bundle with fewer
+	[Fact]
+	public void FeedListScrolledByTouchStaysWithinItsFeeds()
+	{
+		MC_BundleListView list = TestStore.Find<MC_BundleListView>(controls.mcBundleView);
+		Swipe(list, 10, list.Height * 3 / 4, list.Height / 4);
+		Swipe(list, 10, 5, 5);
+		Wait(500);
+		Assert.Equal(0, list.SelectedIndex);
+		Assert.Equal(1, list.GetScrollValue());
+
+		Swipe(list, 10, list.Height * 3 / 4, list.Height / 4);
+		Wait(500);
+		Assert.Equal(1, list.GetScrollValue());
+
+		DataCache.Instance.GetBundle("901").BundleItems.RemoveAt(1);
+		form.RefreshBundleView("901");
+		Assert.Equal(1, list.Items.Count);
 	}
 }

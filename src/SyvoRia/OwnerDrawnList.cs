@@ -20,16 +20,7 @@ namespace SyvoRia
 		private int itemHeight = -1;
 		private int firstItemHeight = -1;
 		private int selectedIndex = -1;
-		// The phone's scroll bar takes a value out of its range as its nearest end; Mono's throws
-		private class ClampingScrollBar : VScrollBar
-		{
-			public new int Value
-			{
-				get { return base.Value; }
-				set { base.Value = Math.Max(Minimum, Math.Min(value, Maximum)); }
-			}
-		}
-		private ClampingScrollBar vs;
+		private VScrollBar vs;
 
 		private VScrollBar vsUpdate;
 		private ArrayList items;
@@ -64,7 +55,7 @@ namespace SyvoRia
 		public OwnerDrawnList()
 		{
 			// VSCrollBar
-			vs = new ClampingScrollBar();
+			vs = new VScrollBar();
 			vs.Parent = this;
 			vs.Visible = false;
 			vs.SmallChange = 1;
@@ -114,7 +105,7 @@ namespace SyvoRia
 				this.animationTimer.Enabled = false;
 			}
 			else if(sv >= this.Items.Count) {
-				sv = this.Items.Count;
+				sv = this.vs.Maximum;
 				this.animationTimer.Enabled = false;
 			}
 			this.vs.Value = sv;
@@ -196,7 +187,7 @@ namespace SyvoRia
 		/// VScrollBarの取得 (ScrollBar描画のため）
 		/// </summary>
 		public int GetScrollValue() { return vs.Value; }
-		public void SetScrollValue(int value) { vs.Value = value; }
+		public void SetScrollValue(int value) { vs.Value = Math.Max(vs.Minimum, Math.Min(value, vs.Maximum)); }
 
 		/// <summary>
 		/// * 選択位置（カーソルの位置）
@@ -632,7 +623,7 @@ namespace SyvoRia
 					nextVal--;
 				}
 				int prev = this.vs.Value;
-				this.vs.Value = nextVal;
+				this.vs.Value = Math.Max(this.vs.Minimum, Math.Min(nextVal, this.vs.Maximum));
 				if(this.vs.Value - prev == 0) {
 					e.CancelTouchScroll = true;
 				}

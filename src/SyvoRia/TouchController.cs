@@ -203,6 +203,7 @@ namespace SyvoRia
                 }
             }
             mouseDownTick = 0;
+            mouseDownTimer.Enabled = false;
             mouseDragMode = false;
             firstMouseDrag = true;
             prevMouseMoveArgs = null;
