@@ -120,6 +120,7 @@ namespace SyvoRia
         #region Thumbnail loading thread support code
         static void UpdateThumbnailsThread()
         {
+            FeedImageCache cache = imageCache;
             try
             {
                 updateThumbnailsThreadFinished = false;
@@ -158,10 +159,11 @@ namespace SyvoRia
             {
                 lock (thumbnailsHTMonitor)
                 {
-                    if (imageCache != null)
+                    if (cache != null)
                     {
-                        ImageCache.CloseFeedImageCache(imageCache);
-                        imageCache = null;
+                        ImageCache.CloseFeedImageCache(cache);
+                        if (imageCache == cache)
+                            imageCache = null;
                     }
                 }
             }
@@ -190,9 +192,12 @@ namespace SyvoRia
                 this.articleItemInfoHT.Clear();
 
                 // Clear out the thumbnail images collection
-                foreach (IntPtr hBmp in this.articleImageHT.Values)
-                    WinApi.DeleteObject(hBmp);
-                this.articleImageHT.Clear();
+                lock (thumbnailsHTMonitor)
+                {
+                    foreach (IntPtr hBmp in this.articleImageHT.Values)
+                        WinApi.DeleteObject(hBmp);
+                    this.articleImageHT.Clear();
+                }
 
                 // Interrupt the thumbnail loading thread if necessary
                 if (this.listMode != ArticleListMode.TitleListing)
