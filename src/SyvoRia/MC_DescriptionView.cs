@@ -646,7 +646,8 @@ namespace SyvoRia
             }
 
             if(
-                string.Compare(article.Link, urlStr, true) == 0
+                article != null
+                && string.Compare(article.Link, urlStr, true) == 0
                 && !ReadItemsManager.Instance.IsArticleReadMore(article)
             )
             {

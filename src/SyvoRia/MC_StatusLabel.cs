@@ -125,7 +125,8 @@ namespace SyvoRia
 					Refresh();
 				}
 
-				if (Visible || !value) StartNewUpdateThread();
+				if (Visible && value) StartNewUpdateThread();
+				else StopUpdateThread();
 			}
 		}
 		public bool ShowTopBorderLine

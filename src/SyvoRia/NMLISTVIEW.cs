@@ -17,13 +17,13 @@ namespace SyvoRia
       public int iItem ;    // int
       [FieldOffset(16)]
       public int iSubItem ; // int
-      [FieldOffset(20)]
+      [FieldOffset(32)]
       public Point ptAction ; // POINT
       [FieldOffset(28)]
       public uint uChanged ; // int
-      [FieldOffset(32)]
+      [FieldOffset(20)]
       public uint uNewState ; // int
-      [FieldOffset(36)]
+      [FieldOffset(24)]
       public uint uOldState ; // int
       [FieldOffset(40)]
       public IntPtr lParam ; // LPARAM

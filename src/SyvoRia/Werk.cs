@@ -401,7 +401,7 @@ namespace SyvoRia
 
 			public void OnTouchSwipe(TouchScrollEventArgs e)
 			{
-				if (e.ScrollLeft || e.ScrollRight)
+				if (this.channels != null && (e.ScrollLeft || e.ScrollRight))
 				{
 					int index = this.SelectedIndex;
 					this.ignoreSelectedIndexChange = false;
