@@ -324,6 +324,7 @@ namespace SyvoRia
 						catch(Exception error)
 						{
 								MC_Logger.logException(error.ToString(), "LoadBundleList: Error Loading Bundle List");
+								lvNowPlayingArticles.EndUpdate();
 						}
 						finally
 						{

@@ -574,7 +574,7 @@ Help: press Menu > SyvoFen > Help
 					Statistics.Instance.ActivityPlayMedia(presontationBundleId, article.OwnerFeedId, article.Hash);
 				} else {
 					NowPlayingChannel nowPlayingChannel = DataCache.Instance.LoadNowPlayingChannel();
-					Article foundArticle = nowPlayingChannel.Articles.GetArticleByMediaPath(filename);
+					Article foundArticle = nowPlayingChannel.Articles.GetArticleByMediaLink(downloadLink);
 					if (foundArticle != null) {
 						nowPlayingChannel.Articles.Remove(foundArticle);
 						nowPlayingChannel.Save();

@@ -1134,6 +1134,9 @@ namespace SyvoRia
 				    if( activeView == ViewWindow.Description && !formControls.mcDescriptionView.HelpViewActive && !formControls.mcDescriptionView.BrowsingWebPages ) 
 				    {
                         e.Handled = true;
+						formControls.mcChannelView.ShowNextArticle( true );
+						if( formControls.mcChannelView.FeedId == BundleCollection.GetReservedBundleName( BundleCollection.ReservedBundle.NowPlaying ) )
+                            formControls.mcBundleView.SyncNowPlayingSelectedIndex();
 				    }
 				    break;
 			    case Keys.Right:
