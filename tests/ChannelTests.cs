@@ -88,4 +88,16 @@ public class ChannelTests
 		Assert.Equal("Old", channel.Title);
 		Assert.Equal("A", channel.Articles[0].Title);
 	}
+
+	[Fact]
+	public void ElementAfterAContentElementIsRead()
+	{
+		string rss = "<rss version=\"2.0\"><channel><title>Content</title><item><title>A</title><content>Body</content>"
+			+ "<link>http://127.0.0.1/a</link></item></channel></rss>";
+		FeedSummary fs = new FeedSummary("Content feed", "", 0, 0, null, "", "SUMMARY_content.html", "http://127.0.0.1/rss.xml", "92", "", false, false);
+		Channel channel = new Channel();
+		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), fs);
+		Assert.Equal("A", channel.Articles[0].Title);
+		Assert.Equal("http://127.0.0.1/a", channel.Articles[0].Link);
+	}
 }

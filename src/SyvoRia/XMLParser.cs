@@ -166,6 +166,11 @@ namespace SyvoRia
         /// </summary>
         private int CurrentDepth = -1;
         private int LastCurrentDepth = -1;
+        /// <summary>
+        /// ReadInnerXml has moved the reader onto the node after a content element, so the next
+        /// call starts there without reading.
+        /// </summary>
+        private bool OnNextNode;
 
         private System.IO.StreamReader streamXML;
         private String XmlFileName;
@@ -506,7 +511,10 @@ namespace SyvoRia
             {
                 try
                 {
-                    if (!this.xtr.Read())
+                    // After a content element the reader already stands on the next node.
+                    if (this.OnNextNode)
+                        this.OnNextNode = false;
+                    else if (!this.xtr.Read())
                     {
                         // No nodes are left; whatever was gathered is returned with AllDone set.
                         this.dataXML.AllDone = true;
@@ -580,7 +588,9 @@ namespace SyvoRia
                                     // reads the element's content.
                                     xtr.MoveToElement();
                                     dataXML.Name = name == null ? "" : name.ToString();
+                                    dataXML.Depth = xtr.Depth;
                                     string contet = xtr.Value != null ? xtr.ReadInnerXml() : "";
+                                    OnNextNode = true;
                                     // Appends to any text already gathered in this call, after
                                     // decoding &lt;, &gt; and &quot;.
                                     dataXML.Value += HtmlDecode(contet);
