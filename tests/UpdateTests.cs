@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -38,6 +39,53 @@ public class UpdateTests
 		UpdateAll();
 		lock (server.State)
 			Assert.Equal(notModified + 4, server.State.NotModified);   // the list and three feeds
+	}
+
+	// A favicon's 32-bit images are stored as 24-bit ones: large ones whole and where the directory says, each
+	// row padded to four bytes.
+	[Fact]
+	public void FavIconWithLargeAndOddWidthImagesIsConverted()
+	{
+		ReplacementServer server = TestServer.Start();
+		int[] sizes = { 160, 160, 22 };
+		MemoryStream ico = new MemoryStream();
+		BinaryWriter w = new BinaryWriter(ico);
+		w.Write((short)0);
+		w.Write((short)1);
+		w.Write((short)sizes.Length);
+		int offset = 6 + 16 * sizes.Length;
+		foreach (int n in sizes)
+		{
+			int length = 40 + n * n * 4 + n * ((n + 31) / 32 * 4);
+			w.Write(new byte[] { (byte)n, (byte)n, 0, 0, 1, 0, 32, 0 });
+			w.Write(length);
+			w.Write(offset);
+			offset += length;
+		}
+		foreach (int n in sizes)
+		{
+			w.Write(40);
+			w.Write(n);
+			w.Write(2 * n);
+			w.Write((short)1);
+			w.Write((short)32);
+			w.Write(new byte[24]);
+			for (int i = 0; i < n * n; i++)   // white, the first column red
+				w.Write(i % n == 0 ? new byte[] { 0, 0, 255, 255 } : new byte[] { 255, 255, 255, 255 });
+			w.Write(new byte[n * ((n + 31) / 32 * 4)]);
+		}
+		File.WriteAllBytes(Path.Combine(server.Root, "favicon.ico"), ico.ToArray());
+		File.Delete(DataTools.GetFeedFavIconPath("11"));
+
+		UpdateAll();
+		foreach (int n in new int[] { 160, 22 })
+			using (Icon icon = new Icon(DataTools.GetFeedFavIconPath("11"), n, n))
+			using (Bitmap bitmap = icon.ToBitmap())
+			{
+				Assert.Equal(n, bitmap.Width);
+				for (int y = 0; y < n; y++)   // opaque 255 comes out as 254
+					Assert.Equal(new[] { Color.FromArgb(254, 0, 0), Color.FromArgb(254, 254, 254) }, new[] { bitmap.GetPixel(0, y), bitmap.GetPixel(1, y) });
+			}
 	}
 
 	[Fact]

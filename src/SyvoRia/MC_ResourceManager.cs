@@ -491,8 +491,8 @@ namespace SyvoRia
             }
 
             /// <summary>
-            /// During conversion, wBitCount and dwBytesInRes are rewritten for 32-bit entries, and
-            /// wFileOffset is recomputed for every entry.
+            /// During conversion, dwBytesInRes is rewritten for 32-bit entries and wBitCount for those
+            /// converted, and dwFileOffset is recomputed for every entry.
             /// </summary>
             private unsafe struct MEMICONDIRENTRY
             {
@@ -503,7 +503,7 @@ namespace SyvoRia
                 public ushort wPlanes;      // Bit plane number of the color bitmap
                 public ushort wBitCount;    // Number of bits per pixel
                 public uint dwBytesInRes;  // Byte count
-                public ushort wFileOffset;  // Absolute file offset to bitmap start
+                public uint dwFileOffset;  // Absolute file offset to bitmap start
             }
 
             /// <summary>
@@ -586,6 +586,8 @@ namespace SyvoRia
 
                         // find the image section
                         int bitmapBits = minLength * minLength;
+                        // Each 24-bit row is padded to a multiple of four bytes
+                        int rowBytes = (minLength * 3 + 3) & ~3;
 
                         // This is the mask section that we have blown away, we want to keep track of this 
                         // so we can put it back in later.
@@ -604,8 +606,8 @@ namespace SyvoRia
                         }
 
                         // Packing in place is possible because pixel i is read from i*4 and
-                        // written at i*3, and i*3+2 < (i+1)*4, so a write never reaches a pixel
-                        // not yet read.
+                        // written at i*3 plus at most three padding bytes per earlier row, which
+                        // still ends before (i+1)*4, so a write never reaches a pixel not yet read.
                         for (int i = 0; i < bitmapBits; i++)
                         {
                             RGBA pixel;
@@ -615,12 +617,12 @@ namespace SyvoRia
                             pixel.blue = rgbaArray[dwDelta + offset + 2];
                             pixel.alpha = rgbaArray[dwDelta + offset + 3];
 
-                            pixel.WriteRGBToArray(rgbaArray, dwDelta + i * 3);
+                            pixel.WriteRGBToArray(rgbaArray, dwDelta + i / minLength * rowBytes + i % minLength * 3);
                         }
 
                         // For the 32x32 case this is 40 + 1024*3 = 3112 bytes, and with the
                         // 128-byte mask appended the returned length becomes 3240.
-                        newIconSize = dwDelta + bitmapBits * 3;
+                        newIconSize = dwDelta + minLength * rowBytes;
 
                         if (maskSection != null)
                         {
@@ -696,17 +698,19 @@ namespace SyvoRia
                         // copied through unchanged.
                         if (memIconDirEntries[i].wBitCount == 32)
                         {
-                            memIconDirEntries[i].wBitCount = 24;
                             memIconDirEntries[i].dwBytesInRes = Convert32AlphaToOpaque(iconimage);
+                            // A skipped image keeps its header, and the entry its bit count
+                            if (iconimage.Length >= 16 && BitConverter.ToUInt16(iconimage, 14) == 24)
+                                memIconDirEntries[i].wBitCount = 24;
                         }
                         // Each entry's offset is set to where its image lands in the new buffer.
-                        memIconDirEntries[i].wFileOffset = (ushort)newFileSize;
+                        memIconDirEntries[i].dwFileOffset = (uint)newFileSize;
 
                         // Copy the icon data into the buffer
                         Array.Copy(iconimage, 0, newBuffer, newFileSize, (int)memIconDirEntries[i].dwBytesInRes);
 
                         // Note the new byte offset of the next item
-                        newFileSize += (ushort)memIconDirEntries[i].dwBytesInRes;
+                        newFileSize += (int)memIconDirEntries[i].dwBytesInRes;
                     }
                     // The input is closed before the path is reopened with FileMode.Create, which
                     // truncates the file.
