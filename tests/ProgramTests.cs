@@ -99,9 +99,7 @@ public class ProgramTests
 	{
 		string store = NewStore(), cards = NewStore();
 		Start(store, "exit");
-		Directory.CreateDirectory(cards + "card");
-		using (FileStream fill = File.Create(cards + "card/fill"))
-			fill.SetLength(0x1000001);	// Memory Info lists cards that hold more than 16 MB
+		Directory.CreateDirectory(cards + "card");	// empty: Memory Info lists the cards larger than 16 MB
 		Environment.SetEnvironmentVariable("SYVOFEN_CARDS", cards);
 		string card = MC_StorageManager.GetStorageCardNames()[1];
 		Environment.SetEnvironmentVariable("SYVOFEN_CARDS", null);

@@ -84,7 +84,7 @@ namespace SyvoRia
                 imagesBytes = (long)folderSizeCacheHT[MC_Cache.ConfigObj.ImagesDir];
                 podcastsBytes = (long)folderSizeCacheHT[MC_Cache.ConfigObj.PodDir];
 
-                return false;
+                return true;
             }
             catch (Exception e)
             {
@@ -232,7 +232,8 @@ namespace SyvoRia
                         }
                     }
 
-                    findHandle = WinApi.FindNextFlashCard(findHandle, out fd);
+                    if (WinApi.FindNextFlashCard(findHandle, out fd) == IntPtr.Zero)
+                        break;
                 }
 
                 WinApi.FindClose(findHandle);
@@ -513,7 +514,7 @@ namespace SyvoRia
 
                 while (findHandle != IntPtr.Zero)
                 {
-                    long size = 0;
+                    long size = 0, free = 0, totalFree = 0;
 
                     storagePath = fd.cFileName;
 
@@ -525,14 +526,18 @@ namespace SyvoRia
                     {
                         storagePath = "/" + storagePath;
 
-                        size = MC_StorageManager.GetFolderSize(storagePath);
+                        if (!NativeTapi.GetDiskFreeSpaceEx(storagePath, ref free, ref size, ref totalFree))
+                        {
+                            size = 0;
+                        }
                         if (size > 0x1000000)
                         {
                             list.Add(fd.cFileName);
                         }
                     }
 
-                    findHandle = WinApi.FindNextFlashCard(findHandle, out fd);
+                    if (WinApi.FindNextFlashCard(findHandle, out fd) == IntPtr.Zero)
+                        break;
                 }
             }
             catch (Exception ex)

@@ -769,7 +769,7 @@ BOOL GetDiskFreeSpaceEx(const char *dir, uint64_t *avail, uint64_t *total, uint6
  * Storage cards: the device's memory (an empty name) first, then each folder (not hidden) in the folder that
  * the environment variable SYVOFEN_CARDS names, by its path from the root as a card's folder is named on the
  * device ("Storage Card" for \Storage Card). Without that folder there is no card. A search's handle is freed
- * by FindNextFlashCard's FALSE (the callers close none after it) or by FindClose.
+ * by FindClose.
  */
 typedef struct { uint32_t attributes; FILETIME times[3]; uint32_t sizehigh, sizelow, oid; uint16_t name[260]; } FindFlashData;
 
@@ -801,7 +801,7 @@ BOOL FindNextFlashCard(HANDLE h, FindFlashData *data)
 			memset(data, 0, sizeof *data);
 			utf16(p + 1, strlen(p + 1), data->name);
 		} else
-			x->kind = H_FREE, fail(ERROR_NO_MORE_FILES);
+			fail(ERROR_NO_MORE_FILES);
 	}
 	UNLOCK;
 	if (d)
