@@ -1390,7 +1390,7 @@ namespace SyvoRia
 				// need to strip non-numeric values out of serial number because if we send the serial to
 				// the API, it'll cause a SOAP error
 				bool badSerial = false;
-				for (int i = 0; i < serialNumber.Length; i++)
+				for (int i = 0; serialNumber != null && i < serialNumber.Length; i++)
 				{
 					if (!char.IsDigit(serialNumber[i]))
 					{
@@ -1407,6 +1407,7 @@ namespace SyvoRia
 				if (_sizeMan > 0)
 				{
 					string subscriberText = System.Text.Encoding.Unicode.GetString(varBuffer, _offsetMan, _sizeMan);
+					subscriberID = subscriberText;
 					if (subscriberText != null && subscriberText.IndexOf('\0') >= 0)
 					{
 						subscriberID = subscriberText.Substring(0, subscriberText.IndexOf('\0'));
@@ -1416,7 +1417,7 @@ namespace SyvoRia
 				// need to strip non-numeric values out of subscriber ID because if we send it to
 				// the API, it'll cause a SOAP error
 				badSerial = false;
-				for (int i = 0; i < subscriberID.Length; i++)
+				for (int i = 0; subscriberID != null && i < subscriberID.Length; i++)
 				{
 					if (!char.IsDigit(subscriberID[i]))
 					{
@@ -1464,7 +1465,7 @@ namespace SyvoRia
 						}
 
 						// remove leading plus (+) sign
-						if (phoneNumber != null && phoneNumber[0] == '+')
+						if (phoneNumber != null && phoneNumber.Length > 0 && phoneNumber[0] == '+')
 						{
 							phoneNumber = phoneNumber.TrimStart(new char[] { '+' });
 						}
