@@ -221,7 +221,7 @@ namespace SyvoRia
 						this.summaryDescription = DataTools.ConvertHTMLCharsToText(summaryBuilder);
 						
 						// Locate the first <img tag
-						imgIdx = stringLower.IndexOf("<img", 0, StringComparison.OrdinalIgnoreCase);
+						imgIdx = description.IndexOf("<img", 0, StringComparison.OrdinalIgnoreCase);
 
 						if (imgIdx >= 0)
 						{
@@ -230,7 +230,7 @@ namespace SyvoRia
 										MC_Logger.logit("CreateOfflineDescription: Invalid description format: " + description);
 										return;
 								}
-								if ((srcIdx = description.IndexOf("src=", imgIdx, StringComparison.OrdinalIgnoreCase)) > 0)
+								if ((srcIdx = description.IndexOf("src=", imgIdx, StringComparison.OrdinalIgnoreCase)) > 0 && srcIdx < imgIdxEnd)
 								{
 										// If not beginning with 'h' or quote, assume no quote
 										srcIdx += 4;

@@ -45,7 +45,7 @@ namespace SyvoRia
 								freshCount++;
 						}
 						if (freshCount == 0)
-								freshCount = this.Count - 1;
+								freshCount = this.Count;
 						Random rand = new Random(Environment.TickCount);
 						int selectedIndex = rand.Next(freshCount);
 						return this[selectedIndex];
