@@ -159,7 +159,7 @@ namespace SyvoRia
                         }
                     }
 
-                    if (controlType == typeof(ComboBox))
+                    if (typeof(ComboBox).IsAssignableFrom(controlType))
                     {
                         if (hiParam == (UInt16)WinApi.CBN_DROPDOWN)
                         {

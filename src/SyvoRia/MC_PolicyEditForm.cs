@@ -956,7 +956,7 @@ namespace SyvoRia
                         }
                     }
 
-                    if (objControlType == typeof(ComboBox))
+                    if (typeof(ComboBox).IsAssignableFrom(objControlType))
                     {
                         if (wNotifyCode == WinApi.CBN_DROPDOWN)
                         {
