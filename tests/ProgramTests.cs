@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -90,6 +91,29 @@ public class ProgramTests
 	{
 		Assert.StartsWith("Bundle: All, BBC News | News Front Page | World Edition, Engadget, Yahoo! News: Most Recommended; News 2; read False",
 			Start(NewStore(), "look"));
+	}
+
+	// The first start's "Update Content / Update Later" dialog, made as the main form makes it: each arrow key moves
+	// the choice and repaints the whole screen, and a paint gives back what it drew with
+	[Fact]
+	public void FirstUpdateDialogRepaintsOnArrowKeysWithoutKeepingEachPaint()
+	{
+		TestStore.Init();
+		MC_FirstUpdateForm dialog = new MC_FirstUpdateForm(0, 0);
+		dialog.Show();
+		Application.DoEvents();
+		long paint = 3L * dialog.Bounds.Width * dialog.Bounds.Height;
+		long before = Process.GetCurrentProcess().WorkingSet64;
+		for (int i = 0; i < 100; i++)
+		{
+			Message m = Message.Create(dialog.Handle, 0x100, (IntPtr)Keys.Down, IntPtr.Zero);
+			if (!dialog.PreProcessMessage(ref m))
+				typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { m });
+			Application.DoEvents();
+		}
+		long grown = Process.GetCurrentProcess().WorkingSet64 - before;
+		dialog.Close();
+		Assert.True(grown < 100 * paint / 2, grown + " bytes more after 100 paints of " + paint);
 	}
 
 	// Exit saves the state that the next start finds. Data Location stores the chosen card as NewStoreLocation

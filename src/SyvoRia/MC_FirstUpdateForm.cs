@@ -189,6 +189,9 @@ namespace SyvoRia
             pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
             gfxOffScreen.DrawRectangle(pen, rectSelected);
             e.Graphics.DrawImage(bmpOffScreen, 0, 0);
+            pen.Dispose();
+            gfxOffScreen.Dispose();
+            bmpOffScreen.Dispose();
         }
 
         protected override void OnPaintBackground(System.Windows.Forms.PaintEventArgs e)
