@@ -217,6 +217,7 @@ namespace SyvoRia
             }
 
 			formPanel.StopMonitoringChildren();
+			base.OnHandleDestroyed(e);
 		}
 		#endregion
 
@@ -293,7 +294,7 @@ namespace SyvoRia
 				{
 					if (control.Bounds.Top < 0)
 					{
-                        this.AutoScrollPosition = new Point(0, control.Bounds.Top - (control.Bounds.Height) - MC_UITools.ScreenLayout.ControlPadding);
+                        this.formPanel.AutoScrollPosition = new Point(0, control.Bounds.Top - (control.Bounds.Height) - MC_UITools.ScreenLayout.ControlPadding);
 						break;
 					}
 					else if (control.Bounds.Bottom > formPanel.ClientRectangle.Bottom)

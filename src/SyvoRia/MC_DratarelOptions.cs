@@ -529,6 +529,7 @@ namespace SyvoRia
         {
             wndHook.WndMessageHandler -= new WndMessageEventHandler(wndHook_WndMessageHandler);
             wndHook.Detach();
+            base.OnHandleDestroyed(e);
         }
 
         private int wndHook_WndMessageHandler(uint uMsg, IntPtr wParam, IntPtr lParam, ref bool bHandled)

@@ -151,6 +151,7 @@ namespace SyvoRia
             Bitmap bitmap = new Bitmap(System.IO.Path.Combine(MC_Cache.ConfigObj.InstallBase, "footer.gif"));
             footerImageHandle = bitmap.GetHbitmap();
             footerImageSize = bitmap.Size;
+            bitmap.Dispose();
             
             webBrowser.Parent = this;
             webBrowser.Dock = DockStyle.Fill;

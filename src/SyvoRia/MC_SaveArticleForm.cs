@@ -218,7 +218,7 @@ namespace SyvoRia
 						bool alreadySaved = false;
 						foreach (Article existing in channel.Articles)
 						{
-							if (existing.NewHash == article.NewHash)
+							if (existing.NewHash == DataTools.GetArticleNewHash(channel.Link, article))
 							{
 								alreadySaved = true;
 								break;

@@ -163,6 +163,7 @@ namespace SyvoRia
 
             SetDialogLayout();
             FormPanel.ResumeLayout();
+            this.ResumeLayout();
         }
         
         private void FastInitializeComponent()

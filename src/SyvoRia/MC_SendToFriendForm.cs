@@ -135,6 +135,7 @@ namespace SyvoRia
 			SetDialogLayout();
 
 			FormPanel.ResumeLayout();
+			this.ResumeLayout();
 		}
 
 		#region Windows Form Designer generated code
