@@ -159,7 +159,7 @@ namespace SyvoRia
                         }
                     }
 
-                    if (controlType == typeof(ComboBox))
+                    if (typeof(ComboBox).IsAssignableFrom(controlType))
                     {
                         if (hiParam == (UInt16)WinApi.CBN_DROPDOWN)
                         {
@@ -529,6 +529,7 @@ namespace SyvoRia
         {
             wndHook.WndMessageHandler -= new WndMessageEventHandler(wndHook_WndMessageHandler);
             wndHook.Detach();
+            base.OnHandleDestroyed(e);
         }
 
         private int wndHook_WndMessageHandler(uint uMsg, IntPtr wParam, IntPtr lParam, ref bool bHandled)
