@@ -165,6 +165,6 @@ public class ViewTests : IDisposable
 
 		DataCache.Instance.GetBundle("901").BundleItems.RemoveAt(1);
 		form.RefreshBundleView("901");
-		Assert.Equal(1, list.Items.Count);
+		Assert.Single(list.Items);
 	}
 }
