@@ -106,9 +106,7 @@ public class ProgramTests
 		long before = Process.GetCurrentProcess().WorkingSet64;
 		for (int i = 0; i < 100; i++)
 		{
-			Message m = Message.Create(dialog.Handle, 0x100, (IntPtr)Keys.Down, IntPtr.Zero);
-			if (!dialog.PreProcessMessage(ref m))
-				typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialog, new object[] { m });
+			TestStore.Send(dialog, 0x100, (IntPtr)Keys.Down, IntPtr.Zero);
 			Application.DoEvents();
 		}
 		long grown = Process.GetCurrentProcess().WorkingSet64 - before;

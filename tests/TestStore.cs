@@ -91,6 +91,14 @@ static class TestStore
 		return ReadItemsManager.Instance;
 	}
 
+	// A window message handed to a control as the message loop hands it: a key first to PreProcessMessage.
+	public static void Send(Control control, int msg, IntPtr wParam, IntPtr lParam)
+	{
+		Message m = Message.Create(control.Handle, msg, wParam, lParam);
+		if (!control.PreProcessMessage(ref m))
+			typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { m });
+	}
+
 	// The first control of the type in the tree under the parent.
 	public static T Find<T>(Control parent) where T : Control
 	{

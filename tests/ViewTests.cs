@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -65,11 +64,7 @@ public class ViewTests : IDisposable
 	{
 		Control focused = Focused(form);
 		foreach (int msg in new int[] { 0x100, 0x101 })
-		{
-			Message m = Message.Create(focused.Handle, msg, (IntPtr)key, IntPtr.Zero);
-			if (!focused.PreProcessMessage(ref m))
-				typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(focused, new object[] { m });
-		}
+			TestStore.Send(focused, msg, (IntPtr)key, IntPtr.Zero);
 		Application.DoEvents();
 	}
 
@@ -77,8 +72,7 @@ public class ViewTests : IDisposable
 	static void Swipe(Control control, int x, int fromY, int toY)
 	{
 		foreach (int[] m in new int[][] { new int[] { 0x201, fromY }, new int[] { 0x200, toY }, new int[] { 0x202, toY } })
-			typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control,
-				new object[] { Message.Create(control.Handle, m[0], IntPtr.Zero, (IntPtr)((m[1] << 16) | x)) });
+			TestStore.Send(control, m[0], IntPtr.Zero, (IntPtr)((m[1] << 16) | x));
 	}
 
 	static void Wait(int ms)
