@@ -195,8 +195,8 @@ namespace OpenNETCF.Windows.Forms
             {
                 // lParam packs x in the low word and y in the high word, in the inner window's
                 // client coordinates.
-                int xPos = (int)WinApi.LoWord((uint)(int)lParam);
-                int yPos = (int)WinApi.HiWord((uint)(int)lParam);
+                int xPos = WinApi.LoWord((int)lParam);
+                int yPos = WinApi.HiWord((int)lParam);
 
                 MouseEventArgs mea = new MouseEventArgs(MouseButtons.None, 0,
                     xPos,
