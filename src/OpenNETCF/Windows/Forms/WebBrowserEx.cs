@@ -435,7 +435,7 @@ namespace OpenNETCF.Windows.Forms
 
             return current != IntPtr.Zero;
         }
-        #region ITouchController Members
+        #region ITouchControl Members
 
         private TouchController touchController;
         /// <summary>
@@ -635,7 +635,7 @@ namespace OpenNETCF.Windows.Forms
             }
         }
         #endregion
-        #region ITouchControlScrollTime/ITouchControl members
+        #region ITouchControl members
 
         /// <summary>
         /// The whole client rectangle, in this control's own coordinates, is reported as the touch
