@@ -14,7 +14,6 @@ using SyvoRia;
 using Microsoft.WindowsCE.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using OpenNETCF.Windows.Forms;
 using Message = Microsoft.WindowsCE.Forms.Message;
 
 namespace OpenNETCF.Windows.Forms
@@ -31,7 +30,7 @@ namespace OpenNETCF.Windows.Forms
         /// MouseEventArgs whose X and Y each carry a direction of -1, 0 or 1 rather than a
         /// position.
         /// </summary>
-        public new event MouseEventHandler TouchSwipe;
+        public event MouseEventHandler TouchSwipe;
         #endregion
         #region Constants
         /// <summary>
@@ -188,7 +187,6 @@ namespace OpenNETCF.Windows.Forms
             // Mouse messages never match the key branches, so bHandled stays false and the browser
             // still receives the tap after the touch logic has seen it.
             if (uMsg == WinApi.WM_LBUTTONDOWN
-                || uMsg == WinApi.WM_LBUTTONDOWN
                 || uMsg == WinApi.WM_LBUTTONUP
                 || uMsg == WinApi.WM_MOUSEMOVE
                 )
