@@ -19,10 +19,10 @@ namespace SyvoRia
         
 		private byte[] recordBuffer = new byte[8000];
 
-		private CeDbProperty bundleIdProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.BundleId);
-		private CeDbProperty bundleTitleProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.BundleTitle);
-		private CeDbProperty bundleOwnerIdProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.BundleOwnerId);        
-		private CeDbProperty bundleFeedsProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.BundleFeeds);
+		private CeDbProperty bundleIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.BundleId);
+		private CeDbProperty bundleTitleProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.BundleTitle);
+		private CeDbProperty bundleOwnerIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.BundleOwnerId);        
+		private CeDbProperty bundleFeedsProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.BundleFeeds);
 		private Hashtable reservedBundleHT = new Hashtable();
 
 		private enum DataFields : ushort

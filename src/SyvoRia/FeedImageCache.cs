@@ -86,10 +86,10 @@ namespace SyvoRia
         /// record-set cursors above.
         /// </summary>
         object accessMonitor = new object();
-        CeDbProperty urlHashProp = new CeDbProperty(CeDbType.CEVT_LPWSTR,(ushort)DataFields.URLHash);
-        CeDbProperty dataSizeProp = new CeDbProperty(CeDbType.CEVT_UI4,(ushort)DataFields.DataSize);
-        CeDbProperty dataProp = new CeDbProperty(CeDbType.CEVT_BLOB, (ushort)DataFields.Data);
-        CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.NextURLHash);
+        CeDbProperty urlHashProp = new CeDbProperty(CeDbType.String,(ushort)DataFields.URLHash);
+        CeDbProperty dataSizeProp = new CeDbProperty(CeDbType.UInt32,(ushort)DataFields.DataSize);
+        CeDbProperty dataProp = new CeDbProperty(CeDbType.Blob, (ushort)DataFields.Data);
+        CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.NextURLHash);
         #endregion
 
         public FeedImageCache(String feedId)
@@ -123,9 +123,9 @@ namespace SyvoRia
         {
             CeDbRecord newRecord = new CeDbRecord();
 
-            CeDbProperty urlHashProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.URLHash);
-            CeDbProperty dataSizeProp = new CeDbProperty(CeDbType.CEVT_UI4, (ushort)DataFields.DataSize);
-            CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.CEVT_LPWSTR, (ushort)DataFields.NextURLHash);
+            CeDbProperty urlHashProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.URLHash);
+            CeDbProperty dataSizeProp = new CeDbProperty(CeDbType.UInt32, (ushort)DataFields.DataSize);
+            CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.NextURLHash);
 
             newRecord.Properties.Add(urlHashProp);
             newRecord.Properties.Add(dataSizeProp);

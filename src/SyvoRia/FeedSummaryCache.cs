@@ -28,16 +28,16 @@ namespace SyvoRia
 		
 		private CeDbProperty feedIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.FeedId);
 		private CeDbProperty titleProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.Title);
-		private CeDbProperty itemCountProp = new CeDbProperty(CeDbType.INTEGER, (ushort)DataFields.ItemCount);
-		private CeDbProperty unreadCountProp = new CeDbProperty(CeDbType.INTEGER, (ushort)DataFields.UnreadCount);
-		private CeDbProperty hasNewContentProp = new CeDbProperty(CeDbType.INTEGER, (ushort)DataFields.HasNewContent);
+		private CeDbProperty itemCountProp = new CeDbProperty(CeDbType.Int32, (ushort)DataFields.ItemCount);
+		private CeDbProperty unreadCountProp = new CeDbProperty(CeDbType.Int32, (ushort)DataFields.UnreadCount);
+		private CeDbProperty hasNewContentProp = new CeDbProperty(CeDbType.Int32, (ushort)DataFields.HasNewContent);
 		private CeDbProperty rssPathProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.RssPath);
 		private CeDbProperty channelSummaryPathProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.ChannelSummaryPath);
 		private CeDbProperty rssUrlProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.RssUrl);
 		private CeDbProperty mediaTypeProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.MediaType);
 		private CeDbProperty titleHashProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.TitleHash);
 		private CeDbProperty subscriptionIdProp = new CeDbProperty(CeDbType.String, (ushort)DataFields.SubscriptionId);
-		private CeDbProperty isProtectedProp = new CeDbProperty(CeDbType.BOOLEAN, (ushort)DataFields.IsProtected);
+		private CeDbProperty isProtectedProp = new CeDbProperty(CeDbType.Bool, (ushort)DataFields.IsProtected);
 
 		private CeDbRecordSet recset;
 		private byte[] recordBuffer = new byte[8000];

@@ -65,24 +65,24 @@ namespace SyvoRia
 
         #region Private Fields
 
-        private CeDbProperty dataVersionProp = new CeDbProperty(CeDbType.Byte,
+        private CeDbProperty dataVersionProp = new CeDbProperty(CeDbType.String,
             (ushort)0);
 
         /// <summary>
         /// Feed id column. The table is opened on this property, so MoveFirstEqual can seek a head
         /// record by its feed id and continuation records by keys of the form feedId__n.
         /// </summary>
-        private CeDbProperty feedIdProp = new CeDbProperty(CeDbType.Byte,
+        private CeDbProperty feedIdProp = new CeDbProperty(CeDbType.String,
             (ushort)DataFields.FeedId);
 
-        private CeDbProperty unreadCountProp = new CeDbProperty(CeDbType.Dword,
+        private CeDbProperty unreadCountProp = new CeDbProperty(CeDbType.UInt32,
             (ushort)DataFields.UnreadCount);
 
         /// <summary>
         /// Number of read entries for the whole feed. Save writes the same value on every record of
         /// the series, but only the head record's value is read back.
         /// </summary>
-        private CeDbProperty itemCountProp = new CeDbProperty(CeDbType.Dword,
+        private CeDbProperty itemCountProp = new CeDbProperty(CeDbType.UInt32,
             (ushort)DataFields.ReadItemsCount);
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace SyvoRia
         /// Series number of the next continuation record, or 0 on the last record; continuation n
         /// is stored under the key feedId__n.
         /// </summary>
-        private CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.Dword,
+        private CeDbProperty nextRecordIdProp = new CeDbProperty(CeDbType.UInt32,
             (ushort)DataFields.NextOid);
 
         /// <summary>
@@ -928,13 +928,13 @@ namespace SyvoRia
                 }
 
                 this.feedId = (string)records[0].Properties[
-                    CeDbPropertyID.Create(CeDbType.Byte, (ushort)DataFields.FeedId)].GetValue();
+                    CeDbPropertyID.Create(CeDbType.String, (ushort)DataFields.FeedId)].GetValue();
 
                 this.unreadCount = (int)(uint)records[0].Properties[
-                    CeDbPropertyID.Create(CeDbType.Dword, (ushort)DataFields.UnreadCount)].GetValue();
+                    CeDbPropertyID.Create(CeDbType.UInt32, (ushort)DataFields.UnreadCount)].GetValue();
 
                 int itemsCount = (int)(uint)records[0].Properties[
-                    CeDbPropertyID.Create(CeDbType.Dword, (ushort)DataFields.ReadItemsCount)].GetValue();
+                    CeDbPropertyID.Create(CeDbType.UInt32, (ushort)DataFields.ReadItemsCount)].GetValue();
 
                 int actualItemsCount = 0;
                 // steps by 17

@@ -59,13 +59,6 @@ namespace SyvoFen.CeDb
 		Blob							= 65,
 		Bool							= 11,
 		Double							= 5,
-		CEVT_LPWSTR						= String,
-		CEVT_UI4						= UInt32,
-		CEVT_BLOB						= Blob,
-		INTEGER							= Int32,
-		BOOLEAN							= Bool,
-		Dword							= UInt32,
-		Byte							= String,
 	}
 
 	[Flags]
