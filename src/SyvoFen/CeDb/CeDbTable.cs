@@ -43,7 +43,7 @@ namespace SyvoFen.CeDb
 
 			int oid = CeDbApi.DratarelDBCreateDatabase(ref guid, m_strName, sortPropId, sortFlags);
 
-			if (oid <= unchecked((int)0))
+			if (oid <= 0)
 			{
 				uint i = SyvoRia.WinApi.GetLastError();
 				string msg = String.Format("Failed to create table: {0}, LastError: {1}", m_strName, i);
@@ -89,7 +89,6 @@ namespace SyvoFen.CeDb
 
 			if (intPtrDb != (IntPtr)(-1))
 			{
-				uint i = SyvoRia.WinApi.GetLastError();
 				CeDbRecordSet.TableHandleCount ++;
 				if (!CeDbApi.CloseHandle(intPtrDb))
 				{
