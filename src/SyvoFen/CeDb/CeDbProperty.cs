@@ -61,7 +61,7 @@ namespace SyvoFen.CeDb
 
         #region Methods
         /// <summary>
-        /// parseFromData
+        /// FillFromData
         /// </summary>
         /// <param name="data"></param>
         public void FillFromData(byte[] data, int iOffset)
