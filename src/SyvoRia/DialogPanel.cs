@@ -136,7 +136,7 @@ namespace SyvoRia
 
                                 // since .net doesn't allow the dialogkey to propagate to textboxes, 
                                 // we have to simulate an OEM ok key
-                                OpenNETCF.Win32.Core.SendKeyboardKey((byte)112);
+                                OpenNETCF.Win32.Core.SendKeyboardKey((byte)Keys.F1);
                                 result = true;
                                 break;
                             }
