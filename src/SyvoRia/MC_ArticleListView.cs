@@ -926,9 +926,9 @@ namespace SyvoRia
                 {
                     aii.Action = ArticleItemAction.Play;
                     if (DataTools.IsAudioExtension(article.Type))
-                        aii.ImageIndex = 3;
+                        aii.ImageIndex = (int)MC_UITools.MediaIcons.PlayAudio;
                     else
-                        aii.ImageIndex = 7;
+                        aii.ImageIndex = (int)MC_UITools.MediaIcons.PlayVideo;
                 }
                 else
                 {
@@ -938,17 +938,17 @@ namespace SyvoRia
                     {
                         aii.Action = ArticleItemAction.Cancel;
                         if (MC_RunQ.isURIQueued(article.MediaLink))
-                            aii.ImageIndex = audioType ? 5 : 9; // Queued for download
+                            aii.ImageIndex = audioType ? (int)MC_UITools.MediaIcons.QueuedAudio : (int)MC_UITools.MediaIcons.QueuedVideo; // Queued for download
                         else
-                            aii.ImageIndex = audioType ? 4 : 8; // Currently downloading
+                            aii.ImageIndex = audioType ? (int)MC_UITools.MediaIcons.DownloadingAudio : (int)MC_UITools.MediaIcons.DownloadingVideo; // Currently downloading
                     }
                     else
                     {
                         aii.Action = ArticleItemAction.Download;
                         if (DataTools.IsAudioExtension(article.Type))
-                            aii.ImageIndex = 2;
+                            aii.ImageIndex = (int)MC_UITools.MediaIcons.DownloadAudio;
                         else
-                            aii.ImageIndex = 6;
+                            aii.ImageIndex = (int)MC_UITools.MediaIcons.DownloadVideo;
                     }
                 }
             }
@@ -957,12 +957,12 @@ namespace SyvoRia
                 // Clickable links
                 if (article.Description == "admob")
                 {
-                    aii.ImageIndex = 0;
+                    aii.ImageIndex = (int)MC_UITools.MediaIcons.Ad;
                     aii.Action = ArticleItemAction.None;
                 }
                 else
                 {
-                    aii.ImageIndex = 1;
+                    aii.ImageIndex = (int)MC_UITools.MediaIcons.Text;
                     aii.Action = ArticleItemAction.None;
                 }
             }
