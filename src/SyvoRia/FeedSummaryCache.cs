@@ -268,28 +268,28 @@ namespace SyvoRia
 			            }
 
 						// Now walk the feed summaries for any dirty ones
-						foreach (FeedSummary fs1 in Values) {
-							if(fs1.IsDirty || forceNewFormat) {
-							    if(recset.MoveFirstEqual(feedIdProp.PropID, fs1.FeedId))
+						foreach (FeedSummary feedSummary in Values) {
+							if(feedSummary.IsDirty || forceNewFormat) {
+							    if(recset.MoveFirstEqual(feedIdProp.PropID, feedSummary.FeedId))
 							    {
 							        recset.DeleteCurrRecord();
 							    }
 							    // Fill in the fs record
-					            fs.Properties[feedIdProp.PropID].SetValue(fs1.FeedId);
-								fs.Properties[titleProp.PropID].SetValue(fs1.Title);
-								fs.Properties[itemCountProp.PropID].SetValue(fs1.Count);
-								fs.Properties[unreadCountProp.PropID].SetValue(fs1.UnreadCount);
-								fs.Properties[rssPathProp.PropID].SetValue(fs1.RssFilePath);
-								fs.Properties[channelSummaryPathProp.PropID].SetValue(fs1.ChannelSummaryPath);
-								fs.Properties[rssUrlProp.PropID].SetValue(fs1.RssUrl);
-								fs.Properties[mediaTypeProp.PropID].SetValue(fs1.MediaType);
-								fs.Properties[titleHashProp.PropID].SetValue(fs1.TitleHash);
-								fs.Properties[subscriptionIdProp.PropID].SetValue(fs1.SubscriptionId);
-								fs.Properties[isProtectedProp.PropID].SetValue(fs1.IsProtected);
-                                fs.Properties[hasNewContentProp.PropID].SetValue(Convert.ToInt32(fs1.HasNewContent));
+					            fs.Properties[feedIdProp.PropID].SetValue(feedSummary.FeedId);
+								fs.Properties[titleProp.PropID].SetValue(feedSummary.Title);
+								fs.Properties[itemCountProp.PropID].SetValue(feedSummary.Count);
+								fs.Properties[unreadCountProp.PropID].SetValue(feedSummary.UnreadCount);
+								fs.Properties[rssPathProp.PropID].SetValue(feedSummary.RssFilePath);
+								fs.Properties[channelSummaryPathProp.PropID].SetValue(feedSummary.ChannelSummaryPath);
+								fs.Properties[rssUrlProp.PropID].SetValue(feedSummary.RssUrl);
+								fs.Properties[mediaTypeProp.PropID].SetValue(feedSummary.MediaType);
+								fs.Properties[titleHashProp.PropID].SetValue(feedSummary.TitleHash);
+								fs.Properties[subscriptionIdProp.PropID].SetValue(feedSummary.SubscriptionId);
+								fs.Properties[isProtectedProp.PropID].SetValue(feedSummary.IsProtected);
+                                fs.Properties[hasNewContentProp.PropID].SetValue(Convert.ToInt32(feedSummary.HasNewContent));
 
                                 recset.Insert(fs);
-								fs1.MarkAsClean();
+								feedSummary.MarkAsClean();
 							} 
 						}
 				}
