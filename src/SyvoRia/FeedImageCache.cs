@@ -496,7 +496,7 @@ namespace SyvoRia
 
                 // Populate the record from the stream.
                 stream.Seek(0, System.IO.SeekOrigin.Begin);
-                long bytesLeft = (long)stream.Length;
+                long bytesLeft = stream.Length;
                 int numReadBytes = 0;
 
                 CeDbRecord rec = GetNewDBRecord();

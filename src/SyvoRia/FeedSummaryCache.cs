@@ -199,7 +199,7 @@ namespace SyvoRia
                             bool newItems = false;
                             if (addHasNewContent)
                             {
-                                newItems = (Convert.ToInt32(0) != (int)fs.Properties[hasNewContentProp.PropID].GetValue());
+                                newItems = (0 != (int)fs.Properties[hasNewContentProp.PropID].GetValue());
                             }
 			                AddFeedSummaryItem(title, titleHash, count, unreadCount, 
                                     rssFile, summaryPath, mediaType, rssUrl, subscriptionId, prot, newItems, fid);
@@ -336,9 +336,9 @@ namespace SyvoRia
 					{
 						removeKeys.Add(key);
 						if(unusedHT.Contains(key))
-							unusedHT[key] = (FeedSummary)this[key];
+							unusedHT[key] = this[key];
 						else
-							unusedHT.Add(key, (FeedSummary)this[key]);
+							unusedHT.Add(key, this[key]);
 					}
 				}
 				foreach(string key in removeKeys)

@@ -54,7 +54,7 @@ namespace SyvoRia
 				{
 						if (this.Count == 0)
 								return null;
-						AdArticle selectedAd = (AdArticle) this[0];
+						AdArticle selectedAd = this[0];
 						foreach (AdArticle ad in this)
 						{
 								if (ad.DownloadDate < selectedAd.DownloadDate)
