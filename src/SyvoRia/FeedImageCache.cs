@@ -391,7 +391,6 @@ namespace SyvoRia
                 throw new InvalidOperationException("Database is not opened");
             }
 
-            String imageHash = GetURLHash(imageURL);
             return FetchImageInternal(imageURL, false);
         }
 
@@ -402,7 +401,6 @@ namespace SyvoRia
                 throw new InvalidOperationException("Database is not opened");
             }
 
-            String imageHash = GetURLThumbnailHash(imageURL);
             return FetchImageInternal(imageURL, true);
         }
 
