@@ -108,16 +108,16 @@ namespace SyvoRia
 						try 
 						{
 								string storeFilePath = MC_Cache.ConfigObj.AdsStoreFile;
-								string testDir = DataTools.CreateTmpFilePath(storeFilePath);
+								string workFile = DataTools.CreateTmpFilePath(storeFilePath);
 								DataSet bundles = CreateAdDataSet();
 								DataTable metaTable = CreateMetaTable();
 								DataTable adTable = CreateAdTable();
 								bundles.Tables.Add(metaTable);
 								bundles.Tables.Add(adTable);
-								FileStream writer = new FileStream(testDir, FileMode.OpenOrCreate);
+								FileStream writer = new FileStream(workFile, FileMode.OpenOrCreate);
 								bundles.WriteXml(writer);
 								writer.Close();
-								MC_StorageManager.SafeMove(testDir, storeFilePath);
+								MC_StorageManager.SafeMove(workFile, storeFilePath);
 						}
 						catch (Exception e)
 						{
