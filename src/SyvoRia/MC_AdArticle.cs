@@ -100,7 +100,7 @@ namespace SyvoRia
 						}
 						catch (Exception e)
 						{
-								throw new DataException("Error loading Bundle DataBase", e);;
+								throw new DataException("Error loading Bundle DataBase", e);
 						}
 				}
 				public void Save() 
