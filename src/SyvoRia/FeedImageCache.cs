@@ -391,7 +391,6 @@ namespace SyvoRia
                 throw new InvalidOperationException("Database is not opened");
             }
 
-            String imageHash = GetURLHash(imageURL);
             return FetchImageInternal(imageURL, false);
         }
 
@@ -402,7 +401,6 @@ namespace SyvoRia
                 throw new InvalidOperationException("Database is not opened");
             }
 
-            String imageHash = GetURLThumbnailHash(imageURL);
             return FetchImageInternal(imageURL, true);
         }
 
@@ -496,7 +494,7 @@ namespace SyvoRia
 
                 // Populate the record from the stream.
                 stream.Seek(0, System.IO.SeekOrigin.Begin);
-                long bytesLeft = (long)stream.Length;
+                long bytesLeft = stream.Length;
                 int numReadBytes = 0;
 
                 CeDbRecord rec = GetNewDBRecord();

@@ -54,7 +54,7 @@ namespace SyvoRia
 				{
 						if (this.Count == 0)
 								return null;
-						AdArticle selectedAd = (AdArticle) this[0];
+						AdArticle selectedAd = this[0];
 						foreach (AdArticle ad in this)
 						{
 								if (ad.DownloadDate < selectedAd.DownloadDate)
@@ -100,7 +100,7 @@ namespace SyvoRia
 						}
 						catch (Exception e)
 						{
-								throw new DataException("Error loading Bundle DataBase", e);;
+								throw new DataException("Error loading Bundle DataBase", e);
 						}
 				}
 				public void Save() 
@@ -108,16 +108,16 @@ namespace SyvoRia
 						try 
 						{
 								string storeFilePath = MC_Cache.ConfigObj.AdsStoreFile;
-								string testDir = DataTools.CreateTmpFilePath(storeFilePath);
+								string workFile = DataTools.CreateTmpFilePath(storeFilePath);
 								DataSet bundles = CreateAdDataSet();
 								DataTable metaTable = CreateMetaTable();
 								DataTable adTable = CreateAdTable();
 								bundles.Tables.Add(metaTable);
 								bundles.Tables.Add(adTable);
-								FileStream writer = new FileStream(testDir, FileMode.OpenOrCreate);
+								FileStream writer = new FileStream(workFile, FileMode.OpenOrCreate);
 								bundles.WriteXml(writer);
 								writer.Close();
-								MC_StorageManager.SafeMove(testDir, storeFilePath);
+								MC_StorageManager.SafeMove(workFile, storeFilePath);
 						}
 						catch (Exception e)
 						{
