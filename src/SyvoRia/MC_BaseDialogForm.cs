@@ -113,7 +113,7 @@ namespace SyvoRia
 				{
 					if (tbx.Multiline)
 					{
-						if ((object)lastTbx == (object)tbx && lastMultilineSelectionStart == tbx.SelectionStart)
+						if (lastTbx == tbx && lastMultilineSelectionStart == tbx.SelectionStart)
 						{
 							allow = true;
 						}
@@ -150,7 +150,7 @@ namespace SyvoRia
 
 				if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down)
 				{
-					if ((object)lastTbx == (object)tbx && tbx.Multiline)
+					if (lastTbx == tbx && tbx.Multiline)
 					{
 						if (lastMultilineSelectionStart == tbx.SelectionStart)
 						{

@@ -122,7 +122,7 @@ Help: press Menu > SyvoFen > Help
 		# region Event Handlers
 		private void crslChannels_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			if (crslChannels.SelectedChannel != null && (object)crslChannels.SelectedChannel != (object)FeedSummary) {
+			if (crslChannels.SelectedChannel != null && crslChannels.SelectedChannel != FeedSummary) {
 				ParentForm.SetBundleViewSelectedItem(crslChannels.SelectedChannel);
 				LoadChannel(crslChannels.SelectedChannel);
 			}
@@ -209,7 +209,7 @@ Help: press Menu > SyvoFen > Help
 		public bool LoadChannel(FeedSummary feedSummary)
 		{
 			try {
-				if ((object)ParentForm.CurBundle != (object)loadedBundle) {
+				if (ParentForm.CurBundle != loadedBundle) {
 					crslChannels.LoadChannels(ParentForm.CurBundle.BundleItems);
 					this.loadedBundle = ParentForm.CurBundle;
 				}
