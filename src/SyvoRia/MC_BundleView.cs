@@ -297,7 +297,7 @@ namespace SyvoRia
 										else
 												lvBundleItems.ErrorMessage = noContentDeviceMessage;										
 										lvBundleItems.ErrorMessage += noContentInstructions;
-										lvBundleItems.FeedSummaryCollection = (FeedSummaryCollection)bundle.BundleItems;
+										lvBundleItems.FeedSummaryCollection = bundle.BundleItems;
 										lvBundleItems.SelectedIndex = 0;
 										
 										UpdateMenuItems();									
@@ -306,7 +306,7 @@ namespace SyvoRia
 								{
 										lvBundleItems.ErrorMessage = "";
 										lvBundleItems.Items.Clear();
-										lvBundleItems.FeedSummaryCollection = (FeedSummaryCollection)bundle.BundleItems;
+										lvBundleItems.FeedSummaryCollection = bundle.BundleItems;
 										// Force Resize
 										lvBundleItems.Bounds = lvBundleItems.Bounds;
 										// Re-select item after reload (when reloading same bundle)	

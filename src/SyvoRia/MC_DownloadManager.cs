@@ -38,12 +38,12 @@ namespace SyvoRia
 		/// Used both as the wait limit for ConnMgrEstablishConnectionSync and as the due time of
 		/// the per-step request timer, in milliseconds.
 		/// </summary>
-		private static uint _syncConnectTimeout = (uint)(45*1000);
+		private static uint _syncConnectTimeout = 45*1000;
 		/// <summary>
 		/// Grace period in milliseconds between Abort closing the handles and AbortTimeout aborting
 		/// the worker thread if it is still running.
 		/// </summary>
-		private static uint _abortRequestTimeout = (uint)(5 * 1000);
+		private static uint _abortRequestTimeout = 5 * 1000;
 
 		//INTERNET_OPEN_TYPE
 		private static readonly uint INTERNET_OPEN_TYPE_PRECONFIG = 0;	// use registry configuration

@@ -559,7 +559,7 @@ namespace SyvoRia
                     {
                         if (this.Bounds == bounds)
                         {
-                            OpenNETCF.Win32.Win32Window.SendMessage(this.Handle, (int)WinApi.WM_LBUTTONDOWN, (int)wParam, (int)lParam);
+                            OpenNETCF.Win32.Win32Window.SendMessage(this.Handle, WinApi.WM_LBUTTONDOWN, (int)wParam, (int)lParam);
                         }
                     }
 
