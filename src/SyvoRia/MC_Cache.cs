@@ -19,12 +19,12 @@ namespace SyvoRia
         private     static     DataSet _policyDBDS;
         private     static string _summaryData;
         
-        private     static  Process     ieProc  	        = null;
+        private     static  Process     wmPlayerProc  	        = null;
         
         public static Process WMPlayerProc
         {
-            get { return ieProc; }
-            set { ieProc = value; }
+            get { return wmPlayerProc; }
+            set { wmPlayerProc = value; }
         }
         private     static  MC_Config   _mcConfig           = null;
         private static int _unreadArticlesCount;
