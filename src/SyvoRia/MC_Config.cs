@@ -100,9 +100,6 @@ namespace SyvoRia
 
 		static private WMPlatform _PlatformType;
 
-		public static class Context_PlatformType { public const WMPlatform CHSmartphone = WMPlatform.Standard; }
-		public static class PlatformTypes { public const WMPlatform CE = WMPlatform.Compact; }
-
 		/// <summary>
 		/// Use this to obtain runtime power status on devices.
 		/// </summary>

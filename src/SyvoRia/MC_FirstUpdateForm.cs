@@ -88,7 +88,7 @@ namespace SyvoRia
             this.fntMedium = lf.ToFont();
             lf.Weight = Microsoft.WindowsCE.Forms.LogFontWeight.Normal;
             lf.Height = -12 * resMultiplier;
-            if (MC_Cache.ConfigObj.PlatformType == SyvoRia.MC_Config.Context_PlatformType.CHSmartphone)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Standard)
             {
                 lf.Height = -11 * resMultiplier;
             }

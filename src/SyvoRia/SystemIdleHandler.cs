@@ -224,7 +224,7 @@ namespace SyvoRia
                 // Runs on the timer's thread at each tick. The CE platform type uses the core
                 // SystemIdleTimerReset. Every other platform type uses the shell's
                 // SHIdleTimerReset.
-                if (MC_Cache.ConfigObj.PlatformType == MC_Config.PlatformTypes.CE)
+                if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Compact)
                 {
                     SystemIdleTimerReset();
                 }
