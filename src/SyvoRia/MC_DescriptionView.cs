@@ -224,14 +224,14 @@ namespace SyvoRia
                 if ((Environment.TickCount - keyDownTick) < 325
                     && !HelpViewActive && !BrowsingWebPages)
                 {
-                    if (e.KeyValue == 37)
+                    if (e.KeyValue == WinApi.VK_LEFT)
                     {
                         e.Handled = true;
                         webSummary.SuspendLayout();
                         ParentForm.ShowNextArticle(true);
                         webSummary.ResumeLayout();
                     }
-                    else if (e.KeyValue == 39)
+                    else if (e.KeyValue == WinApi.VK_RIGHT)
                     {
                         e.Handled = true;
                         webSummary.SuspendLayout();
@@ -255,7 +255,7 @@ namespace SyvoRia
             if (keyDownTick == 0)
                 keyDownTick = Environment.TickCount;
 
-            if (e.KeyValue == 37 || e.KeyValue == 39)
+            if (e.KeyValue == WinApi.VK_LEFT || e.KeyValue == WinApi.VK_RIGHT)
             {
                 //HTC horizontal thumb pad value
                 if ((Environment.TickCount - keyDownTick) < 325)
