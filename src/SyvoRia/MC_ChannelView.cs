@@ -344,7 +344,6 @@ Help: press Menu > SyvoFen > Help
 				article = lvChannel.FocusedItem;
 				
 				if ( File.Exists(article.MediaPath)) {
-					string pathToDelete = article.MediaPath;
 					MC_StorageManager.SafeDelete(article.MediaPath);
 				}
 				

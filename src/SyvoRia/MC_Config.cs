@@ -122,8 +122,6 @@ namespace SyvoRia
 			_LatestMobileVersion = "";
 			_LatestIgnoredVersion = "";
 
-			Random rand = new Random(Environment.TickCount);
-
 			// Configuration file paths
 			_serverActionQueueXmlFile = "ServerActionQueue.xml";
 			_subscriptionsXmlFile = "MySubscriptions.xml";

@@ -1157,8 +1157,7 @@ namespace SyvoRia
 			byte[] status = new byte[lenReceived];
 			HttpQueryInfo(hInternet, dwInfoLevel, status, ref lenReceived, ref dwIndex);
 
-			string statusCode = Encoding.Unicode.GetString(status, 0, (int)lenReceived);
-			return statusCode;
+			return Encoding.Unicode.GetString(status, 0, (int)lenReceived);
 		}
 		
 		/// <summary>
