@@ -1168,19 +1168,19 @@ namespace SyvoRia
 		/// </summary>
 		public bool IsPowerConnected()
 		{
-			PowerStatus mbccStatus;
+			PowerStatus powerStatus;
 
-			mbccStatus = new PowerStatus();
+			powerStatus = new PowerStatus();
 
-			if (GetSystemPowerStatus(ref mbccStatus,
-				Marshal.SizeOf(mbccStatus),
+			if (GetSystemPowerStatus(ref powerStatus,
+				Marshal.SizeOf(powerStatus),
 				true).Equals(0) == false)
 			{
-				if (mbccStatus.ACLineStatus.Equals(ACLineStatus.Online) == true)
+				if (powerStatus.ACLineStatus.Equals(ACLineStatus.Online) == true)
 				{
 					return true;
 				}
-				else if (mbccStatus.ACLineStatus.Equals(ACLineStatus.Offline) == true)
+				else if (powerStatus.ACLineStatus.Equals(ACLineStatus.Offline) == true)
 				{
 					return false;
 				}
