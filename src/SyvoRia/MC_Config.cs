@@ -100,9 +100,6 @@ namespace SyvoRia
 
 		static private WMPlatform _PlatformType;
 
-		public static class Context_PlatformType { public const WMPlatform CHSmartphone = WMPlatform.Standard; }
-		public static class PlatformTypes { public const WMPlatform CE = WMPlatform.Compact; }
-
 		/// <summary>
 		/// Use this to obtain runtime power status on devices.
 		/// </summary>
@@ -124,8 +121,6 @@ namespace SyvoRia
 
 			_LatestMobileVersion = "";
 			_LatestIgnoredVersion = "";
-
-			Random rand = new Random(Environment.TickCount);
 
 			// Configuration file paths
 			_serverActionQueueXmlFile = "ServerActionQueue.xml";
@@ -1173,19 +1168,19 @@ namespace SyvoRia
 		/// </summary>
 		public bool IsPowerConnected()
 		{
-			PowerStatus mbccStatus;
+			PowerStatus powerStatus;
 
-			mbccStatus = new PowerStatus();
+			powerStatus = new PowerStatus();
 
-			if (GetSystemPowerStatus(ref mbccStatus,
-				Marshal.SizeOf(mbccStatus),
+			if (GetSystemPowerStatus(ref powerStatus,
+				Marshal.SizeOf(powerStatus),
 				true).Equals(0) == false)
 			{
-				if (mbccStatus.ACLineStatus.Equals(ACLineStatus.Online) == true)
+				if (powerStatus.ACLineStatus.Equals(ACLineStatus.Online) == true)
 				{
 					return true;
 				}
-				else if (mbccStatus.ACLineStatus.Equals(ACLineStatus.Offline) == true)
+				else if (powerStatus.ACLineStatus.Equals(ACLineStatus.Offline) == true)
 				{
 					return false;
 				}
