@@ -131,7 +131,7 @@ namespace SyvoRia
                 rectButtonFullArea.Y = rectBackground.Y + (SyvoRia.MC_UITools.ScreenLayout.ControlPadding / 2);
             }
 
-            dcOffScreen.DrawImage((System.Drawing.Bitmap)this.bmpButton, rectButtonFullArea.X, rectButtonFullArea.Y, rectButtonFullArea.Size);
+            dcOffScreen.DrawImage(this.bmpButton, rectButtonFullArea.X, rectButtonFullArea.Y, rectButtonFullArea.Size);
             this.rectButtonYes = rectButtonFullArea;
             System.Drawing.Rectangle rectText = System.Drawing.Rectangle.Empty;
             System.Drawing.Rectangle rectSelected = System.Drawing.Rectangle.Empty;

@@ -268,7 +268,7 @@ namespace SyvoRia
             for (int i = DataCache.Instance.ErrorsLog.Count - 1; i >= 0; i--)
             {
                 ClientError ce = DataCache.Instance.ErrorsLog[i];
-                sbBody.AppendFormat(System.Globalization.CultureInfo.CurrentCulture, htmlErrorItemFormat, ce.Date, ((object)ce.Type).ToString(), ce.Title, footerPath);
+                sbBody.AppendFormat(System.Globalization.CultureInfo.CurrentCulture, htmlErrorItemFormat, ce.Date, ce.Type.ToString(), ce.Title, footerPath);
             }
             if (sbBody.Length == 0)
             {

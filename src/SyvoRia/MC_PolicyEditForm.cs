@@ -147,7 +147,7 @@ namespace SyvoRia
                 // Make item size bigger on CE, so they are readable
                 if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Compact)
                 {
-                    int itemHeight = (int)((float)height * 1.2);
+                    int itemHeight = (int)(height * 1.2);
                     foreach (Control ctrl in FormPanel.Controls)
                     {
                         if (ctrl is ComboBoxEx)

@@ -249,7 +249,7 @@ namespace SyvoRia
       if (ThreadCount < MaxThreadCount)
       {
         ThreadCount++;
-        ThreadPool.QueueUserWorkItem(new WaitCallback(workItem), null);
+        ThreadPool.QueueUserWorkItem(workItem, null);
       }
     }
 
@@ -544,7 +544,7 @@ namespace SyvoRia
           // Check for queued up downloads from sendtophone
           if (jobQ.Count == 0 && MC_Cache.ConfigObj.PushDownloadQueue.Count != 0)
           {
-            Article resendArticle = (Article)MC_Cache.ConfigObj.PushDownloadQueue[0];
+            Article resendArticle = MC_Cache.ConfigObj.PushDownloadQueue[0];
             ScheduleDownLoad(resendArticle.MediaLink, "", resendArticle.OwnerFeedId, true);
           }
 
@@ -1577,7 +1577,7 @@ namespace SyvoRia
                   Article article = npc.Articles.GetArticleByMediaLink(enclosureUrl);
                   if (article != null)
                   {
-                    string mediaServerId = (string)actionNode.Attributes["item_id"].InnerXml;
+                    string mediaServerId = actionNode.Attributes["item_id"].InnerXml;
                     article.MediaServerId = mediaServerId;
                     updatingChannel = true;
                   }
