@@ -240,8 +240,7 @@ namespace SyvoRia
                 
                 try
                 {
-                    string s = this.CreateErrorSummary();
-                    webBrowser.DocumentText = s;
+                    webBrowser.DocumentText = this.CreateErrorSummary();
                 }
                 catch (Exception ex)
                 {

@@ -596,8 +596,6 @@ namespace SyvoRia
         {
             if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Compact)
             {
-                ComboBox lb = (ComboBox)sender;
-
                 if (comboBoxListDown == false)
                 {
                     if (e.KeyCode == Keys.Down || e.KeyCode == Keys.Up)
@@ -766,8 +764,7 @@ namespace SyvoRia
 
         private int PolicyEditGetAutoUpdateSettings(Policy.DownloadMediaPolicy downloadPolicy)
         {
-            Policy.DownloadMediaPolicy download_policy = downloadPolicy;
-            switch (download_policy)
+            switch (downloadPolicy)
             {
                 case Policy.DownloadMediaPolicy.Automatically:
                     return 0;
