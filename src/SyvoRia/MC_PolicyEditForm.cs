@@ -935,7 +935,7 @@ namespace SyvoRia
             bHandled = false;
             int intReturnValue = 0;
 
-            if (uMsg == 0x0111) // WM_COMMAND
+            if (uMsg == WinApi.WM_COMMAND)
             {
                 ushort wNotifyCode = WinApi.HiWord((uint)wParam.ToInt32());
                 ushort lItem = WinApi.LoWord((uint)wParam.ToInt32());
