@@ -600,9 +600,7 @@ namespace SyvoRia
                 {
                     if (e.KeyCode == Keys.Down || e.KeyCode == Keys.Up)
                     {
-                        SetNewTabStopFocus(FormPanel.Controls, (e.KeyCode == Keys.Down)
-											? true
-											: false);
+                        SetNewTabStopFocus(FormPanel.Controls, e.KeyCode == Keys.Down);
 
                         e.Handled = true;
                     }
