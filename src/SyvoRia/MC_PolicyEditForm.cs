@@ -522,37 +522,37 @@ namespace SyvoRia
 
             this.FormPanel.AutoScrollPosition = new Point(0, 0);
 
-            bool flag = false;
+            bool showList = false;
             if (!lvPolicyFeeds.Visible)
             {
-                flag = true;
+                showList = true;
             }
             else
             {
-                flag = false;
+                showList = false;
             }
 
-            lvPolicyFeeds.Visible = flag;
-            labelShowAll.Visible = flag;
+            lvPolicyFeeds.Visible = showList;
+            labelShowAll.Visible = showList;
 
-            lblFeedName.Visible = !flag;
-            comboBoxDownloadImages.Visible = !flag;
-            labelDownloadImages.Visible = !flag;
-            comboBoxUpdateTime.Visible = !flag;
-            labelUpdateStartTime.Visible = !flag;
-            comboBoxPolicyQuota.Visible = !flag;
-            comboBoxPolicyEnabled.Visible = !flag;
-            comboBoxPolicyFrequency.Visible = !flag;
-            comboBoxPolicyKeepLast.Visible = !flag;
-            labelEnabled.Visible = !flag;
-            labelFrequency.Visible = !flag;
-            labelQuota.Visible = !flag;
-            labelKeepLast.Visible = !flag;
+            lblFeedName.Visible = !showList;
+            comboBoxDownloadImages.Visible = !showList;
+            labelDownloadImages.Visible = !showList;
+            comboBoxUpdateTime.Visible = !showList;
+            labelUpdateStartTime.Visible = !showList;
+            comboBoxPolicyQuota.Visible = !showList;
+            comboBoxPolicyEnabled.Visible = !showList;
+            comboBoxPolicyFrequency.Visible = !showList;
+            comboBoxPolicyKeepLast.Visible = !showList;
+            labelEnabled.Visible = !showList;
+            labelFrequency.Visible = !showList;
+            labelQuota.Visible = !showList;
+            labelKeepLast.Visible = !showList;
 
             if(!Policy.IsGlobalPolicy(feedId) && MC_Cache.ConfigObj.PlatformType == WMPlatform.Standard)
             {
-                labelShowFeedSummary.Visible = !flag;
-                this.comboBoxPolicyShowFeedSummary.Visible = !flag;
+                labelShowFeedSummary.Visible = !showList;
+                this.comboBoxPolicyShowFeedSummary.Visible = !showList;
             }
             else
             {
