@@ -232,13 +232,13 @@ namespace SyvoRia
             {
                 int i = 0;
                 RadioButton btn = null;
-                String regKey;
+                String cardPath;
                 foreach (string card in _storageCards)
                 {
                     if (!String.IsNullOrEmpty(card))
                     {
-                        regKey = "/" + card + "/";
-                        if (MC_Cache.ConfigObj.StoreDir.StartsWith(regKey))
+                        cardPath = "/" + card + "/";
+                        if (MC_Cache.ConfigObj.StoreDir.StartsWith(cardPath))
                         {
                             _activeStorageCardIdx = i;
                         }
@@ -265,13 +265,13 @@ namespace SyvoRia
                 _cmbStorageType.TabStop = true;
 
                 int i = 0;
-                String regKey;
+                String cardPath;
                 foreach (string card in _storageCards)
                 {
                     if (!String.IsNullOrEmpty(card))
                     {
-                        regKey = "/" + card + "/";
-                        if (MC_Cache.ConfigObj.StoreDir.StartsWith(regKey))
+                        cardPath = "/" + card + "/";
+                        if (MC_Cache.ConfigObj.StoreDir.StartsWith(cardPath))
                         {
                             _activeStorageCardIdx = i;
                         }
