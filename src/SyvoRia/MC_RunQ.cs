@@ -353,11 +353,11 @@ namespace SyvoRia
 
     public static void ScheduleLoadBundles()
     {
-      Job job1 = new Job();
-      job1.jtype = TASK.LoadBundles;
-      job1.mcConfig = mcConfig;
-      job1.doit = false;
-      DoLoadBundles(job1);
+      Job job = new Job();
+      job.jtype = TASK.LoadBundles;
+      job.mcConfig = mcConfig;
+      job.doit = false;
+      DoLoadBundles(job);
     }
 
     public static void ScheduleDownLoad(string URI, string bundleId, string FeedId, bool deletePreviousFeeds)
@@ -1382,9 +1382,9 @@ namespace SyvoRia
           }
         }
 
-        foreach (Subscription subscription2 in hash.Values)
+        foreach (Subscription urlSubscription in hash.Values)
         {
-          MC_ServerActionQueue.Instance.AddSubscribeURL(subscription2.BundleId,subscription2.RssUrl );
+          MC_ServerActionQueue.Instance.AddSubscribeURL(urlSubscription.BundleId,urlSubscription.RssUrl );
         }
 
         foreach (Subscription subscription in subs)
