@@ -240,8 +240,7 @@ namespace SyvoRia
                 
                 try
                 {
-                    string s = this.CreateErrorSummary();
-                    webBrowser.DocumentText = s;
+                    webBrowser.DocumentText = this.CreateErrorSummary();
                 }
                 catch (Exception ex)
                 {
@@ -268,7 +267,7 @@ namespace SyvoRia
             for (int i = DataCache.Instance.ErrorsLog.Count - 1; i >= 0; i--)
             {
                 ClientError ce = DataCache.Instance.ErrorsLog[i];
-                sbBody.AppendFormat(System.Globalization.CultureInfo.CurrentCulture, htmlErrorItemFormat, ce.Date, ((object)ce.Type).ToString(), ce.Title, footerPath);
+                sbBody.AppendFormat(System.Globalization.CultureInfo.CurrentCulture, htmlErrorItemFormat, ce.Date, ce.Type.ToString(), ce.Title, footerPath);
             }
             if (sbBody.Length == 0)
             {

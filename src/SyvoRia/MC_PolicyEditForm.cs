@@ -147,7 +147,7 @@ namespace SyvoRia
                 // Make item size bigger on CE, so they are readable
                 if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Compact)
                 {
-                    int itemHeight = (int)((float)height * 1.2);
+                    int itemHeight = (int)(height * 1.2);
                     foreach (Control ctrl in FormPanel.Controls)
                     {
                         if (ctrl is ComboBoxEx)
@@ -522,37 +522,37 @@ namespace SyvoRia
 
             this.FormPanel.AutoScrollPosition = new Point(0, 0);
 
-            bool flag = false;
+            bool showList = false;
             if (!lvPolicyFeeds.Visible)
             {
-                flag = true;
+                showList = true;
             }
             else
             {
-                flag = false;
+                showList = false;
             }
 
-            lvPolicyFeeds.Visible = flag;
-            labelShowAll.Visible = flag;
+            lvPolicyFeeds.Visible = showList;
+            labelShowAll.Visible = showList;
 
-            lblFeedName.Visible = !flag;
-            comboBoxDownloadImages.Visible = !flag;
-            labelDownloadImages.Visible = !flag;
-            comboBoxUpdateTime.Visible = !flag;
-            labelUpdateStartTime.Visible = !flag;
-            comboBoxPolicyQuota.Visible = !flag;
-            comboBoxPolicyEnabled.Visible = !flag;
-            comboBoxPolicyFrequency.Visible = !flag;
-            comboBoxPolicyKeepLast.Visible = !flag;
-            labelEnabled.Visible = !flag;
-            labelFrequency.Visible = !flag;
-            labelQuota.Visible = !flag;
-            labelKeepLast.Visible = !flag;
+            lblFeedName.Visible = !showList;
+            comboBoxDownloadImages.Visible = !showList;
+            labelDownloadImages.Visible = !showList;
+            comboBoxUpdateTime.Visible = !showList;
+            labelUpdateStartTime.Visible = !showList;
+            comboBoxPolicyQuota.Visible = !showList;
+            comboBoxPolicyEnabled.Visible = !showList;
+            comboBoxPolicyFrequency.Visible = !showList;
+            comboBoxPolicyKeepLast.Visible = !showList;
+            labelEnabled.Visible = !showList;
+            labelFrequency.Visible = !showList;
+            labelQuota.Visible = !showList;
+            labelKeepLast.Visible = !showList;
 
             if(!Policy.IsGlobalPolicy(feedId) && MC_Cache.ConfigObj.PlatformType == WMPlatform.Standard)
             {
-                labelShowFeedSummary.Visible = !flag;
-                this.comboBoxPolicyShowFeedSummary.Visible = !flag;
+                labelShowFeedSummary.Visible = !showList;
+                this.comboBoxPolicyShowFeedSummary.Visible = !showList;
             }
             else
             {
@@ -596,15 +596,11 @@ namespace SyvoRia
         {
             if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Compact)
             {
-                ComboBox lb = (ComboBox)sender;
-
                 if (comboBoxListDown == false)
                 {
                     if (e.KeyCode == Keys.Down || e.KeyCode == Keys.Up)
                     {
-                        SetNewTabStopFocus(FormPanel.Controls, (e.KeyCode == Keys.Down)
-											? true
-											: false);
+                        SetNewTabStopFocus(FormPanel.Controls, e.KeyCode == Keys.Down);
 
                         e.Handled = true;
                     }
@@ -766,8 +762,7 @@ namespace SyvoRia
 
         private int PolicyEditGetAutoUpdateSettings(Policy.DownloadMediaPolicy downloadPolicy)
         {
-            Policy.DownloadMediaPolicy download_policy = downloadPolicy;
-            switch (download_policy)
+            switch (downloadPolicy)
             {
                 case Policy.DownloadMediaPolicy.Automatically:
                     return 0;
@@ -938,7 +933,7 @@ namespace SyvoRia
             bHandled = false;
             int intReturnValue = 0;
 
-            if (uMsg == 0x0111) // WM_COMMAND
+            if (uMsg == WinApi.WM_COMMAND)
             {
                 ushort wNotifyCode = WinApi.HiWord((uint)wParam.ToInt32());
                 ushort lItem = WinApi.LoWord((uint)wParam.ToInt32());

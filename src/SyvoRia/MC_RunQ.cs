@@ -249,7 +249,7 @@ namespace SyvoRia
       if (ThreadCount < MaxThreadCount)
       {
         ThreadCount++;
-        ThreadPool.QueueUserWorkItem(new WaitCallback(workItem), null);
+        ThreadPool.QueueUserWorkItem(workItem, null);
       }
     }
 
@@ -353,11 +353,11 @@ namespace SyvoRia
 
     public static void ScheduleLoadBundles()
     {
-      Job job1 = new Job();
-      job1.jtype = TASK.LoadBundles;
-      job1.mcConfig = mcConfig;
-      job1.doit = false;
-      DoLoadBundles(job1);
+      Job job = new Job();
+      job.jtype = TASK.LoadBundles;
+      job.mcConfig = mcConfig;
+      job.doit = false;
+      DoLoadBundles(job);
     }
 
     public static void ScheduleDownLoad(string URI, string bundleId, string FeedId, bool deletePreviousFeeds)
@@ -544,7 +544,7 @@ namespace SyvoRia
           // Check for queued up downloads from sendtophone
           if (jobQ.Count == 0 && MC_Cache.ConfigObj.PushDownloadQueue.Count != 0)
           {
-            Article resendArticle = (Article)MC_Cache.ConfigObj.PushDownloadQueue[0];
+            Article resendArticle = MC_Cache.ConfigObj.PushDownloadQueue[0];
             ScheduleDownLoad(resendArticle.MediaLink, "", resendArticle.OwnerFeedId, true);
           }
 
@@ -1382,9 +1382,9 @@ namespace SyvoRia
           }
         }
 
-        foreach (Subscription subscription2 in hash.Values)
+        foreach (Subscription urlSubscription in hash.Values)
         {
-          MC_ServerActionQueue.Instance.AddSubscribeURL(subscription2.BundleId,subscription2.RssUrl );
+          MC_ServerActionQueue.Instance.AddSubscribeURL(urlSubscription.BundleId,urlSubscription.RssUrl );
         }
 
         foreach (Subscription subscription in subs)
@@ -1577,7 +1577,7 @@ namespace SyvoRia
                   Article article = npc.Articles.GetArticleByMediaLink(enclosureUrl);
                   if (article != null)
                   {
-                    string mediaServerId = (string)actionNode.Attributes["item_id"].InnerXml;
+                    string mediaServerId = actionNode.Attributes["item_id"].InnerXml;
                     article.MediaServerId = mediaServerId;
                     updatingChannel = true;
                   }
