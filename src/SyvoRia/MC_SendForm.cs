@@ -311,7 +311,7 @@ namespace SyvoRia
 
 
             Menu = mainMenu;
-            this.Closing += new System.ComponentModel.CancelEventHandler(MC_SendToFriendForm_Closing);
+            this.Closing += new System.ComponentModel.CancelEventHandler(MC_SendForm_Closing);
             
 
             if(destination == SendDestination.Twitter)
@@ -350,7 +350,7 @@ namespace SyvoRia
             }
         }
 
-        void MC_SendToFriendForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        void MC_SendForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             try
             {
@@ -408,7 +408,7 @@ namespace SyvoRia
             }
             finally
             {
-                if (!e.Cancel) this.Closing -= new System.ComponentModel.CancelEventHandler(MC_SendToFriendForm_Closing);
+                if (!e.Cancel) this.Closing -= new System.ComponentModel.CancelEventHandler(MC_SendForm_Closing);
             }
         }
         
