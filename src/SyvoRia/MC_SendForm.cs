@@ -121,7 +121,7 @@ namespace SyvoRia
 
                 if (destination == SendDestination.Twitter)
                 {
-                    if ((object)InputPanel == null || !InputPanel.Enabled)
+                    if (InputPanel == null || !InputPanel.Enabled)
                     {
                         chkSendLink.Visible = true;
                         chkSendLink.Bounds = new Rectangle(hspacing, y - vspacing, width, height);

@@ -202,7 +202,7 @@ namespace SyvoRia
                         if (ContentLength > 0)
                         {
                             PercentageOfKnownSize = ((double)TotalBytes) / ContentLength;
-                            OutOfHundred = (int)(((double)100) * PercentageOfKnownSize);
+                            OutOfHundred = (int)(100 * PercentageOfKnownSize);
                             Line1 += OutOfHundred.ToString() + "% of " + FormatBytesString(ContentLength);
                         }
                         double BytesPerSec2 = BytesPerSec / 1024.0;
