@@ -219,10 +219,10 @@ namespace SyvoRia
                         {
                             if (prevChannel != null)
                             {
-                                string newFP = prevChannel.GetChannelFingerPrint(true);
-                                string oldFP = newChannel.GetChannelFingerPrint(true);
+                                string oldFP = prevChannel.GetChannelFingerPrint(true);
+                                string newFP = newChannel.GetChannelFingerPrint(true);
 
-                                feedSummary.HasNewContent = oldFP.Equals(newFP) ? false : true;
+                                feedSummary.HasNewContent = newFP.Equals(oldFP) ? false : true;
                             }
                             else
                             {
