@@ -107,15 +107,15 @@ namespace SyvoRia
                 return false;
             }
 
-            long totalBytes, freeBytes, totalFreeBytes;
+            long freeBytesAvailable, totalBytes, totalFreeBytes;
 
-            totalBytes = freeBytes = totalFreeBytes = 0;
+            freeBytesAvailable = totalBytes = totalFreeBytes = 0;
 
             // get free bytes
             // use the SCDir directory
-            if (!NativeTapi.GetDiskFreeSpaceEx(scDir, ref totalBytes, ref freeBytes, ref totalFreeBytes))
+            if (!NativeTapi.GetDiskFreeSpaceEx(scDir, ref freeBytesAvailable, ref totalBytes, ref totalFreeBytes))
             {
-                if (!NativeTapi.GetDiskFreeSpaceEx(defaultDir, ref totalBytes, ref freeBytes, ref totalFreeBytes))
+                if (!NativeTapi.GetDiskFreeSpaceEx(defaultDir, ref freeBytesAvailable, ref totalBytes, ref totalFreeBytes))
                 {
                     MC_Logger.logit("ERROR: cannot get root or storage card information");
                     return false;
@@ -124,8 +124,8 @@ namespace SyvoRia
 
             scDir = "\\Storage Card\\";
 
-            _FreeBytesAvailable = totalBytes;
-            _TotalBytes = freeBytes;
+            _FreeBytesAvailable = freeBytesAvailable;
+            _TotalBytes = totalBytes;
 
             return true;
         }
