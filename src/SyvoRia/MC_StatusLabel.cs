@@ -55,7 +55,7 @@ namespace SyvoRia
 		{
 			try
 			{
-				MC_StatusLabel contactUpdate = threadParameters.statusLabel;
+				MC_StatusLabel statusLabel = threadParameters.statusLabel;
 
 				long lastTime = Environment.TickCount;
 
@@ -69,7 +69,7 @@ namespace SyvoRia
 
 						lastTime = Environment.TickCount;
 
-						contactUpdate.Invoke(contactUpdate.UpdateBusyAnimation);
+						statusLabel.Invoke(statusLabel.UpdateBusyAnimation);
 					}
 				}
 			}
