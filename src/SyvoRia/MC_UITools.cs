@@ -502,8 +502,8 @@ namespace SyvoRia
 
         static void MC_UITools_RefreshChannelViewDelegate(object sender, EventArgs e)
         {
-            String FeedId = (String)sender;
-            mcMainForm.RefreshChannelView(FeedId);
+            String channelTitle = (String)sender;
+            mcMainForm.RefreshChannelView(channelTitle);
         }
 
         static void MC_UITools_RefreshBundleViewDelegate(object sender, EventArgs e)
