@@ -275,18 +275,18 @@ namespace SyvoRia
 
 			bool otherException = false;
 
-			EventHandler DownloadManagerEventHandler2 = null;
-			EventHandler DownloadManagerEventHandler3 = null;
+			EventHandler stateChangedHandler = null;
+			EventHandler byteCountChangedHandler = null;
 			if (!silent) {
 			  MC_UITools.Status.ClearStatusTimer();
 			  MC_UITools.Status.SetStatusBitsAndBytes(0, 0, 0);
 
 			  prevDownloadSpeedUpdateTick = 0;
-			  DownloadManagerEventHandler2 = new EventHandler(DownloadManager_DownloadStateChanged);
-			  DownloadManagerEventHandler3 = new EventHandler(DownloadManager_DownloadByteCountChanged);
+			  stateChangedHandler = new EventHandler(DownloadManager_DownloadStateChanged);
+			  byteCountChangedHandler = new EventHandler(DownloadManager_DownloadByteCountChanged);
 
-			  MC_DownloadManager.Instance.DownloadStateChanged += DownloadManagerEventHandler2;
-			  MC_DownloadManager.Instance.DownloadByteCountChanged += DownloadManagerEventHandler3;
+			  MC_DownloadManager.Instance.DownloadStateChanged += stateChangedHandler;
+			  MC_DownloadManager.Instance.DownloadByteCountChanged += byteCountChangedHandler;
 			}
 			
 			try
@@ -405,8 +405,8 @@ namespace SyvoRia
 			}
 			finally
 			{
-				MC_DownloadManager.Instance.DownloadStateChanged -= DownloadManagerEventHandler2;
-				MC_DownloadManager.Instance.DownloadByteCountChanged -= DownloadManagerEventHandler3;
+				MC_DownloadManager.Instance.DownloadStateChanged -= stateChangedHandler;
+				MC_DownloadManager.Instance.DownloadByteCountChanged -= byteCountChangedHandler;
 
 				if (tempFile != null)
 				{
