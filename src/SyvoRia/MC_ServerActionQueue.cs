@@ -35,7 +35,6 @@ namespace SyvoRia
             get
             {
                 XmlNodeList colNodes = queueDocument.SelectNodes("//action[@type='s2f']");
-                colNodes = queueDocument.SelectNodes("//action[@type=\"s2f\"]");
                 return colNodes.Count;
             }
         }
