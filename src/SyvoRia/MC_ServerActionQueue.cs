@@ -480,11 +480,9 @@ namespace SyvoRia
                 actionsInnerXmlNodes.Append(xmlNode);
             }
 
-            string requestXmlDocument = string.Format(emptyQueueXmlDocumentFormat,
+            return string.Format(emptyQueueXmlDocumentFormat,
                     "", config.PhoneNumber, config.SerialNumber,
                     actionsInnerXmlNodes.ToString());
-
-            return requestXmlDocument;
         }
 
         public List<int> InsertS2FTokens(List<string> tokens)

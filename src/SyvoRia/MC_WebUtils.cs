@@ -153,8 +153,7 @@ namespace SyvoRia
 		// URL-encodes a query value, spaces as '+'
 		private string url_encode(string input)
 		{
-			string output = Uri.EscapeDataString(input).Replace("%20","+");
-			return output;
+			return Uri.EscapeDataString(input).Replace("%20","+");
 		}
 		
 		private string FetchWebItemInternal(string url, bool DeleteFile, CredentialCache credCache, int ReqTimeout, String destPath)
@@ -717,8 +716,7 @@ namespace SyvoRia
 						return null;
 					}
 					
-				  Bitmap scaledBitmap = MC_ResourceManager.CreateThumbnail(bitmap, new Size(thumbnailSize, thumbnailSize));
-				  return scaledBitmap;
+				  return MC_ResourceManager.CreateThumbnail(bitmap, new Size(thumbnailSize, thumbnailSize));
 				}
 				else
 				{
@@ -827,8 +825,7 @@ namespace SyvoRia
 
 			MC_DownloadManager.Instance.HttpETag = "";
 			MC_DownloadManager.Instance.HttpLastModifiedDate = "";
-			String response =  MC_DownloadManager.Instance.DownloadURL(url, null, SendData);
-			return response;
+			return MC_DownloadManager.Instance.DownloadURL(url, null, SendData);
 		}
 
 		public static void SetCancelUpdate()
