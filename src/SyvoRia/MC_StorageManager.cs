@@ -330,7 +330,7 @@ namespace SyvoRia
                 MC_Logger.logException(e.ToString(), "WARNING ONLY: SafeMove: cannot delete" + to + ">");
 
                 // do an workarounf
-                String tmp = to.Substring(0, to.Length - 3);;
+                String tmp = to.Substring(0, to.Length - 3);
                 tmp += "TMP";
                 try
                 {

@@ -212,7 +212,7 @@ namespace SyvoRia
                         ReadItemsManager.Instance.RemoveOldArticles(newChannel);
 
                         newChannel.HttpLastModifiedDate = channelUpdateData.HttpLastModifiedDate;
-                        newChannel.HttpETag = channelUpdateData.HttpETag; ;
+                        newChannel.HttpETag = channelUpdateData.HttpETag;
 
                         // Finally figure out wether we have new content in the feed
                         if (newChannel.Articles.Count > 0)
