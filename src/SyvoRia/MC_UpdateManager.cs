@@ -212,17 +212,17 @@ namespace SyvoRia
                         ReadItemsManager.Instance.RemoveOldArticles(newChannel);
 
                         newChannel.HttpLastModifiedDate = channelUpdateData.HttpLastModifiedDate;
-                        newChannel.HttpETag = channelUpdateData.HttpETag; ;
+                        newChannel.HttpETag = channelUpdateData.HttpETag;
 
                         // Finally figure out wether we have new content in the feed
                         if (newChannel.Articles.Count > 0)
                         {
                             if (prevChannel != null)
                             {
-                                string newFP = prevChannel.GetChannelFingerPrint(true);
-                                string oldFP = newChannel.GetChannelFingerPrint(true);
+                                string oldFP = prevChannel.GetChannelFingerPrint(true);
+                                string newFP = newChannel.GetChannelFingerPrint(true);
 
-                                feedSummary.HasNewContent = oldFP.Equals(newFP) ? false : true;
+                                feedSummary.HasNewContent = newFP.Equals(oldFP) ? false : true;
                             }
                             else
                             {

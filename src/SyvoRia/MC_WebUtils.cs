@@ -153,8 +153,7 @@ namespace SyvoRia
 		// URL-encodes a query value, spaces as '+'
 		private string url_encode(string input)
 		{
-			string output = Uri.EscapeDataString(input).Replace("%20","+");
-			return output;
+			return Uri.EscapeDataString(input).Replace("%20","+");
 		}
 		
 		private string FetchWebItemInternal(string url, bool DeleteFile, CredentialCache credCache, int ReqTimeout, String destPath)
@@ -275,18 +274,18 @@ namespace SyvoRia
 
 			bool otherException = false;
 
-			EventHandler DownloadManagerEventHandler2 = null;
-			EventHandler DownloadManagerEventHandler3 = null;
+			EventHandler stateChangedHandler = null;
+			EventHandler byteCountChangedHandler = null;
 			if (!silent) {
 			  MC_UITools.Status.ClearStatusTimer();
 			  MC_UITools.Status.SetStatusBitsAndBytes(0, 0, 0);
 
 			  prevDownloadSpeedUpdateTick = 0;
-			  DownloadManagerEventHandler2 = new EventHandler(DownloadManager_DownloadStateChanged);
-			  DownloadManagerEventHandler3 = new EventHandler(DownloadManager_DownloadByteCountChanged);
+			  stateChangedHandler = new EventHandler(DownloadManager_DownloadStateChanged);
+			  byteCountChangedHandler = new EventHandler(DownloadManager_DownloadByteCountChanged);
 
-			  MC_DownloadManager.Instance.DownloadStateChanged += DownloadManagerEventHandler2;
-			  MC_DownloadManager.Instance.DownloadByteCountChanged += DownloadManagerEventHandler3;
+			  MC_DownloadManager.Instance.DownloadStateChanged += stateChangedHandler;
+			  MC_DownloadManager.Instance.DownloadByteCountChanged += byteCountChangedHandler;
 			}
 			
 			try
@@ -405,8 +404,8 @@ namespace SyvoRia
 			}
 			finally
 			{
-				MC_DownloadManager.Instance.DownloadStateChanged -= DownloadManagerEventHandler2;
-				MC_DownloadManager.Instance.DownloadByteCountChanged -= DownloadManagerEventHandler3;
+				MC_DownloadManager.Instance.DownloadStateChanged -= stateChangedHandler;
+				MC_DownloadManager.Instance.DownloadByteCountChanged -= byteCountChangedHandler;
 
 				if (tempFile != null)
 				{
@@ -717,8 +716,7 @@ namespace SyvoRia
 						return null;
 					}
 					
-				  Bitmap scaledBitmap = MC_ResourceManager.CreateThumbnail(bitmap, new Size(thumbnailSize, thumbnailSize));
-				  return scaledBitmap;
+				  return MC_ResourceManager.CreateThumbnail(bitmap, new Size(thumbnailSize, thumbnailSize));
 				}
 				else
 				{
@@ -827,8 +825,7 @@ namespace SyvoRia
 
 			MC_DownloadManager.Instance.HttpETag = "";
 			MC_DownloadManager.Instance.HttpLastModifiedDate = "";
-			String response =  MC_DownloadManager.Instance.DownloadURL(url, null, SendData);
-			return response;
+			return MC_DownloadManager.Instance.DownloadURL(url, null, SendData);
 		}
 
 		public static void SetCancelUpdate()
