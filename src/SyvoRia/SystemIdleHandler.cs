@@ -152,7 +152,7 @@ namespace SyvoRia
                 {
                     // Only values below 1000 are treated as seconds and scaled. A value of 1000 or
                     // more is kept as milliseconds. Continuing the example, 180 becomes 180000.
-                    idleResetIntervalMs *= (int)1000;
+                    idleResetIntervalMs *= 1000;
                 }
                 // Send notifications at an interval 1/2 of the minimum timeout.
                 idleResetIntervalMs /= 2;
