@@ -283,9 +283,9 @@ namespace SyvoRia
                     bool validStatisticsStructure = true;
 
                     // Decrypt the statistics string and loads it
-                    string encryptedStatistics = DataTools.DecryptTextFromFile(MC_Cache.ConfigObj.StatisticsFilePath);
+                    string decryptedStatistics = DataTools.DecryptTextFromFile(MC_Cache.ConfigObj.StatisticsFilePath);
                     // The string holds the decrypted XML read from the file.
-                    usageStatisticsDocument.LoadXml(encryptedStatistics); 
+                    usageStatisticsDocument.LoadXml(decryptedStatistics); 
                     
                     StringBuilder badNodesXML = new StringBuilder();
 
