@@ -352,9 +352,7 @@ namespace SyvoRia
                 {
                     MC_Config cfg = MC_Cache.ConfigObj;
                     // Write the basic structure with some basic settings of the phone
-                    string encryptedStatistics = emptyStatisticsDocumentFormat;
-                    
-                    usageStatisticsDocument.LoadXml(encryptedStatistics);
+                    usageStatisticsDocument.LoadXml(emptyStatisticsDocumentFormat);
 
                     // Device details must be filled before the first Save so the new file already
                     // carries them.
