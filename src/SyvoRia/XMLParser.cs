@@ -561,11 +561,10 @@ namespace SyvoRia
                         }
                         if (name.Length > 0)
                         {
-                            string strName = name.ToString();
                             // A content element is returned whole: its attributes, then its inner
                             // markup from ReadInnerXml, which also moves the reader past its end
                             // tag.
-                            if (strName.CompareTo("content") == 0)
+                            if (name.CompareTo("content") == 0)
                             {
                                 try
                                 {
@@ -602,7 +601,7 @@ namespace SyvoRia
                                 }
                                 return this.dataXML;
                             }
-                            else if (strName.CompareTo("br") == 0)
+                            else if (name.CompareTo("br") == 0)
                             {
                                 // do nothing, almost like a null element
                                 break;
@@ -611,7 +610,7 @@ namespace SyvoRia
                             {
                                 // br elements are skipped above without changing any state; every
                                 // other name is remembered for labelling later text.
-                                this.LastCurrentElement = strName;
+                                this.LastCurrentElement = name;
                                 this.LastCurrentDepth = xtr.Depth;// Now that we are an element, the depth of the element
                             }
                         }
