@@ -232,10 +232,7 @@ namespace SyvoRia
         {
             // Only these three entities are replaced, in this order; for example, "&lt;b&gt;"
             // becomes "<b>".
-            string intm = ins.Replace("&lt;", "<");
-            string outtm = intm.Replace("&gt;", ">");
-            intm = outtm.Replace("&quot;", "\"");
-            return intm;
+            return ins.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
         }
 
         private void LoadStreamWithValidEncoding()
