@@ -325,8 +325,7 @@ namespace SyvoRia
 
         DataSet CreatePolicyDataSet()
         {
-            DataSet set = new DataSet("Policies");
-            return set;
+            return new DataSet("Policies");
         }
         
         DataTable CreateMetaTable()
