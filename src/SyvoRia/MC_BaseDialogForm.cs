@@ -46,7 +46,7 @@ namespace SyvoRia
 
 		public MC_BaseDialogForm()
 		{
-            if (MC_Cache.ConfigObj.PlatformType == MC_EPlatformType.Pocket_PC)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
             {
                 if (inputPanel == null)
                 {
@@ -211,7 +211,7 @@ namespace SyvoRia
 		#region OnHandleCreated/OnHandleDestroyed
 		protected override void OnHandleDestroyed(EventArgs e)
 		{
-            if (MC_Cache.ConfigObj.PlatformType == MC_EPlatformType.Pocket_PC)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
             {
                 inputPanel.EnabledChanged -= new EventHandler(inputPanel_EnabledChanged);
             }
@@ -230,7 +230,7 @@ namespace SyvoRia
 
 				formPanel.Bounds = ClientRectangle;
 
-                if (MC_Cache.ConfigObj.PlatformType == MC_EPlatformType.Pocket_PC)
+                if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
                 {
                     inputPanel_EnabledChanged(this, e);
                 }
@@ -324,7 +324,7 @@ namespace SyvoRia
 		#region Event Handler
 		private void UseDockingForm_Activated(object sender, EventArgs e)
 		{
-            if (MC_Cache.ConfigObj.PlatformType == MC_EPlatformType.Pocket_PC)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
             {
                 inputPanel_EnabledChanged(sender, e);
             }

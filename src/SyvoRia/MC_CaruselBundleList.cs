@@ -31,7 +31,7 @@ namespace SyvoRia
 
 		public MC_CaruselBundleList()
 		{
-			if (MC_Cache.ConfigObj.PlatformType == PlatformType.PocketPC)
+			if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
 				bundleTitleFont = new Font(this.Font.Name, 9.0f, FontStyle.Bold);
 			else
 				bundleTitleFont = new Font(this.Font.Name, 8.0f, FontStyle.Bold);

@@ -111,7 +111,7 @@ namespace SyvoRia
                 globalY += globalYIncrement;
                 
                 #region ItemHeight
-                if(MC_Cache.ConfigObj.PlatformType == MC_EPlatformType.Pocket_PC)
+                if(MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
                 {
                     int itemHeight = (int)(1.2 * controlHeight);
 

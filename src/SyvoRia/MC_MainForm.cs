@@ -391,7 +391,7 @@ namespace SyvoRia
 		{
 			#region setting view form controls
 			this.formControls = controls;
-			if(MC_Cache.ConfigObj.PlatformType == PlatformType.PocketPC) 
+			if(MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional) 
 			{
 				inputPanel = new InputPanel();
 			}
@@ -422,7 +422,7 @@ namespace SyvoRia
 			this.formControls.subMenuItemFeedSettings.Click += new System.EventHandler(this.subMenuItemFeedSettings_Click);
 			this.formControls.pnlStatus.Parent = this;
 			this.formControls.pnlView.Parent = this;
-			if (MC_Cache.ConfigObj.PlatformType == PlatformType.PocketPC)
+			if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
 			{
 				this.inputPanel.EnabledChanged += new EventHandler(inputPanel_EnabledChanged);
 			}

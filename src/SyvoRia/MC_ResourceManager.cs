@@ -335,7 +335,7 @@ namespace SyvoRia
             logFont.FaceName = templateTextBox.Font.Name;
             logFont.Weight = LogFontWeight.Normal;
             logFont.Height = -15;
-            if (MC_Cache.ConfigObj.PlatformType == MC_PlatformType.WM5)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Mobile5)
                 logFont.Height = -12;
 
             if (MC_UITools.ScreenLayout.ResolutionType == MC_UITools.DeviceResolutionType.VGA)
@@ -401,7 +401,7 @@ namespace SyvoRia
             // a VGA screen doubles both, to 88 and 44.
             Size selectedSize = new Size(44, 44);
             Size carouselSize = new Size(22, 22);
-            if (MC_Cache.ConfigObj.PlatformType == MC_PlatformType.WM5 && MC_UITools.ScreenLayout.ResolutionType == MC_UITools.DeviceResolutionType.VGA)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Mobile5 && MC_UITools.ScreenLayout.ResolutionType == MC_UITools.DeviceResolutionType.VGA)
             {
                 selectedSize = new Size(88, 88);
                 carouselSize = new Size(44, 44);
@@ -410,7 +410,7 @@ namespace SyvoRia
             // List icons are 16 pixels except on WM5, where square QVGA uses 22 and VGA uses 32;
             // other platforms keep 16 at every resolution.
             Size listIconSize = new Size(16, 16);
-            if (MC_Cache.ConfigObj.PlatformType == MC_PlatformType.WM5)
+            if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Mobile5)
             {
                 if (MC_UITools.ScreenLayout.ResolutionType == MC_UITools.DeviceResolutionType.SquareQVGA)
                     listIconSize = new Size(22, 22);

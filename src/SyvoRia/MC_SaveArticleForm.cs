@@ -175,7 +175,7 @@ namespace SyvoRia
 			cbxFolders.Bounds = new Rectangle(left, top, width, height);
 			top += rowStep;
 
-			if (MC_Cache.ConfigObj.PlatformType == PlatformType.PocketPC)
+			if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
 			{
 				int itemHeight = (int)(1.2 * height);
 				foreach (Control control in FormPanel.Controls)

@@ -653,7 +653,7 @@ namespace SyvoRia
                 {
                     screenLayout.ResolutionType = DeviceResolutionType.Standard;
 
-                    if (MC_Cache.ConfigObj.PlatformType == MC_Common.MC_Configuration.PlatformTypeEnum.Standard)
+                    if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Standard)
                     {
                         screenLayout.ControlHeight = 19;
                         screenLayout.ControlPadding = 5;

@@ -64,7 +64,7 @@ namespace SyvoRia
 
 			public MC_CaruselChannelList()
 			{
-				if (MC_Cache.ConfigObj.PlatformType == PlatformType.PocketPC)
+				if (MC_Cache.ConfigObj.PlatformType == WMPlatform.Professional)
 				{
 					lastUpdateTimeFont = new Font(this.Font.Name, 7.0f, FontStyle.Regular);
 					channelTitleFont = new Font(this.Font.Name, 9.0f, FontStyle.Bold);
