@@ -283,9 +283,9 @@ namespace SyvoRia
                     bool validStatisticsStructure = true;
 
                     // Decrypt the statistics string and loads it
-                    string encryptedStatistics = DataTools.DecryptTextFromFile(MC_Cache.ConfigObj.StatisticsFilePath);
+                    string decryptedStatistics = DataTools.DecryptTextFromFile(MC_Cache.ConfigObj.StatisticsFilePath);
                     // The string holds the decrypted XML read from the file.
-                    usageStatisticsDocument.LoadXml(encryptedStatistics); 
+                    usageStatisticsDocument.LoadXml(decryptedStatistics); 
                     
                     StringBuilder badNodesXML = new StringBuilder();
 
@@ -352,9 +352,7 @@ namespace SyvoRia
                 {
                     MC_Config cfg = MC_Cache.ConfigObj;
                     // Write the basic structure with some basic settings of the phone
-                    string encryptedStatistics = emptyStatisticsDocumentFormat;
-                    
-                    usageStatisticsDocument.LoadXml(encryptedStatistics);
+                    usageStatisticsDocument.LoadXml(emptyStatisticsDocumentFormat);
 
                     // Device details must be filled before the first Save so the new file already
                     // carries them.

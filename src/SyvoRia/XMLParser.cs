@@ -232,10 +232,7 @@ namespace SyvoRia
         {
             // Only these three entities are replaced, in this order; for example, "&lt;b&gt;"
             // becomes "<b>".
-            string intm = ins.Replace("&lt;", "<");
-            string outtm = intm.Replace("&gt;", ">");
-            intm = outtm.Replace("&quot;", "\"");
-            return intm;
+            return ins.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
         }
 
         private void LoadStreamWithValidEncoding()
@@ -561,11 +558,10 @@ namespace SyvoRia
                         }
                         if (name.Length > 0)
                         {
-                            string strName = name.ToString();
                             // A content element is returned whole: its attributes, then its inner
                             // markup from ReadInnerXml, which also moves the reader past its end
                             // tag.
-                            if (strName.CompareTo("content") == 0)
+                            if (name.CompareTo("content") == 0)
                             {
                                 try
                                 {
@@ -602,7 +598,7 @@ namespace SyvoRia
                                 }
                                 return this.dataXML;
                             }
-                            else if (strName.CompareTo("br") == 0)
+                            else if (name.CompareTo("br") == 0)
                             {
                                 // do nothing, almost like a null element
                                 break;
@@ -611,7 +607,7 @@ namespace SyvoRia
                             {
                                 // br elements are skipped above without changing any state; every
                                 // other name is remembered for labelling later text.
-                                this.LastCurrentElement = strName;
+                                this.LastCurrentElement = name;
                                 this.LastCurrentDepth = xtr.Depth;// Now that we are an element, the depth of the element
                             }
                         }
