@@ -275,7 +275,7 @@ namespace SyvoRia
 				if (platformName.Length > 0)
 					_model = platformName.ToString();
 			}
-			else if (WinApi.SystemParametersInfo(WinApi.SPI_GETOEMIINFO, platformName.Capacity, platformName, 0) != 0)
+			else if (WinApi.SystemParametersInfo(WinApi.SPI_GETOEMINFO, platformName.Capacity, platformName, 0) != 0)
 			{
 				if (platformName.Length > 0)
 					_model = platformName.ToString();

@@ -125,7 +125,7 @@ namespace SyvoRia
 
 		public static string GetOEMInfo()
 		{
-			return GetSystemParameter(WinApi.SPI_GETOEMIINFO);
+			return GetSystemParameter(WinApi.SPI_GETOEMINFO);
 		}
 
 		public static string GetPlatformName()

@@ -87,7 +87,7 @@ namespace SyvoRia
 		public const int SM_CYMENU = 15;
 
 		public const uint SPI_GETPLATFORMNAME = 257;
-		public const uint SPI_GETOEMIINFO = 258;
+		public const uint SPI_GETOEMINFO = 258;
 		public const uint SPI_GETPLATFORMMANUFACTURER = 300;
 
 		public const int CSIDL_STARTUP = 0x0007;
