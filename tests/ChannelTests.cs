@@ -43,7 +43,7 @@ public class ChannelTests
 		TestStore.Init();
 		FeedSummary fs = new FeedSummary("From server", "", 0, 0, null, "", "", "http://127.0.0.1:8080/feed.xml", "77", "7", false, false);
 		Channel channel = new Channel();
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), fs);
+		channel.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), fs);
 
 		Assert.False(channel.ParsedWithErrors);
 		Assert.Equal(new string[] { "Episode 1", "Photo & text", "Bad date" }, channel.Articles.ConvertAll(a => a.Title).ToArray());
@@ -83,7 +83,7 @@ public class ChannelTests
 			+ "<rss version=\"0.91\"><channel><title>Old</title><link>http://127.0.0.1/</link><item><title>A</title><link>http://127.0.0.1/a</link></item></channel></rss>";
 		FeedSummary fs = new FeedSummary("Old feed", "", 0, 0, null, "", "SUMMARY_old.html", "http://127.0.0.1/rss.xml", "91", "", false, false);
 		Channel channel = new Channel();
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), fs);
+		channel.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), fs);
 		Assert.False(channel.ParsedWithErrors);
 		Assert.Equal("Old", channel.Title);
 		Assert.Equal("A", channel.Articles[0].Title);
@@ -96,7 +96,7 @@ public class ChannelTests
 			+ "<link>http://127.0.0.1/a</link></item></channel></rss>";
 		FeedSummary fs = new FeedSummary("Content feed", "", 0, 0, null, "", "SUMMARY_content.html", "http://127.0.0.1/rss.xml", "92", "", false, false);
 		Channel channel = new Channel();
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), fs);
+		channel.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), fs);
 		Assert.Equal("A", channel.Articles[0].Title);
 		Assert.Equal("http://127.0.0.1/a", channel.Articles[0].Link);
 	}

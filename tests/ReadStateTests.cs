@@ -31,7 +31,7 @@ public class ReadStateTests : IDisposable
 		string rss = "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Read</title><link>http://127.0.0.1/" + id + "/</link>" +
 			"<item><title>One</title><link>http://127.0.0.1/1</link><description>One</description></item>" +
 			"<item><title>Two</title><link>http://127.0.0.1/2</link><description>Two</description></item></channel></rss>";
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), feed);
+		channel.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(rss)), feed);
 		channel.Save();
 		DataCache.Instance.StoreChannelInCache(channel);
 
@@ -73,7 +73,7 @@ public class ReadStateTests : IDisposable
 		// The only article of a feed, dwelt on until the program is left
 		FeedSummary single = new FeedSummary("Single", "", 0, 0, "html", "", "", "http://127.0.0.1/single", "rd-single", "", false, false);
 		Channel one = new Channel();
-		one.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes("<rss version=\"2.0\"><channel><title>Single</title>" +
+		one.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes("<rss version=\"2.0\"><channel><title>Single</title>" +
 			"<item><title>Only</title><link>http://127.0.0.1/only</link></item></channel></rss>")), single);
 		DataCache.Instance.StoreChannelInCache(one);
 		form.ShowChannel(single);

@@ -55,7 +55,7 @@ public class ViewTests : IDisposable
 	void StoreFirstChannel()
 	{
 		Channel channel = new Channel();
-		channel.CrateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), first);
+		channel.CreateFromXMLFeed(new MemoryStream(Encoding.UTF8.GetBytes(Rss)), first);
 		DataCache.Instance.StoreChannelInCache(channel);
 	}
 

@@ -1,5 +1,5 @@
 /*
- * A feed's articles. CrateFromXMLFeed reads an RSS feed through XMLParser; Load and Save keep the
+ * A feed's articles. CreateFromXMLFeed reads an RSS feed through XMLParser; Load and Save keep the
  * channel in its file, DataTools.CreateChannelDBPath(feedId), and the article descriptions in
  * ChannelDescriptions' file beside it. The channel file:
  *
@@ -98,12 +98,12 @@ namespace SyvoRia
 			return string.Compare(feedId, BundleCollection.GetReservedBundleName(BundleCollection.ReservedBundle.NowPlaying), true) == 0;
 		}
 
-		#region CrateFromXMLFeed
+		#region CreateFromXMLFeed
 		/// <summary>
 		/// Fills the channel from an RSS feed (RSS 2.0, also RSS 1.0) and the feed summary from
 		/// the channel. Articles read before a fault are kept and ParsedWithErrors is set.
 		/// </summary>
-		public void CrateFromXMLFeed(MemoryStream xmlStream, FeedSummary feedSummary)
+		public void CreateFromXMLFeed(MemoryStream xmlStream, FeedSummary feedSummary)
 		{
 			feedId = feedSummary.FeedId;
 			title = "";

@@ -250,13 +250,13 @@ namespace SyvoRia
         {
             return LoadChannel(feedId, false);
         }
-        public Channel LoadChannel(string feedId, bool loadDescripions)
+        public Channel LoadChannel(string feedId, bool loadDescriptions)
         {
             // A feed id with no summary makes the four-argument overload return null unless the
             // channel is already cached.
             FeedSummary feedSummary = FeedSummaryCache.Instance.GetFeedSummary(feedId);
             
-            return LoadChannel(feedId, feedSummary, loadDescripions);
+            return LoadChannel(feedId, feedSummary, loadDescriptions);
         }
         public Channel LoadChannel(string feedId, FeedSummary feedSummary)
         {

@@ -159,7 +159,7 @@ namespace SyvoRia
 		/// <summary>
 		/// Reserved bundles (their ids are their names) count as bundle "0" on the server.
 		/// </summary>
-		public static string GetReserverBundleServerId(string bundleId)
+		public static string GetReservedBundleServerId(string bundleId)
 		{
 			if (string.IsNullOrEmpty(bundleId))
 				return "0";

@@ -237,7 +237,7 @@ namespace SyvoRia
 				DateTime dlLastUpdate = policy.LastUpdateTime;
 				// Due times that are already past are kept as they are, which makes this feed fire
 				// at once if it is the earliest.
-				DateTime dlNearestTime = GetNeareastFeedUpdateTime(dlLastUpdate, dlPolicyTime, frequency);
+				DateTime dlNearestTime = GetNearestFeedUpdateTime(dlLastUpdate, dlPolicyTime, frequency);
 				if(nextUpdateTimeHT.Contains(feedId))
 					nextUpdateTimeHT[feedId] = dlNearestTime;
 				else
@@ -492,9 +492,9 @@ namespace SyvoRia
 
 
 		//
-		// GetNeareastFeedUpdateTime()
+		// GetNearestFeedUpdateTime()
 		//
-		private DateTime GetNeareastFeedUpdateTime(DateTime dlLastUpdate, DateTime dlUpdateTime, int dlFrequency)
+		private DateTime GetNearestFeedUpdateTime(DateTime dlLastUpdate, DateTime dlUpdateTime, int dlFrequency)
 		{
 			// Check case of when the feed needs update NOW... Ignore scheduled base update time.
 			if(dlLastUpdate.AddSeconds(dlFrequency) < DateTime.Now)

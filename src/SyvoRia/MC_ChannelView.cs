@@ -181,7 +181,7 @@ Help: press Menu > SyvoFen > Help
 			get { return feedSummary; }
 		}
 
-		public MC_ArticleListView.ArticleItemAction SelectedAcrticleAction {
+		public MC_ArticleListView.ArticleItemAction SelectedArticleAction {
 
 			get {
 				try {

@@ -107,7 +107,7 @@ namespace SyvoRia
             // menuItemExtraLoggingEnabled
             //
             this.menuItemExtraLoggingEnabled.Text = "Additional Logging";
-            this.menuItemExtraLoggingEnabled.Click +=new EventHandler(menuItemExtraLogingEnabled_Click);
+            this.menuItemExtraLoggingEnabled.Click +=new EventHandler(menuItemExtraLoggingEnabled_Click);
             this.menuItemExtraLoggingEnabled.Checked = MC_Cache.ConfigObj.DebugLoggingEnabled;
             // 
             // menuItemSubscriptions
@@ -134,7 +134,7 @@ namespace SyvoRia
 
         }
 
-        void menuItemExtraLogingEnabled_Click(object sender, EventArgs e)
+        void menuItemExtraLoggingEnabled_Click(object sender, EventArgs e)
         {
             MC_Cache.ConfigObj.DebugLoggingEnabled = !MC_Cache.ConfigObj.DebugLoggingEnabled;
             this.menuItemExtraLoggingEnabled.Checked = MC_Cache.ConfigObj.DebugLoggingEnabled;

@@ -784,7 +784,7 @@ namespace SyvoRia
 		{
 			get
 			{
-				return formControls.mcChannelView.SelectedAcrticleAction;
+				return formControls.mcChannelView.SelectedArticleAction;
 			}
 		}
 		#endregion

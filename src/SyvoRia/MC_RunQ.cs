@@ -968,7 +968,7 @@ namespace SyvoRia
         counter.Stop();
         counter.LogTimer();
 
-        DataCache.Instance.Policies.RemoveIndvalidItems();
+        DataCache.Instance.Policies.RemoveInvalidItems();
       }
       catch (Exception ex)
       {

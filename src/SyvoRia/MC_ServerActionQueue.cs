@@ -262,7 +262,7 @@ namespace SyvoRia
         {
             try
             {
-                bundle_id = DataTools.GetReserverBundleServerId(bundle_id);
+                bundle_id = DataTools.GetReservedBundleServerId(bundle_id);
                 bundle = DataTools.CreateXMLSafeURL(bundle);
 
                 string actionXmlNode = string.Format(emptyReadArticleActionXmlNodeFormat,

@@ -140,7 +140,7 @@ namespace SyvoRia
                 {
                     if (channelUpdateData.xmlFeedStream != null)
                     {
-                        newChannel.CrateFromXMLFeed(channelUpdateData.xmlFeedStream, feedSummary);
+                        newChannel.CreateFromXMLFeed(channelUpdateData.xmlFeedStream, feedSummary);
                         channelUpdateData.xmlFeedStream.Close();
                         channelUpdateData.xmlFeedStream = null;
 

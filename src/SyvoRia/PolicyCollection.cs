@@ -270,7 +270,7 @@ namespace SyvoRia
         /// <summary>
         /// Removes any individual policies for non-existing subscriptions.
         /// </summary>
-        public void RemoveIndvalidItems()
+        public void RemoveInvalidItems()
         {
             List<Policy> cleanupPolicies = new List<Policy>();
             // Iterates DataCache.Instance.Policies but removes from this instance; global policies

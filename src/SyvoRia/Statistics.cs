@@ -392,9 +392,9 @@ namespace SyvoRia
                 {
                     // The end timestamp is the last recorded action, since the real stop time is
                     // unknown.
-                    XmlNodeList Activitys = xmlNode.SelectNodes("activity");
+                    XmlNodeList Activities = xmlNode.SelectNodes("activity");
 
-                    XmlNode item = Activitys.Item(Activitys.Count - 1);
+                    XmlNode item = Activities.Item(Activities.Count - 1);
                     // Throws if the last activity has no timestamp attribute; this is logged and
                     // rethrown below.
                     string timestamp = item.Attributes["timestamp"].InnerText;
@@ -569,7 +569,7 @@ namespace SyvoRia
         }
 
         /// <summary>
-        /// Logs a bundle update under the id that DataTools.GetReserverBundleServerId returns for
+        /// Logs a bundle update under the id that DataTools.GetReservedBundleServerId returns for
         /// bundleId.
         /// </summary>
         public void ActivityUpdateBundle(string bundleId)
@@ -577,7 +577,7 @@ namespace SyvoRia
             try
             {
                 // Every bundle-related activity maps the id through this call before formatting.
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(updateBundleFormat, bundleId, DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
             }
@@ -594,7 +594,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(updateFeedFormat, bundleId, feedId, DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
             }
@@ -613,7 +613,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(readArticleSummaryFormat, bundleId, feedId, itemHash, 
                     DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
@@ -631,7 +631,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(readArticleDescriptionFormat, bundleId, feedId, itemHash, 
                     DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
@@ -649,7 +649,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(readArticleMoreFormat, bundleId, feedId, itemHash, 
                     DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
@@ -668,7 +668,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(downloadMediaFormat, bundleId, feedId, itemHash, DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
             }
@@ -685,7 +685,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(playMediaFormat, bundleId, feedId, itemHash, DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
             }
@@ -703,7 +703,7 @@ namespace SyvoRia
         {
             try
             {
-                bundleId = DataTools.GetReserverBundleServerId(bundleId);
+                bundleId = DataTools.GetReservedBundleServerId(bundleId);
                 string newActivityNode = string.Format(deleteMediaFormat, bundleId, feedId, itemHash, DataTools.GetUTCNowTimestamp());
                 ActiveClientRunNode.InnerXml += newActivityNode;
             }

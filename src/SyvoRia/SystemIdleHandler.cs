@@ -40,7 +40,7 @@ namespace SyvoRia
         /// </summary>
         private int idleResetIntervalMs;
         
-        private Timer idleRestTimer;
+        private Timer idleResetTimer;
         /// <summary>
         /// Holds the delegate passed to the timer, so it lives as long as the handler.
         /// </summary>
@@ -84,7 +84,7 @@ namespace SyvoRia
             idleResetCallback = new TimerCallback(OnResetIdleTimer);
             // Infinite due time and period create the timer disarmed, so no reset happens before
             // Start calls Change.
-            idleRestTimer = new Timer(idleResetCallback,null,Timeout.Infinite,Timeout.Infinite);
+            idleResetTimer = new Timer(idleResetCallback,null,Timeout.Infinite,Timeout.Infinite);
         }
         public static SystemIdleHandler Instance
         {
@@ -160,7 +160,7 @@ namespace SyvoRia
                 // Due time 0 sends the first reset immediately, then one every interval. In the
                 // example that is every 90000 ms, half the 180-second timeout. Calling Start again
                 // reprograms the same timer with the newly read values.
-                idleRestTimer.Change(0, idleResetIntervalMs);
+                idleResetTimer.Change(0, idleResetIntervalMs);
                 
             }
             catch (Exception e)
@@ -179,7 +179,7 @@ namespace SyvoRia
             {
                 // Disarms both the due time and the period. The timer object is kept, so a later
                 // Start can rearm it.
-                idleRestTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                idleResetTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {

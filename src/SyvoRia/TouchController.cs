@@ -11,7 +11,7 @@ namespace SyvoRia
         static readonly int ScrollMaxTime = 2500;
         static readonly int MouseDownDelay = 100;
 
-        int srollTimerStartTick;
+        int scrollTimerStartTick;
         System.Windows.Forms.Timer scrollTimer = TimerManager.CreateTimer();
         int lastScrollTick;
         int nextScrollUpdateTime;
@@ -59,7 +59,7 @@ namespace SyvoRia
                 return;
             }
 
-            int duration = Environment.TickCount - srollTimerStartTick;
+            int duration = Environment.TickCount - scrollTimerStartTick;
             lastScrollTick = Environment.TickCount;
 
             
@@ -178,7 +178,7 @@ namespace SyvoRia
                     ownerControl.OnTouchSwipe(tsea);
                     if (!tsea.CancelTouchScroll)
                     {
-                        srollTimerStartTick = Environment.TickCount;
+                        scrollTimerStartTick = Environment.TickCount;
                         nextScrollUpdateTime = ScrollTickInterval;
                         scrollTimer.Enabled = true;
                     }

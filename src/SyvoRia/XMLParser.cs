@@ -426,11 +426,11 @@ namespace SyvoRia
             return true;
         }
 
-        private bool GetHasAttributes(ref bool HasAttrbutes)
+        private bool GetHasAttributes(ref bool HasAttributes)
         {
             try
             {
-                HasAttrbutes = xtr.HasAttributes;
+                HasAttributes = xtr.HasAttributes;
             }
             catch (Exception e)
             {
@@ -585,11 +585,11 @@ namespace SyvoRia
                                     xtr.MoveToElement();
                                     dataXML.Name = name == null ? "" : name.ToString();
                                     dataXML.Depth = xtr.Depth;
-                                    string contet = xtr.Value != null ? xtr.ReadInnerXml() : "";
+                                    string content = xtr.Value != null ? xtr.ReadInnerXml() : "";
                                     OnNextNode = true;
                                     // Appends to any text already gathered in this call, after
                                     // decoding &lt;, &gt; and &quot;.
-                                    dataXML.Value += HtmlDecode(contet);
+                                    dataXML.Value += HtmlDecode(content);
                                 }
                                 catch (Exception e)
                                 {
